@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using Belvafen.Agent.Core.Features.Web;
+using Belvafen.Agent.Core.Policy;
+
+namespace Belvafen.Agent.Core.Backend;
+
+/// <summary>Единый контекст src-gen для всех payload'ов, идущих в/из бэкенда.</summary>
+[JsonSerializable(typeof(EnrollRequest))]
+[JsonSerializable(typeof(EnrollResponse))]
+[JsonSerializable(typeof(HeartbeatRequest))]
+[JsonSerializable(typeof(HeartbeatResponse))]
+[JsonSerializable(typeof(AgentPolicy))]
+[JsonSerializable(typeof(WebBlockSet))]
+[JsonSerializable(typeof(EventUploadRequest))]
+[JsonSerializable(typeof(EventUploadResponse))]
+[JsonSerializable(typeof(AgentMessage[]))]
+[JsonSerializable(typeof(MemberReplyRequest))]
+[JsonSerializable(typeof(MemberFeedbackRequest))]
+[JsonSerializable(typeof(MemberIssueRequest))]
+[JsonSerializable(typeof(DeviceTask))]
+[JsonSerializable(typeof(DeviceTask[]))]
+[JsonSerializable(typeof(TaskActionRequest))]
+[JsonSerializable(typeof(DeviceTodo))]
+[JsonSerializable(typeof(DeviceTodo[]))]
+[JsonSerializable(typeof(DeviceTodoList))]
+[JsonSerializable(typeof(TodoSaveRequest))]
+[JsonSerializable(typeof(TodoDeleteRequest))]
+[JsonSerializable(typeof(AvatarPictureRequest))]
+[JsonSerializable(typeof(MetricUploadRequest))]
+[JsonSerializable(typeof(MetricUploadResponse))]
+[JsonSerializable(typeof(Dictionary<string, string[]>))]
+[JsonSerializable(typeof(ChatMessageRequest))]
+[JsonSerializable(typeof(ChatReportRequest))]
+[JsonSerializable(typeof(DirectChatRequest))]
+[JsonSerializable(typeof(ChatPrefsRequest))]
+[JsonSerializable(typeof(LeaveRequest))]
+[JsonSerializable(typeof(FileRegisterRequest))]
+[JsonSerializable(typeof(FilePatchRequest))]
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    NumberHandling = JsonNumberHandling.AllowReadingFromString)]
+internal sealed partial class BackendJsonContext : JsonSerializerContext;

@@ -1,0 +1,46 @@
+using System.Text.Json.Serialization;
+using Belvafen.Agent.Core.Features.Web;
+using Belvafen.Agent.Core.Policy;
+
+namespace Belvafen.Agent.Core.Backend;
+
+// Source-generated context: only the types listed here get serialization metadata, so any new
+// request or response type must be added or serializing it through this context fails at runtime.
+// Keys are written and matched as lowercase snake_case, and numeric properties also accept quoted
+// numbers on read, so "42" and 42 both bind. Array types are registered separately from their
+// element types because each root type needs its own entry.
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    NumberHandling = JsonNumberHandling.AllowReadingFromString)]
+[JsonSerializable(typeof(EnrollRequest))]
+[JsonSerializable(typeof(EnrollResponse))]
+[JsonSerializable(typeof(HeartbeatRequest))]
+[JsonSerializable(typeof(HeartbeatResponse))]
+[JsonSerializable(typeof(AgentPolicy))]
+[JsonSerializable(typeof(WebBlockSet))]
+[JsonSerializable(typeof(EventUploadRequest))]
+[JsonSerializable(typeof(EventUploadResponse))]
+[JsonSerializable(typeof(AgentMessage[]))]
+[JsonSerializable(typeof(MemberReplyRequest))]
+[JsonSerializable(typeof(MemberFeedbackRequest))]
+[JsonSerializable(typeof(MemberIssueRequest))]
+[JsonSerializable(typeof(DeviceTask))]
+[JsonSerializable(typeof(DeviceTask[]))]
+[JsonSerializable(typeof(TaskActionRequest))]
+[JsonSerializable(typeof(DeviceTodo))]
+[JsonSerializable(typeof(DeviceTodo[]))]
+[JsonSerializable(typeof(DeviceTodoList))]
+[JsonSerializable(typeof(TodoSaveRequest))]
+[JsonSerializable(typeof(TodoDeleteRequest))]
+[JsonSerializable(typeof(AvatarPictureRequest))]
+[JsonSerializable(typeof(MetricUploadRequest))]
+[JsonSerializable(typeof(MetricUploadResponse))]
+[JsonSerializable(typeof(System.Collections.Generic.Dictionary<string, string[]>))]
+[JsonSerializable(typeof(ChatMessageRequest))]
+[JsonSerializable(typeof(ChatReportRequest))]
+[JsonSerializable(typeof(DirectChatRequest))]
+[JsonSerializable(typeof(ChatPrefsRequest))]
+[JsonSerializable(typeof(LeaveRequest))]
+[JsonSerializable(typeof(FileRegisterRequest))]
+[JsonSerializable(typeof(FilePatchRequest))]
+internal sealed partial class BackendJsonContext : JsonSerializerContext;

@@ -1,0 +1,1 @@
+namespace Belvafen.Agent.Tray.Widget;
