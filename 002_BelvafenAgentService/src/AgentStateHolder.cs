@@ -17,7 +17,7 @@ internal sealed class AgentStateHolder
 {
     private readonly Lock _lock = new();
     private AgentStatus _status = new(
-        AgentState.Unregistered,
+        AgentState.NotEnrolled,
         AgentInfo.Version,
         MachineInfo.Hostname,
         DeviceId: null,
@@ -59,11 +59,11 @@ internal sealed class AgentStateHolder
             current with
             {
                 State = state,
-                DeviceId = deviceId ?? (state == AgentState.Unregistered || removed ? null : current.DeviceId),
+                DeviceId = deviceId ?? (state == AgentState.NotEnrolled || removed ? null : current.DeviceId),
                 LastHeartbeatAt = lastHeartbeatAt ?? current.LastHeartbeatAt,
                 Message = message,
                 DownloadUrl = downloadUrl,
-                Removed = removed && state == AgentState.Removed,
+                Removed = removed && state == AgentState.Rejected,
                 ServerConsentState = removed ? null : current.ServerConsentState,
             });
     }

@@ -111,7 +111,7 @@ internal sealed partial class AgentWorker : BackgroundService
         if (identityStore.Load() is null && removal.Load() is { } removed)
         {
             state.SetServerInfo(removed.CompanyName, null, null);
-            state.Set(AgentState.Removed, null, null, RemovedMessage(removed.CompanyName), null, true);
+            state.Set(AgentState.Rejected, null, null, RemovedMessage(removed.CompanyName), null, true);
         }
 
         while (!stoppingToken.IsCancellationRequested)
@@ -131,7 +131,7 @@ internal sealed partial class AgentWorker : BackgroundService
             if (identity is null)
             {
                 // Wait for the member to type a key rather than spinning on the backend.
-                var wanted = state.Current.State == AgentState.WaitingForEnrollment && state.Current.Message is not null
+                var wanted = state.Current.State == AgentState.NotEnrolled && state.Current.Message is not null
                     ? EnrollRetryInterval
                     : WaitForKeyInterval;
                 // After the wait the outer loop reloads the identity and tries enrollment again.
@@ -375,7 +375,7 @@ internal sealed partial class AgentWorker : BackgroundService
                     LogUpdateRequired(response.DownloadUrl ?? "(none)");
                 }
                 else
-                    state.Set(AgentState.Running, deviceId: identity.DeviceId, lastContact: DateTimeOffset.UtcNow);
+                    state.Set(AgentState.Connected, deviceId: identity.DeviceId, lastContact: DateTimeOffset.UtcNow);
 
                 // Update info is applied on every successful beat, whether or not an update is
                 // required.
@@ -417,7 +417,7 @@ internal sealed partial class AgentWorker : BackgroundService
                 pictures.Clear();
                 teamChat.Clear();
                 files.Clear();
-                state.Set(AgentState.Removed, null, null, RemovedMessage(removedCompany), null, true);
+                state.Set(AgentState.Rejected, null, null, RemovedMessage(removedCompany), null, true);
                 LogDeviceRejected(identity.DeviceId, ex.Message);
                 // Leaving the loop returns to ExecuteAsync. There the identity is now null, so the
                 // agent waits for a new enrollment key. The finally block in HeartbeatLoopAsync
@@ -429,7 +429,7 @@ internal sealed partial class AgentWorker : BackgroundService
                 failures++;
                 // The state says protection stays on. The last applied policy is left untouched on
                 // connection failure.
-                state.Set(AgentState.HeartbeatFailed, deviceId: identity.DeviceId, message: "Can't reach Belvafen. Protection stays on.");
+                state.Set(AgentState.Offline, deviceId: identity.DeviceId, message: "Can't reach Belvafen. Protection stays on.");
                 // Backoff doubles from the current heartbeat interval and is capped at MaxBackoff.
                 // With a 60 s interval, failures 1, 2, 3 and 4 wait 60, 120, 240 and 300 s. The
                 // counter resets only after a successful heartbeat.

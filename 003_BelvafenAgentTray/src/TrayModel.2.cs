@@ -473,7 +473,7 @@ public sealed partial class TrayModel : IDisposable
 
         switch (status.State)
         {
-            case AgentState.Connecting:
+            case AgentState.Enrolling:
                 // Busy, so the next tick keeps reading.
                 ConnectBusy = true;
                 // After 25 seconds of Connecting, the text changes to say it is still trying.
@@ -482,7 +482,7 @@ public sealed partial class TrayModel : IDisposable
                 ConnectError = false;
                 break;
 
-            case AgentState.SignedOut:
+            case AgentState.Rejected:
                 ConnectBusy = false;
                 // An unchanged message within 3 seconds of submitting is the old status, not a
                 // verdict.
@@ -510,7 +510,7 @@ public sealed partial class TrayModel : IDisposable
                 ConnectBusy = false;
                 break;
 
-            case AgentState.WaitingForConnection:
+            case AgentState.NotEnrolled:
                 // Running but not signed in: the expected idle state, not an error.
                 ConnectBusy = false;
                 // This is shown as an error only after a real submit and once a second has passed.

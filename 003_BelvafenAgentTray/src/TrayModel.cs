@@ -168,7 +168,7 @@ public sealed partial class TrayModel : IDisposable
     /// Whether the plan includes work hours.
     public bool WorkHoursOn => PlanModules.Allows(Status?.Entitlements, "work_time");
     public bool ChatOn => PlanModules.Allows(Status?.Entitlements, "team_chat");
-    public bool Offline => Status?.State == AgentState.Poisoned;
+    public bool Offline => Status?.State == AgentState.Offline;
     string _issueScreen = "";
     /// Your admin's name as written on the card. Blank never.
     public string OwnerName => string.IsNullOrWhiteSpace(Status?.OwnerName) ? "your admin" : Status!.OwnerName!.Trim();

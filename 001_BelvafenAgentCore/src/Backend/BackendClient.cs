@@ -519,8 +519,8 @@ public sealed class BackendClient
             response, BackendJsonContext.Default.DeviceTodoList, ct);
         // Same defence as tasks: an item that fails to match the wire is dropped, never
         // allowed to discard every item in the response.
-        return payload with { Todos = new(
-            (payload.Todos ?? []).Where(t => t is not null && t.ClientId.Length > 0)) };
+        return payload with { Todos = [..
+            (payload.Todos ?? []).Where(t => t is not null && t.ClientId.Length > 0)] };
     }
 
     /// <summary>

@@ -25,8 +25,6 @@ public sealed record ChatPrefsRequest(
 // Find-or-create the 1:1 chat with another member by id.
 public sealed record DirectChatRequest(long MemberId);
 
-// Outcome of a chat write: Line carries the touched message when there is one.
-public enum ChatWriteOutcome { Ok, Sacked, Rejected, Failed }
 
 /// <summary>
 /// Error and Line are both optional and default to null, so a result may carry neither.

@@ -32,3 +32,36 @@ public sealed record DeviceTask(
     DeviceTaskChat? Chat = null,
     long? Member = null,
     DeviceTaskMe? Me = null);
+
+/// <summary>One step of a task. OwnerId is the person the step was written down for, or null for anyone on it.</summary>
+public sealed record DeviceTaskStep(
+    long Id,
+    string Title = "",
+    bool Done = false,
+    DateTimeOffset? DoneAt = null,
+    long? DoneById = null,
+    long? OwnerId = null);
+
+/// <summary>One person a task was given to, with how far they are: State is a task status word, or null.</summary>
+public sealed record DeviceTaskPerson(
+    long MemberId,
+    string Name = "",
+    string? State = null,
+    DateTimeOffset? SeenAt = null,
+    DateTimeOffset? DoneAt = null);
+
+/// <summary>The task's chat thread in short: how many lines, how many unread, and the last one.</summary>
+public sealed record DeviceTaskChat(int Count = 0, int Unread = 0, DeviceTaskChat.Line? Last = null)
+{
+    public sealed record Line(string? By = null, string? Text = null, DateTimeOffset? At = null);
+}
+
+/// <summary>
+/// What the task means for the member this device is asking for: who they are, their own state,
+/// the steps they may tick, and whether the server sent the task back to them.
+/// </summary>
+public sealed record DeviceTaskMe(
+    long? MemberId = null,
+    string? State = null,
+    IReadOnlyList<long>? CanTick = null,
+    bool? Restart = null);

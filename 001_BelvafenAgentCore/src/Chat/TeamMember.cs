@@ -19,7 +19,7 @@ public sealed record TeamMember(
 /// </summary>
 public sealed record TeamConversation(
     long                 Id,
-    string               Kind      = GroupKind,
+    string               Kind      = TeamConversation.GroupKind,
     string               Name      = "",
     string?              Icon      = null,
     bool                 Announce  = false,

@@ -59,7 +59,7 @@ public static class PipeProtocol
 
     /// <summary>True for the states in which the agent takes a sign-up.</summary>
     public static bool AcceptsEnrollment(AgentState state) =>
-        state is AgentState.Unknown or AgentState.Unenrolled or AgentState.Rejected;
+        state is AgentState.NotEnrolled or AgentState.Rejected;
 
     /// <summary>
     /// All serialization goes through the source-generated PipeJsonContext, so a type added to the

@@ -41,7 +41,7 @@ public sealed class MessageOutbox
         message,
         DateTimeOffset.UtcNow,
         Kind: "feedback",
-        FeedbackRating: Math.Clamp(rating, 1, 10)));
+        Rating: Math.Clamp(rating, 1, 10)));
 
     public OutboxReply AppendIssue(MemberIssueRequest issue)
     {
@@ -101,7 +101,7 @@ public sealed class MessageOutbox
             Kind: "chat",
             ChatKey: chatKey,
             Action: action,
-            ParentId: memberId,
+            MemberId: memberId,
             MessageId: messageId);
         Add(item);
         return item;

@@ -7,8 +7,11 @@ namespace Belvafen.Agent.Core.Messages;
 /// </summary>
 public interface IWidgetFolder
 {
-    /// <summary>Runs <paramref name="op"/> against the folder for the attached user, if there is one.</summary>
-    T Use<T>(Func<string, T> op, T whenNobody);
+    /// <summary>
+    /// Runs <paramref name="op"/> against the folder for the attached user, if there is one;
+    /// otherwise returns <paramref name="whenNobody"/> (default when left out).
+    /// </summary>
+    T Use<T>(Func<string, T> op, T whenNobody = default!);
 }
 
 /// <summary>An explicitly given folder — for a run outside a service, and for tests.</summary>
@@ -27,7 +30,7 @@ public sealed class LocalWidgetFolder : IWidgetFolder
     /// <summary>
     /// Always runs op, since this folder always has a user; whenNobody is never returned.
     /// </summary>
-    public T Use<T>(Func<string, T> op, T whenNobody) => op(Directory);
+    public T Use<T>(Func<string, T> op, T whenNobody = default!) => op(Directory);
 
     /// <summary>Base name of the per-user folder.</summary>
     public static string WidgetFolderName { get; } = AgentInstance.Suffixed("Belvafen", "-");

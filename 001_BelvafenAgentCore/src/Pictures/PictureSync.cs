@@ -306,7 +306,7 @@ public sealed class PictureSync
 
         // The item is removed whatever the outcome, so a refused or undecodable change is never
         // sent twice. A network failure throws before reaching here and leaves the item queued.
-        _outbox.Remove(item.Id);
+        _outbox.Remove([item.Id]);
         lock (_lock)
         {
             switch (result?.Outcome)

@@ -65,15 +65,14 @@ public sealed record AgentPolicy(
         Web: new WebPolicy(
             Enabled: false,
             Mode: WebMode.Monitor,
-            AllowHosts: Array.Empty<string>(),
-            BlockHosts: Array.Empty<string>()),
+            Categories: Array.Empty<string>(),
+            CustomDomains: Array.Empty<string>()),
         DataTransfer: new DataTransferPolicy(
-            LocalDriveEnabled: false,
-            PasteLimitBytes: long.MaxValue,
-            FileReadLimitBytes: long.MaxValue,
-            DailyLimitBytes: long.MaxValue,
-            BlockNetworkDrive: false,
-            BlockCloudUpload: false),
+            Enabled: false,
+            UsbWarnBytes: long.MaxValue,
+            LanWarnBytes: long.MaxValue,
+            EmailWarnBytes: long.MaxValue,
+            IncludeDetails: false),
         RemoteSoftware: new RemoteSoftwarePolicy(
             Enabled: false,
             BlockingEnabled: false,

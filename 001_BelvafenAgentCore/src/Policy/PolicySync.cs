@@ -151,7 +151,7 @@ public sealed class PolicySync
             if (_applyPending)
             {
                 // Resend USB rule: an earlier apply failed, so it is retried here.
-                _applyPending = !_usb.Apply(current.Usb.Mode, notify: true);
+                _applyPending = !_usb.Apply(current.Usb.Mode, report: true);
             }
 
             // A policy broadcast can carry the new version of a blocked-sites store
@@ -194,7 +194,7 @@ public sealed class PolicySync
         Volatile.Write(ref _current, fetched);
         // Unlike start-up, the live sync applies with notify so the user sees the change; a false
         // result leaves the apply pending for the next pass.
-        _applyPending = !_usb.Apply(fetched.Usb.Mode, notify: true);
+        _applyPending = !_usb.Apply(fetched.Usb.Mode, report: true);
         // The block set is refreshed before features are applied so the web feature sees the new
         // store in the same pass; its result is ignored because the policy itself already changed.
         await RefreshBlockSetAsync(deviceToken, fetched.Web?.ListVersion, ct);

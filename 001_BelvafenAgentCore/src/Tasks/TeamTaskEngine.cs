@@ -373,7 +373,7 @@ public static partial class TeamTaskEngine
             team ? $"Done {seen}/{people.Count}" : "Done", "OK" };
         return nodes.Select((l, i) =>
         {
-            var state = i < idx ? JourneyState.Ok : i == idx ? JourneyState.On : JourneyState.Off;
+            var state = i < idx ? JourneyState.Ok : i == idx ? JourneyState.Now : JourneyState.Next;
             // Approved lights every node, including the "OK" node that idx would mark as the
             // current one.
             if (status == "approved") state = JourneyState.Ok;
@@ -518,10 +518,3 @@ public static partial class TeamTaskEngine
             : 1440.0;
 }
 
-/// <summary>The sentence <see cref="TeamTaskEngine.Happen"/> said about a task, and what it offers to do about it.</summary>
-public sealed record Happening(TaskTone? Tone, string Text, string Short, IReadOnlyList<string> Sub, IReadOnlyList<TaskButton> Buttons);
-
-public enum TaskBucket { Needs, Wait, Done }
-
-/// <summary>One person's slot on a task — the same header read as a row rather than a button.</summary>
-public sealed record PersonRow(long? Id, string Name, string Initials, bool Me, string Word, TaskTone? Tone, int Done, int Total);

@@ -176,7 +176,7 @@ public sealed class ConsentReader
     public ConsentReader(IWidgetFolder folder) => _folder = folder;
 
     /// <summary>Null when there's no agreement on file for this account.</summary>
-    public ConsentRecord? Read() => _folder.Use(dir => ReadFrom(Path.Combine(dir, FileName)), onUnreachable: null);
+    public ConsentRecord? Read() => _folder.Use(dir => ReadFrom(Path.Combine(dir, FileName)), whenNobody: null);
 
     private static ConsentRecord? ReadFrom(string path)
     {

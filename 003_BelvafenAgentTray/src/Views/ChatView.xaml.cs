@@ -77,8 +77,8 @@ public partial class ChatView : UserControl
         //no status at all means the agent can't be reached right now
         var note = m.Status?.State switch
         {
-            AgentState.Connected or AgentState.Evaluation => null,
-            AgentState.FirstRun => (string?)null,
+            AgentState.Connected or AgentState.UpdateRequired => null,
+            AgentState.Offline => (string?)null,
             null => "Belvafen isn't running right now. Your messages are sent once it starts.",
             _ => "This PC isn't connected to Belvafen yet.",
         };
