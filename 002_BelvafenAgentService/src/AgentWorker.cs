@@ -340,20 +340,20 @@ internal sealed partial class AgentWorker : BackgroundService
                 // Consent version and seen-at are sent only when consent is given. The decision
                 // itself is sent for any non-null consent, so a refusal still reaches the backend.
                 var response = await backend.HeartbeatAsync(identity.DeviceToken, new HeartbeatRequest(
-                    Device: MachineInfo.Hostname,
+                    Hostname: MachineInfo.Hostname,
                     OsVersion: MachineInfo.OsVersion,
                     AgentVersion: AgentInfo.Version,
                     WorkState: status.State,
                     WorkedSeconds: status.WorkedSeconds,
                     BreakSeconds: status.BreakSeconds,
-                    StateChangedAt: status.ChangedAt,
+                    WorkChangedAt: status.ChangedAt,
                     BreakReason: status.BreakReason,
                     BreakNote: status.BreakNote,
                     EndReason: status.EndReason,
                     EndNote: status.EndNote,
                     WorkEvents: workEvents,
                     ConsentVersion: consent is { IsGiven: true } ? consent.Version : null,
-                    ConsentSeenAt: consent is { IsGiven: true } ? consent.At : null,
+                    ConsentAt: consent is { IsGiven: true } ? consent.At : null,
                     Consent: consent is null ? null : new ConsentDecision(consent.State, consent.Version)), ct);
 
                 // Work events are acknowledged only after the backend accepted the heartbeat. If
@@ -371,11 +371,11 @@ internal sealed partial class AgentWorker : BackgroundService
                 {
                     // UpdateRequired is still a successful beat. Policy, metrics and the wait
                     // below continue as usual.
-                    state.Set(AgentState.UpdateRequired, deviceId: identity.DeviceId, lastContact: DateTimeOffset.UtcNow, message: "Belvafen needs an update. Your times are saved and you can keep working.", downloadUrl: response.DownloadUrl);
+                    state.Set(AgentState.UpdateRequired, deviceId: identity.DeviceId, lastHeartbeatAt: DateTimeOffset.UtcNow, message: "Belvafen needs an update. Your times are saved and you can keep working.", downloadUrl: response.DownloadUrl);
                     LogUpdateRequired(response.DownloadUrl ?? "(none)");
                 }
                 else
-                    state.Set(AgentState.Connected, deviceId: identity.DeviceId, lastContact: DateTimeOffset.UtcNow);
+                    state.Set(AgentState.Connected, deviceId: identity.DeviceId, lastHeartbeatAt: DateTimeOffset.UtcNow);
 
                 // Update info is applied on every successful beat, whether or not an update is
                 // required.

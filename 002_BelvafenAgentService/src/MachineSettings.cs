@@ -103,7 +103,9 @@ internal static class MachineSettings
     /// Registry64 pins the 64-bit view, so the same key is read whether the process runs as 32- or
     /// 64-bit.
     /// </summary>
-    private static RegistryKey? OpenKey(bool writable) =>
-        RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-            .OpenSubKey(AgentInfo.RegistryKeyPath, writable);
+    /// Off Windows there is no registry, so the key reads as absent.
+    private static RegistryKey? OpenKey(bool writable) => OperatingSystem.IsWindows()
+        ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
+            .OpenSubKey(AgentInfo.RegistryKeyPath, writable)
+        : null;
 }

@@ -85,18 +85,18 @@ builder.Services.AddSingleton(sp =>
     PolicySync? sync = null;
     return new ConsentGate(
         new ConsentReader(sp.GetRequiredService<IWidgetFolder>()),
-        currentNoticeVersion: () => ConsentNotice.VersionFor(MonitoringScope.From((sync ??= sp.GetRequiredService<PolicySync>()).Current)));
+        noticeVersion: () => ConsentNotice.VersionFor(MonitoringScope.From((sync ??= sp.GetRequiredService<PolicySync>()).Current)));
 });
 builder.Services.AddSingleton(sp => new RemovalMarker(DataDirectoryOf(sp)));
 // PRIVACY (Proposta-privacy 2026-05-30): both offline buffers reject writes
 // until CONSENT is on record. The service's ConsentGate reads the
 // per-user widget folder (the identity is HKLM-machine-scoped, so only the
 // service process can resolve it honestly). Size caps unchanged.
-builder.Services.AddSingleton(sp => new EventQueue(DataDirectoryOf(sp), maxQueued: 10_000,
-    isAccepting: sp.GetRequiredService<ConsentGate>().IsGranted));
+builder.Services.AddSingleton(sp => new EventQueue(DataDirectoryOf(sp), capacity: 10_000,
+    recordingAllowed: sp.GetRequiredService<ConsentGate>().IsGranted));
 // Same consent gate as the event queue; the cap is larger here, 50,000 against 10,000 entries.
-builder.Services.AddSingleton(sp => new MetricsStore(DataDirectoryOf(sp), maxQueued: 50_000,
-    isAccepting: sp.GetRequiredService<ConsentGate>().IsGranted));
+builder.Services.AddSingleton(sp => new MetricsStore(DataDirectoryOf(sp), capacity: 50_000,
+    recordingAllowed: sp.GetRequiredService<ConsentGate>().IsGranted));
 builder.Services.AddSingleton<AgentStateHolder>();
 // Standard-user enforcement source: SYNCED member rows (service poll) + the
 // AD security-group overlay. Never HKCU/.\Administrator across sessions.
@@ -108,14 +108,14 @@ builder.Services.AddSingleton(sp => new MemberCredentialSource(
 // the dry-run flag; the real enforcer is built only through the factory, so its HKLM writer and
 // PnP refresher are never constructed when it is not chosen.
 builder.Services.AddSingleton<IUsbEnforcer>(sp => UsbEnforcerSelector.Select(
-    runningAsSystem: UsbEnforcerSelector.IsRunningAsSystem(),
-    dryRun: sp.GetRequiredService<IOptions<AgentOptions>>().Value.Enforcement.DryRun,
-    createRealEnforcer: () => new RegistryUsbEnforcer(
+    runningAsSystem: OperatingSystem.IsWindows() && UsbEnforcerSelector.IsRunningAsSystem(),
+    dryRunConfigured: sp.GetRequiredService<IOptions<AgentOptions>>().Value.Enforcement.DryRun,
+    createRegistryEnforcer: () => new RegistryUsbEnforcer(
         new HklmRegistryWriter(),
         sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<RegistryUsbEnforcer>>(),
         new PnpUsbStorageRefresher(
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PnpUsbStorageRefresher>>())),
-    loggerFactory: sp.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>()));
+    loggers: sp.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>()));
 builder.Services.AddSingleton<UsbProtection>();
 builder.Services.AddSingleton<IUsbDeviceWatcher, WmiUsbDeviceWatcher>();
 builder.Services.AddSingleton(sp => new WebBlockSetStore(DataDirectoryOf(sp)));
@@ -166,7 +166,7 @@ builder.Services.AddSingleton(sp =>
 {
     // The shared copy root is only prepared when running as SYSTEM; an interactive or test host
     // skips it and builds the sync without it.
-    if (UsbEnforcerSelector.IsRunningAsSystem())
+    if (OperatingSystem.IsWindows() && UsbEnforcerSelector.IsRunningAsSystem())
     {
         SharedCopies.EnsureRoot();
     }

@@ -30,8 +30,6 @@ public sealed class RemovalMarker(string dataDirectory)
     public RemovalRecord? Load() => _file.Load();
 
     public void Save(RemovalRecord record) => _file.Save(record);
-
-    public void Delete() => _file.Delete();
 }
 
 /// <summary>One small JSON file, replaced whole through a temporary file so a crash never leaves half of it.</summary>

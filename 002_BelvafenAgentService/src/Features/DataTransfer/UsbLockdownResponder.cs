@@ -38,10 +38,10 @@ internal sealed class UsbLockdownResponder : ITransferLimitResponder
         _enforcer.Apply(UsbMode.ReadOnly);
         _events.Enqueue(DataTransferEvents.UsbLockedDown(destination, totalBytes, limitBytes, _enforcer.IsDryRun, at));
         // A negated tick count gives a negative id that changes with each call.
-        _notifications.AddNotices([new AgentMessage(id: -DateTimeOffset.UtcNow.Ticks, from: "USB set to read-only",
-            body: $"A transfer over the {DataTransferEvents.HumanSize(limitBytes)} limit was detected, " +
+        _notifications.AddNotices([new AgentMessage(Id: -DateTimeOffset.UtcNow.Ticks, Title: "USB set to read-only",
+            Body: $"A transfer over the {DataTransferEvents.HumanSize(limitBytes)} limit was detected, " +
                   "so copying to USB drives has been paused on this PC. Ask your admin to restore it.",
-            type: "critical", at: at)]);
+            Severity: "critical", CreatedAt: at)]);
         // Byte counts are formatted with the invariant culture so log values read the same on
         // every PC.
         _logger.LogWarning("USB over-limit lockdown: {Bytes} bytes to {Dest} > {Limit}; USB set to read-only (dryRun={DryRun})",

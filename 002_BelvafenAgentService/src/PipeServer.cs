@@ -1,0 +1,148 @@
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Belvafen.Agent.Core.Chat;
+using Belvafen.Agent.Core.Features.Web;
+using Belvafen.Agent.Core.Ipc;
+using Belvafen.Agent.Core.Pictures;
+using Belvafen.Agent.Core.Tasks;
+using Belvafen.Agent.Core.Zingles;
+using Belvafen.Agent.Service.Update;
+using static Belvafen.Agent.Core.Ipc.PipeProtocol;
+
+namespace Belvafen.Agent.Service;
+
+/// <summary>
+/// The server side of <see cref="PipeProtocol"/>: each connection carries one request line and gets
+/// one reply line, answered from the service's own state.
+/// </summary>
+internal sealed partial class PipeServer(
+    AgentStateHolder state,
+    MemberCredentialSource credentials,
+    TaskSync tasks,
+    TodoSync todos,
+    TeamChatSync chat,
+    ChatFileSync files,
+    PictureSync pictures,
+    ZingleSync zingles,
+    AgentUpdater updater,
+    ForegroundInbox usage,
+    ILogger<PipeServer> logger) : BackgroundService
+{
+    /// <summary>The pipe's name; a test gives its own.</summary>
+    internal string Name { get; init; } = PipeName;
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            var pipe = Create();
+            try
+            {
+                await pipe.WaitForConnectionAsync(stoppingToken);
+            }
+            catch (OperationCanceledException)
+            {
+                await pipe.DisposeAsync();
+                break;
+            }
+            catch (IOException ex)
+            {
+                await pipe.DisposeAsync();
+                LogPipeFailed(ex.Message);
+                continue;
+            }
+
+            // Each client is answered on its own, so a slow one never holds up the next.
+            _ = ServeAsync(pipe, stoppingToken);
+        }
+    }
+
+    /// <summary>On Windows only the signed-in (interactive) users, the system and administrators may connect.</summary>
+    private NamedPipeServerStream Create()
+    {
+        const PipeOptions options = PipeOptions.Asynchronous;
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, options);
+
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        return NamedPipeServerStreamAcl.Create(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, options, 0, 0, security);
+    }
+
+    private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken ct)
+    {
+        await using (pipe)
+        {
+            try
+            {
+                using var reader = new StreamReader(pipe, Encoding.UTF8, leaveOpen: true);
+                await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
+                var request = await ReadRequestAsync(reader, ct);
+                await writer.WriteLineAsync(Answer(request).AsMemory(), ct);
+            }
+            catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException)
+            {
+                LogPipeFailed(ex.Message);
+            }
+        }
+    }
+
+    /// <summary>The reply line for one request; an unknown or unreadable request is not supported.</summary>
+    internal string Answer(Request? request) => request?.Type switch
+    {
+        RequestTypes.Status => Serialize(Status()),
+        RequestTypes.Enroll => Serialize(Enroll(request)),
+        RequestTypes.Update => Serialize(updater.Start()),
+        RequestTypes.Usage => Serialize(Usage(request)),
+        RequestTypes.Tasks => Serialize(tasks.Snapshot),
+        RequestTypes.Todos => Serialize(todos.Snapshot),
+        RequestTypes.Picture => Serialize(pictures.Request(request.Picture)),
+        RequestTypes.Chat => Serialize(chat.Focus(request.Focus)),
+        RequestTypes.Files => Serialize(request.File is { } ask ? files.Ask(ask) : files.Snapshot),
+        _ => Serialize(NotSupported),
+    };
+
+    private AgentStatus Status()
+    {
+        zingles.OnStatusAsked(DateTimeOffset.UtcNow);
+        var current = state.Current;
+        return current with
+        {
+            TasksVersion = tasks.Version,
+            TodosVersion = todos.Version,
+            ChatVersion = chat.Version,
+            FilesVersion = files.Version,
+            Picture = pictures.Status,
+            Zingle = zingles.Status,
+            // Issue reports wait in the outbox until this PC has an identity to send them with.
+            Issues = current.DeviceId is not null,
+        };
+    }
+
+    /// <summary>A credential is taken only while the agent waits for one.</summary>
+    private EnrollAck Enroll(Request request)
+    {
+        if (!AcceptsEnrollment(state.Current.State))
+            return new EnrollAck(false, "This PC is already connected to Belvafen.");
+        if (string.IsNullOrWhiteSpace(request.Email) || string.IsNullOrWhiteSpace(request.MemberId))
+            return new EnrollAck(false, "Enter your work email and Member ID.");
+        credentials.SubmitPending(request.Email, request.MemberId);
+        return new EnrollAck(true, null);
+    }
+
+    private EnrollAck Usage(Request request)
+    {
+        usage.Add(request.Usage ?? [], DateTimeOffset.UtcNow);
+        return new EnrollAck(true, null);
+    }
+
+    [LoggerMessage(Level = LogLevel.Debug, Message = "Pipe connection failed: {Error}")]
+    private partial void LogPipeFailed(string error);
+}
