@@ -200,7 +200,7 @@ public static class ChatJson
         return new TeamConversation(
             Id: id,
             Kind: kind == "direct" ? "direct" : "group",
-            Title: title,
+            Name: title,
             Icon: Text(e, "icon"),
             Announce: Bool(e, "announce") == true,
             Members: members,
@@ -220,11 +220,11 @@ public static class ChatJson
         var (sender, memberId, name) = By(e);
         return new TeamMessage(
             Id: 0,
-            Sender: sender,
-            SenderMemberId: memberId,
-            SenderName: name,
-            Text: text,
-            AckForTaskId: Long(e, "task_id"),
+            ByKind: sender,
+            ByMemberId: memberId,
+            ByName: name,
+            Body: text,
+            TaskId: Long(e, "task_id"),
             At: Time(e, "at") ?? Time(e, "created_at") ?? default,
             Mine: Bool(e, "mine"),
             File: e.TryGetProperty("file", out var fp) ? ChatFiles.FromJson(fp) : null);
@@ -257,8 +257,8 @@ public static class ChatJson
         {
             if (rb.ValueKind == JsonValueKind.Array)
             {
-                // The count covers every entry, including entries with no readable name, so ReadBy
-                // can exceed the number of ReadByNames.
+                // The count covers every entry, including entries with no readable name, so SeenBy
+                // can exceed the number of SeenNames.
                 readBy = rb.GetArrayLength();
                 readNames = rb.EnumerateArray().Select(x =>
                     x.ValueKind == JsonValueKind.String ? x.GetString()
@@ -273,20 +273,20 @@ public static class ChatJson
             taskId = Long(task, "id");
         return new TeamMessage(
             Id: id,
-            Sender: sender,
-            SenderMemberId: memberId,
-            SenderName: name,
-            Text: Text(e, "body") ?? Text(e, "text") ?? "",
+            ByKind: sender,
+            ByMemberId: memberId,
+            ByName: name,
+            Body: Text(e, "body") ?? Text(e, "text") ?? "",
             ReplyToId: replyId,
-            ReplyToName: replyName,
-            ReplyToText: replyText,
-            AckForTaskId: taskId,
+            ReplyToBy: replyName,
+            ReplyToBody: replyText,
+            TaskId: taskId,
             System: Bool(e, "system") ?? false,
             Edited: Bool(e, "edited") ?? Text(e, "edited_at") is { Length: > 0 },
             Deleted: Bool(e, "deleted") ?? Text(e, "deleted_at") is { Length: > 0 },
             At: Time(e, "at") ?? Time(e, "created_at") ?? default,
-            ReadBy: readBy,
-            ReadByNames: readNames,
+            SeenBy: readBy,
+            SeenNames: readNames,
             Mine: Bool(e, "mine") ?? Bool(e, "is_mine"),
             File: e.TryGetProperty("file", out var fp) ? ChatFiles.FromJson(fp) : null);
     }

@@ -35,7 +35,7 @@ public sealed class TeamChatSync
     /// <summary>
     /// Version starts at 0 and only grows.
     /// </summary>
-    private ChatReply _snapshot = new(Enabled: true, State: "unknown", null, null, null, null, 0, null, null, null);
+    private ChatReply _snapshot = new(Supported: true, Backend: "unknown", null, null, null, null, 0, null, null, null);
     private string _fingerprint = "";
 
     // Backend truth, kept apart from the published snapshot so a send can patch one row without
@@ -540,7 +540,7 @@ public sealed class TeamChatSync
                         return new(direct);
                     var noted = await _backend.PostTaskActionAsync(token, tid, "note", item.Body,
                         null, null, ct);
-                    return new(noted.Item1 == ChatWriteOutcome.Done ? ChatWriteOutcome.Done
+                    return new(noted.Item1 == TaskActionOutcome.Done ? ChatWriteOutcome.Done
                         : ChatWriteOutcome.Refused);
                 }
                 if (kind == "direct")
@@ -632,15 +632,15 @@ public sealed class TeamChatSync
         var focus = FocusKey(now);
         var thread = focus is not null && _threads.TryGetValue(focus, out var t) ? t : null;
         var candidate = new ChatReply(
-            Enabled: true,
-            State: _backendState,
+            Supported: true,
+            Backend: _backendState,
             Conversations: _conversations,
             People: _people,
             Thread: thread,
             SyncedAt: now,
             Version: 0,
             Gone: _gone.ToArray(),
-            LeaveAsks: _leave,
+            Leave: _leave,
             Notices: _notices.ToArray());
 
         // Timestamps are blanked before fingerprinting, because they change on every publish.
