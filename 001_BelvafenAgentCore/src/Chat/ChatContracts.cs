@@ -6,7 +6,7 @@ namespace Belvafen.Agent.Core.Chat;
 public interface IUserFiles
 {
     T AsUser<T>(Func<T> op, T whenNobody);
-    string CurrentUser();
+    string? CurrentUser();
 }
 
 public enum PushOutcome

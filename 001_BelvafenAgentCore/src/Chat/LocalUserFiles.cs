@@ -14,6 +14,6 @@ public sealed class LocalUserFiles(string? sid = null) : IUserFiles
     /// </summary>
     public T AsUser<T>(Func<T> op, T whenNobody) => op();
 
-    /// <summary>De opgegeven SID, anders die van het proces.</summary>
-    public string? CurrentUser() => sid ?? WindowsIdentity.GetCurrent().User?.Value;
+    /// <summary>De opgegeven SID, anders die van het proces (buiten Windows: de gebruikersnaam).</summary>
+    public string? CurrentUser() => sid ?? (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value : Environment.UserName);
 }

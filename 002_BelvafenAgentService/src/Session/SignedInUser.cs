@@ -120,5 +120,5 @@ internal sealed class SignedInUserFiles : IUserFiles
 
     public T AsUser<T>(Func<T> op, T whenNobody) => _own is not null ? _own.AsUser(op, whenNobody) : SignedInUser.Run(_ => op(), whenNobody);
 
-    public string CurrentUser() => _own is not null ? _own.CurrentUser() ?? "" : SignedInUser.Run(user => user.User?.Value ?? "", "");
+    public string? CurrentUser() => _own is not null ? _own.CurrentUser() : SignedInUser.Run(user => user.User?.Value, null);
 }
