@@ -1,11 +1,11 @@
 namespace Belvafen.Agent.Core.Features.RemoteSoftware;
 
 /// <summary>
-/// Save takes the full key set to store as the new baseline.
+/// Save takes the full key set to store as the new baseline; Load gives null when none was captured yet.
 /// </summary>
 public interface IInstallBaseline
 {
-    IReadOnlySet<string> Load();
+    IReadOnlySet<string>? Load();
     void Save(IReadOnlySet<string> keys);
 }
 

@@ -21,7 +21,7 @@ public static class RemoteSoftwareEvents
     /// Builds a software.installed event. The summary always names the product, using "unknown"
     /// when the name is blank, and names the publisher only when one is given.
     /// </summary>
-    public static AgentEvent SoftwareInstalled(string name, string publisher, string? version = null, DateTimeOffset? at = null)
+    public static AgentEvent SoftwareInstalled(string name, string? publisher, string? version = null, DateTimeOffset? at = null)
     {
         var product = Clip(name);
         var summary = string.IsNullOrEmpty(publisher)
