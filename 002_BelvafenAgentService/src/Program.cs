@@ -117,7 +117,10 @@ builder.Services.AddSingleton<IUsbEnforcer>(sp => UsbEnforcerSelector.Select(
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PnpUsbStorageRefresher>>())),
     loggers: sp.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>()));
 builder.Services.AddSingleton<UsbProtection>();
-builder.Services.AddSingleton<IUsbDeviceWatcher, WmiUsbDeviceWatcher>();
+// WMI on Windows; elsewhere the stand-in reads drive arrivals from the stub folder.
+builder.Services.AddSingleton<IUsbDeviceWatcher>(sp => OperatingSystem.IsWindows()
+    ? new WmiUsbDeviceWatcher(sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<WmiUsbDeviceWatcher>>())
+    : new Belvafen.Stub.Windows.StubUsbDeviceWatcher(FeatureModuleRegistration.StubFolder(sp)));
 builder.Services.AddSingleton(sp => new WebBlockSetStore(DataDirectoryOf(sp)));
 // PolicySync is also reached lazily from the consent gate, so both share this one instance.
 builder.Services.AddSingleton<PolicySync>();

@@ -55,6 +55,12 @@ public class WebFeatureOptions
     /// carries the local value over.
     /// </summary>
     public bool IncludeDetails { get; set; }
+
+    /// <summary>
+    /// The hosts file the blocklist is written into. Empty means the system's own on Windows and
+    /// <c>{DataDirectory}/hosts</c> elsewhere. Local only, like the sampling settings.
+    /// </summary>
+    public string? HostsPath { get; set; }
 }
 
 /// <summary>
