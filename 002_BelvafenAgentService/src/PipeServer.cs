@@ -37,28 +37,32 @@ internal sealed partial class PipeServer(
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
+        var pipe = Create();
         while (!stoppingToken.IsCancellationRequested)
         {
-            var pipe = Create();
             try
             {
                 await pipe.WaitForConnectionAsync(stoppingToken);
             }
             catch (OperationCanceledException)
             {
-                await pipe.DisposeAsync();
                 break;
             }
             catch (IOException ex)
             {
-                await pipe.DisposeAsync();
                 LogPipeFailed(ex.Message);
+                await pipe.DisposeAsync();
+                pipe = Create();
                 continue;
             }
 
-            // Each client is answered on its own, so a slow one never holds up the next.
+            // The next instance listens before this one is answered and closed, so the pipe never
+            // goes away between two clients. Each client is answered on its own.
+            var next = Create();
             _ = ServeAsync(pipe, stoppingToken);
+            pipe = next;
         }
+        await pipe.DisposeAsync();
     }
 
     /// <summary>On Windows only the signed-in (interactive) users, the system and administrators may connect.</summary>

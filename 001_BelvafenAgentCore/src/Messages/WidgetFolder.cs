@@ -37,7 +37,7 @@ public sealed class LocalWidgetFolder : IWidgetFolder
 
     public static string DefaultDirectory { get; } =
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             WidgetFolderName);
 }
 
