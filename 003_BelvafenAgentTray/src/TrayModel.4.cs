@@ -313,7 +313,7 @@ public sealed partial class TrayModel : IDisposable
         try { Process.Start(new ProcessStartInfo(url!) { UseShellExecute = true }); } catch (Exception) { }
     }
 
-    public void ShowSnack(string text, IReadOnlyList<(string Text, Action Act)> actions) {
+    public void ShowSnack(string text, params IReadOnlyList<(string Text, Action Act)> actions) {
         // A pending end-of-day is committed before the snack that represents it is replaced, so it
         // is never lost silently.
         CommitIfSnackIsEndDay();

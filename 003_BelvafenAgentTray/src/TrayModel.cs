@@ -9,10 +9,6 @@ using Belvafen.Agent.Tray.Widget;
 
 namespace Belvafen.Agent.Tray;
 
-public enum Tab { Today, Tasks, Now, Board, Log }
-public enum Push { None, Break, WentAway }
-public enum Sheet { None, ConfirmLeave, LogDay, Menu, ConsentFull, Hub, Privacy, Profile, Settings, Notices, TaskMenu, TaskReason, Report, Picture, BreakMenu, NewTask, Help, End, ConfirmSignOut, StartTask, RestartWork, Issue }
-public enum Stage { NotRunning, Connect, Consent, Working, Removed, App }
 
 public sealed partial class TrayModel : IDisposable
 {
@@ -28,7 +24,7 @@ public sealed partial class TrayModel : IDisposable
     int _secondsSinceSave;
     readonly Func<Task<string>> _startUpdate;
     string? _messageBeforeSubmit;
-    (string End, DateTimeOffset Echo)? _pendingEnd;
+    (string Json, DateTimeOffset At)? _pendingEnd;
     List<OutboxReply> _actions = new();
     readonly TaskSeenStore _taskSeen = new();
     /// <summary>
@@ -111,7 +107,7 @@ public sealed partial class TrayModel : IDisposable
     }
 
     /// Menu tabs.
-    public Tab Tab { get; private set; } = Tab.Today;
+    public Tab Tab { get; private set; } = Tab.Home;
     public Push Push { get; private set; } = Push.None;
     public Sheet Sheet { get; private set; } = Sheet.None;
     public bool WorkMenuOpen { get; private set; }
@@ -224,7 +220,7 @@ public sealed partial class TrayModel : IDisposable
                 WidgetScreen.None => Stage.NotRunning,
                 WidgetScreen.Connect => l.Removed && !Reconnecting ? Stage.Removed : Stage.Connect,
                 WidgetScreen.Consent => Stage.Consent,
-                _ => Welcome ? Stage.Working : Stage.App,
+                _ => Welcome ? Stage.Welcome : Stage.App,
             };
         }
     }
@@ -330,7 +326,7 @@ public sealed partial class TrayModel : IDisposable
             // a real move, not on every five-second poll.
             if (Timer.MoveAway(moved.ToHostname, moved.At, Now))
             {
-                if (Sheet is Sheet.ConfirmLeave or Sheet.LogDay) Sheet = Sheet.None;
+                if (Sheet is Sheet.Break or Sheet.Out) Sheet = Sheet.None;
                 WorkMenuOpen = false;
                 SaveWorkDay("moved", moved.At, moved.ToHostname);
             }

@@ -184,10 +184,10 @@ public static class DayLog
             .OrderByDescending(d => d.Key)
             .Take(days - 1)
             .OrderBy(d => d.Key)
-            .Select(d => new DayHours(d.Key.ToString("ddd"), d.Max / 3600d))
+            .Select(d => new DayHours(d.Key.ToString("ddd"), d.Max / 3600d, false))
             .ToList();
 
-        past.Add(new DayHours("Today", today.TotalHours, Today: true));
+        past.Add(new DayHours("Today", today.TotalHours, IsToday: true));
         return past;
     }
 

@@ -786,27 +786,3 @@ public static class TaskBoard
     /// </summary>
     private static string Capital(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..];
 }
-
-/// <summary>How a due label is coloured.</summary>
-public enum DueTone
-{
-    Normal,
-
-    Soon,
-
-    Late,
-}
-
-/// <summary>The quick filters for the list. Done today is its own view.</summary>
-public enum TaskView
-{
-    All,
-
-    Today,
-
-    Upcoming,
-
-    Done,
-}
-
-public enum TaskLane { Todo, Doing, Waiting, Done }

@@ -1,0 +1,233 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Belvafen.Agent.Tray.Views;
+using Belvafen.Agent.Tray.Widget;
+
+namespace Belvafen.Agent.Tray;
+
+/// <summary>
+/// The widget: the onboarding stages, then the Home / Chat / Tasks / Me tabs, the pushed pages,
+/// the task panel, the sheets that have a view and the snack bar. It draws the model on every
+/// change and hands the model its window hooks.
+/// </summary>
+public partial class WidgetWindow : Window
+{
+    private readonly TrayModel _model;
+    private readonly ZinglePlayer _zingle;
+    private readonly ChatListView _chatList = new();
+    private readonly TeamThreadView _thread = new();
+    private int? _panelKey;
+    private Sheet _sheet;
+    private bool _dark;
+
+    public WidgetWindow(TrayModel model)
+    {
+        InitializeComponent();
+        _model = model;
+        Onboard.Model = HomePage.Model = ChatPage.Model = TasksPage.Model = MePage.Model = PushPage.Model = model;
+        _chatList.Model = _thread.Model = Leave.Model = model;
+        ChatHost.Children.Add(_chatList);
+        ChatHost.Children.Add(_thread);
+        _zingle = new ZinglePlayer(Zingle);
+        Feedback.Closed += (_, _) => model.CloseSheet();
+
+        model.Changed += Render;
+        model.Ticked += () => { if (IsVisible) Render(); };
+        model.OpenRequested += ShowNear;
+        model.FocusRequested += what =>
+        {
+            if (what == "composer") ChatPage.FocusComposer();
+            else if (what == "team-composer") _thread.FocusComposer();
+        };
+        model.ViewerRequested += (path, name) => new PhotoViewer(path, name, () => TrayModel.OpenLink(path)).Show();
+        model.CaptureWindow = Capture;
+        model.SaveAsPicker = PickSaveAs;
+
+        IsVisibleChanged += (_, _) =>
+        {
+            model.WindowVisible = IsVisible;
+            _zingle.SetOnScreen(IsVisible);
+            if (IsVisible) model.OnShown();
+            else model.OnHidden();
+        };
+        PreviewKeyDown += OnKey;
+        // Closing only hides: the widget lives as long as the tray icon.
+        Closing += (_, e) => { e.Cancel = true; TuckAway(); };
+        Render();
+    }
+
+    /// <summary>Shows the widget above the notification area and brings it forward.</summary>
+    public void ShowNear()
+    {
+        if (!IsVisible)
+        {
+            Rect work = SystemParameters.WorkArea;
+            Left = work.Right - Width - 12;
+            Top = work.Bottom - Height - 12;
+            Show();
+        }
+        Activate();
+    }
+
+    /// <summary>Puts the widget away; the tray icon brings it back.</summary>
+    public void TuckAway() => Hide();
+
+    private void Render()
+    {
+        var m = _model;
+        Stage stage = m.Stage;
+        bool app = stage == Stage.App;
+        bool chatTab = app && m.Tab == Tab.Chat && m.Push == Push.None;
+        bool thread = m.TeamChatOn && m.ChatOpen is not null && m.ChatOpen != "admin";
+
+        Onboard.Visibility = Show(!app);
+        TabBar.Visibility = Show(app);
+        HomePage.Visibility = Show(app && m.Tab == Tab.Home && m.Push == Push.None);
+        ChatHost.Visibility = Show(chatTab);
+        ChatPage.Visibility = Show(!m.TeamChatOn || m.ChatOpen == "admin");
+        _chatList.Visibility = Show(m.TeamChatOn && m.ChatOpen is null);
+        _thread.Visibility = Show(thread);
+        TasksPage.Visibility = Show(app && m.Tab == Tab.Tasks && m.Push == Push.None);
+        MePage.Visibility = Show(app && m.Tab == Tab.Me && m.Push == Push.None);
+        PushPage.Visibility = Show(app && m.Push != Push.None);
+
+        if (!app) Onboard.Render();
+        else if (m.Push != Push.None) PushPage.Render();
+        else if (m.Tab == Tab.Home) HomePage.Render();
+        else if (m.Tab == Tab.Tasks) TasksPage.Render();
+        else if (m.Tab == Tab.Me) MePage.Render();
+        else if (ChatPage.Visibility == Visibility.Visible) ChatPage.Render();
+        else if (thread) _thread.Render();
+        else _chatList.Render();
+
+        BackButton.Visibility = Show(app && (m.Push != Push.None || (chatTab && thread)));
+        HeaderTitle.Text = !app ? "Belvafen"
+            : m.Push switch
+            {
+                Push.Time => "My time",
+                Push.Privacy => "Policies & terms",
+                Push.Settings => "Settings",
+                Push.Notifications => "Notifications",
+                Push.Help => "Help",
+                Push.SharedFiles => "My shared files",
+                _ => chatTab && m.ChatOpen is { } key ? m.ChatName(key) : m.Tab.ToString(),
+            };
+
+        ChatCount.Text = m.ChatBadge > 9 ? "9+" : m.ChatBadge.ToString();
+        ChatBadge.Visibility = Show(m.ChatBadge > 0);
+        int unread = m.Unread.All;
+        MeCount.Text = unread > 9 ? "9+" : unread.ToString();
+        MeBadge.Visibility = Show(unread > 0);
+        foreach (var (label, tab) in new[] { (HomeLabel, Tab.Home), (ChatLabel, Tab.Chat), (TasksLabel, Tab.Tasks), (MeLabel, Tab.Me) })
+        {
+            label.FontWeight = m.Tab == tab ? FontWeights.Bold : FontWeights.Normal;
+            label.SetResourceReference(TextBlock.ForegroundProperty, m.Tab == tab ? "Z.Orange" : "Z.Muted");
+        }
+
+        RenderPanel(m, app);
+        RenderSheet(m, app);
+        RenderSnack(m);
+
+        // A theme switch keeps the agent's state, so the mascot is told to draw again.
+        if (_dark != HighContrastTheme.IsDark) { _dark = HighContrastTheme.IsDark; _zingle.Invalidate(); }
+        _zingle.Apply(m.Status?.Zingle);
+    }
+
+    private void RenderPanel(TrayModel m, bool app)
+    {
+        if (app && m.PanelItem is { } item)
+        {
+            PanelHost.Content = TaskPanel.Build(item, m, arriving: _panelKey != item.Key);
+            _panelKey = item.Key;
+        }
+        else
+        {
+            PanelHost.Content = null;
+            _panelKey = null;
+        }
+    }
+
+    private void RenderSheet(TrayModel m, bool app)
+    {
+        Sheet sheet = app ? m.Sheet : Sheet.None;
+        bool feedback = sheet == Sheet.Feedback, leave = sheet == Sheet.Leave;
+        SheetHost.Visibility = Show(feedback || leave);
+        Feedback.Visibility = Show(feedback);
+        Leave.Visibility = Show(leave);
+        SheetTitle.Text = feedback ? "Send feedback" : "Ask for leave";
+        // A sheet opens blank, each time it opens.
+        if (sheet != _sheet)
+        {
+            if (feedback) Feedback.Reset();
+            if (leave) Leave.Reset();
+            _sheet = sheet;
+        }
+        if (leave) Leave.Render();
+    }
+
+    private void RenderSnack(TrayModel m)
+    {
+        SnackBar.Visibility = Show(m.Snack is not null);
+        if (m.Snack is not { } snack) return;
+        SnackText.Text = snack.Text;
+        SnackActions.Children.Clear();
+        foreach (var (text, act) in snack.Actions)
+        {
+            var button = Ui.Button(text, "Z.LinkBtn", act);
+            button.Margin = new Thickness(10, 0, 0, 0);
+            button.SetResourceReference(ForegroundProperty, "Z.OnInv");
+            SnackActions.Children.Add(button);
+        }
+        TasksPage.SetSnackLift(SnackBar.ActualHeight);
+    }
+
+    private static Visibility Show(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
+
+    private void OnTab(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: string tab }) _model.Go(Enum.Parse<Tab>(tab));
+    }
+
+    private void OnBack(object sender, RoutedEventArgs e) => _model.Back();
+
+    private void OnCloseSheet(object sender, RoutedEventArgs e) => _model.CloseSheet();
+
+    /// <summary>Esc closes the innermost thing open, and tucks the widget away when nothing is.</summary>
+    private void OnKey(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape)
+        {
+            if (!_model.Escape()) TuckAway();
+            e.Handled = true;
+        }
+        else if (e.Key == Key.BrowserBack || (e.Key == Key.Left && Keyboard.Modifiers == ModifierKeys.Alt))
+        {
+            _model.Back();
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>The widget as a PNG, for an issue report; null while it is not on screen.</summary>
+    private byte[]? Capture()
+    {
+        if (!IsVisible || Content is not FrameworkElement root || root.ActualWidth < 1) return null;
+        var dpi = VisualTreeHelper.GetDpi(this);
+        var bitmap = new RenderTargetBitmap((int)(root.ActualWidth * dpi.DpiScaleX), (int)(root.ActualHeight * dpi.DpiScaleY),
+            dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
+        bitmap.Render(root);
+        var png = new PngBitmapEncoder { Frames = { BitmapFrame.Create(bitmap) } };
+        using var stream = new MemoryStream();
+        png.Save(stream);
+        return stream.ToArray();
+    }
+
+    /// <summary>Asks where to save a download; null when the member cancels.</summary>
+    private string PickSaveAs(string name, string folder)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog { FileName = name, InitialDirectory = folder };
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null!;
+    }
+}
