@@ -22,7 +22,11 @@ public sealed record TeamLine(
     bool CanChange = false,
     Core.Messages.OutboxReply? Upload = null,
     // An optimistic, single-file bubble's siblings in the same batch; for one, <see cref="Upload"/> stays its only file.
-    IReadOnlyList<ChatFile>? Batch = null);
+    IReadOnlyList<ChatFile>? Batch = null)
+{
+    /// <summary>Set on a copy when a run of files is folded into its newest line.</summary>
+    public IReadOnlyList<ChatFile>? Batch { get; set; } = Batch;
+}
 
 /// <summary>The chat board's per-session personalisation — the user's chosen order (pins) and
 /// silenced conversations (mutes). Both are keyed by <see cref="TeamConversation.Key"/>.

@@ -19,7 +19,7 @@ public partial class FeedbackPanel : UserControl
         ("Poor", 2), ("Okay", 4), ("Good", 6), ("Great", 8), ("Love it", 10),
     };
 
-    private readonly MessageOutbox _outbox = new(null);
+    private readonly MessageOutbox _outbox = new();
     private readonly List<Button> _buttons = new();
 
     private int? _rating;

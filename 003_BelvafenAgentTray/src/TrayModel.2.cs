@@ -19,7 +19,7 @@ public sealed partial class TrayModel : IDisposable
         PendingInOutbox = [.. outbox.Where(a => a.TaskId is { }).Select(a => a.TaskId!.Value)];
         // Queued actions go back into the local list, so they keep showing until the server's task
         // list reflects them.
-        foreach (var action in outbox.Where(Mine)) _actions.Add(action);
+        foreach (var action in outbox.Where(Undelivered)) _actions.Add(action);
 
         if (Status?.TasksVersion is not { } version)
         {

@@ -366,7 +366,7 @@ public sealed partial class TrayModel : IDisposable
         var tomorrow = TaskBoard.Today(now).AddDays(1);
         // The due time keeps its local wall-clock time on tomorrow's date. For example, due 09:30
         // today becomes 09:30 tomorrow local time, even across a daylight-saving change.
-        var at = TaskBoard.When(t).Due is { } due
+        var at = TaskBoard.When(t).At is { } due
             ? (DateTimeOffset?)new DateTimeOffset(
                 tomorrow.ToDateTime(TimeOnly.FromDateTime(due.LocalDateTime), DateTimeKind.Local))
             : null;
@@ -466,7 +466,7 @@ public sealed partial class TrayModel : IDisposable
         {
             // Steps are checklist_items and belong to the creator. Someone
             // working a shared task leaves a note instead.
-            if (t.Status is MemberTaskStatus.Accepted or MemberTaskStatus.Confirmed)
+            if (t.Status is MemberTaskStatus.New or MemberTaskStatus.Confirmed)
                 Act(t, "start");
             // Only steps with a server id can be reported; the note carries the step and its new
             // ticked state.
@@ -475,7 +475,7 @@ public sealed partial class TrayModel : IDisposable
         }
         else SaveOwn(updated);
         // A step ticked is work done: the task is open now whatever it was.
-        if (t.Status is MemberTaskStatus.Accepted or MemberTaskStatus.Confirmed)
+        if (t.Status is MemberTaskStatus.New or MemberTaskStatus.Confirmed)
             FocusId = t.Id;
         // Offers to finish only when ticking filled the list and the task is neither finished nor
         // already in review.
@@ -599,7 +599,7 @@ public sealed partial class TrayModel : IDisposable
                 edit.DueDate ?? keepDate,
                 [.. edit.Steps.Select(s => s.Label)],
                 edit.Id,
-                TaskBoard.When(edit).Due is { } due
+                TaskBoard.When(edit).At is { } due
                     ? TimeOnly.FromDateTime(due.LocalDateTime) : null);
         Snack = null;
         Sheet = Sheet.NewTask;

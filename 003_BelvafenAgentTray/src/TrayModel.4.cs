@@ -44,7 +44,7 @@ public sealed partial class TrayModel : IDisposable
             // Steps are rebuilt from the form labels, and each keeps its Done flag only if a step
             // with the same label existed before; a renamed step starts undone, and duplicate
             // labels all take the first match's state.
-            edited.Steps = new(t.StepList.Select(l => new TaskStep(l, old.Steps.FirstOrDefault(s => s.Label == l)?.Done ?? false)));
+            edited.Steps = [.. t.StepList.Select(l => new TaskStep(l, old.Steps.FirstOrDefault(s => s.Label == l)?.Done ?? false))];
             // Re-save only when the task has never been shared (no ClientId), its content changed,
             // or its due time moved; an unchanged shared task is not rewritten.
             if (old.ClientId == null || OwnTodos.Changed(old, edited) || old.DueAt != edited.DueAt)
@@ -61,7 +61,7 @@ public sealed partial class TrayModel : IDisposable
             DueAt = dueAt,
             Mine = true, Status = MemberTaskStatus.New, SentAt = Now,
         };
-        task.Steps = new(t.StepList.Select(l => new TaskStep(l, false)));
+        task.Steps = [.. t.StepList.Select(l => new TaskStep(l, false))];
         var own = task;
         SaveOwn(TodoSharingOn ? OwnTodos.Share(own, _todos?.MemberId) : own);
         // Switch the board to a view that shows the new task, so it never seems to vanish after
@@ -142,7 +142,7 @@ public sealed partial class TrayModel : IDisposable
     }
 
     /// <summary>Team chat thread for Widget XAML.</summary>
-    public IReadOnlyList<ThreadRow> Thread => ChatThread.Build(Notes.Items, PendingReplies, TaskList, Quotes.Items, OwnerFirstStart, Now, Offline, PendingFileItems("admin"));
+    public IReadOnlyList<ThreadRow> Thread => Widget.ChatThread.Build(Notes.Items, PendingReplies, TaskList, Quotes.Items, OwnerFirstStart, Now, Offline, PendingFileItems("admin"));
 
     // ── Interactions ───────────────────────────────────────────────────────
 
@@ -178,7 +178,7 @@ public sealed partial class TrayModel : IDisposable
         return ok;
     }
 
-    private bool Post(string raw, bool clearDraft) {
+    private bool Post(string raw, bool clearDraft = false) {
         var text = (raw ?? "").Trim();
         if (text.Length == 0) return false;
         // On failure the draft, reply target and quote are kept so the member can retry without
@@ -276,8 +276,8 @@ public sealed partial class TrayModel : IDisposable
         PhotoDraft = null;
         // The choice sent to the agent carries the JPEG as Base64, while the local preview keeps
         // the raw bytes.
-        return SendPictureAsync(new("photo", Bytes: Convert.ToBase64String(photo.Jpeg)),
-            new("photo", Bytes: photo.Jpeg));
+        return SendPictureAsync(new("photo", Jpeg: Convert.ToBase64String(photo.Jpeg)),
+            new("photo", Jpeg: photo.Jpeg));
     }
 
     async Task SendPictureAsync(PictureChoice choice, PictureView view) {

@@ -76,11 +76,11 @@ public sealed partial class TrayModel : IDisposable
         string status = t.Status == MemberTaskStatus.Cancelled ? "cancelled"
             : TaskBoard.Ticked(t) ? "approved" : "progress";
         return new DeviceTask(
-            Id: t.Id, Title: t.Title, Details: t.Details, DueAt: due,
+            Id: t.Id, Title: t.Title, Note: t.Details, DueAt: due,
             Priority: t.High ? "high" : "normal",
             Steps: [.. t.Steps.Select((s, i) => new DeviceTaskStep(i + 1, s.Label, s.Done))],
-            Status: status, Reason: "",
-            SentAt: t.SentAt, ReceivedAt: null, SeenAt: null,
+            Status: status, HelpNote: "",
+            CreatedAt: t.SentAt, UpdatedAt: null, StatusChangedAt: null,
             Activity: [.. t.Activity.Select(a => new DeviceTaskActivity(a.At, "member", "note", a.Text, null, null))]);
     }
 
@@ -104,15 +104,15 @@ public sealed partial class TrayModel : IDisposable
             _ => "cancelled"
         };
         return new DeviceTask(
-            Id: t.Id, Title: t.Title, Details: t.Details, DueAt: due,
+            Id: t.Id, Title: t.Title, Note: t.Details, DueAt: due,
             Priority: t.High ? "high" : "normal",
             Steps: [.. t.Steps.Select((s, i) => new DeviceTaskStep(i + 1, s.Label, s.Done))],
-            Status: status, Reason: "",
-            SentAt: t.SentAt, ReceivedAt: null, SeenAt: null);
+            Status: status, HelpNote: "",
+            CreatedAt: t.SentAt, UpdatedAt: null, StatusChangedAt: null);
     }
 
     /// <summary>The widget's current section chip.</summary>
-    public TaskChip Chip { get; private set; } = TaskChip.Open;
+    public TaskChip Chip { get; private set; } = TaskChip.All;
 
     public void SetChip(TaskChip chip)
     {
@@ -164,8 +164,8 @@ public sealed partial class TrayModel : IDisposable
                 .ToList();
             (TaskBucket Bucket, string Title, string Hint)[] order = Chip == TaskChip.Done
                 ? [(TaskBucket.Done, "Done", OwnerFirstStart + " gave the OK")]
-                : [(TaskBucket.NeedsYou, "Needs you", "Your turn, new, or sent back"),
-                   (TaskBucket.Waiting, "Waiting", "On a teammate or on " + OwnerFirst)];
+                : [(TaskBucket.Needs, "Needs you", "Your turn, new, or sent back"),
+                   (TaskBucket.Wait, "Waiting", "On a teammate or on " + OwnerFirst)];
             List<(string title, string hint, IReadOnlyList<TaskItem> list)> secs = [];
             foreach ((TaskBucket bucket, string title, string hint) in order)
             {
@@ -185,7 +185,7 @@ public sealed partial class TrayModel : IDisposable
         get
         {
             return [.. TaskItems
-                .Where(i => !i.Own && TeamTaskEngine.Bucket(i.Task, i.Ctx) == TaskBucket.NeedsYou)
+                .Where(i => !i.Own && TeamTaskEngine.Bucket(i.Task, i.Ctx) == TaskBucket.Needs)
                 .OrderBy(i => TeamTaskEngine.Rank(i.Task, Now)).ThenBy(i => i.Key)];
         }
     }
@@ -240,7 +240,7 @@ public sealed partial class TrayModel : IDisposable
         // missing key leaves the chip as it is.
         if (item is not null)
             Chip = TeamTaskEngine.Bucket(item.Task, item.Ctx) == TaskBucket.Done
-                ? TaskChip.Done : TaskChip.Open;
+                ? TaskChip.Done : TaskChip.All;
         Go(Tab.Tasks);
         OpenPanel(key);
     }

@@ -66,7 +66,7 @@ public sealed partial class TrayModel : IDisposable
     }
 
     /// <summary>The task's row chat summary: messages, unread, latest, "You" when mine — from the task's chat digest or the task chat lines.</summary>
-    public (int Count, int Unread, string? Who, string? Text, DateTimeOffset? At) TaskChatSummary(TaskItem item)
+    public (int Count, int Unread, string? LastWho, string? Last, DateTimeOffset? LastAt) TaskChatSummary(TaskItem item)
     {
         if (item.Own) return (0, 0, null, null, null);
         // While this task's chat is open its unread count shows as 0.

@@ -10,7 +10,7 @@ namespace Belvafen.Agent.Tray;
 
 public sealed partial class TrayModel : System.IDisposable
 {
-    public void OpenReport(string key, TeamMessage? message)
+    public void OpenReport(string key, TeamMessage? message = null)
     {
         ConvMenu = null;
         // A per-message report names its sender; a whole-chat report names the other person only
@@ -346,7 +346,7 @@ public sealed partial class TrayModel : System.IDisposable
                         Belvafen.Agent.Core.Work.LeaveDays.Label(
                             new Belvafen.Agent.Core.Work.LeaveAsk(0, a.Date, a.Half, "requested", "", null, null),
                             today),
-                        "Sending…", a.Note, Working: true));
+                        "Sending…", a.Note, Sending: true));
                 }
             }
             catch (System.Exception) { }

@@ -245,14 +245,14 @@ public sealed partial class TrayModel : IDisposable
                 i == drafts.Count - 1 ? body : "",  // bubbles show what she sent, not where it went
                 DateTimeOffset.UtcNow.AddTicks(i),  // the queue's own clock under "now"
                 "chat_file", null, null, null,
-                LastActivityAtUtc: null, LastActivityStale: null,
-                Failed: false, FailureReason: null,
+                StepId: null, StepDone: null,
+                Refused: false, TodoId: null,
                 ChatKey: key, null, null,
                 FilePath: d.Path, FileName: d.Name, FileSize: d.Size, FileId: null,
-                FileUpload: null,
-                FileMime: null, BatchId: batch,
-                FileMediaMime: d.Mime,
-                Thumb: d.Thumb is { Length: > 0 } ? Convert.ToBase64String(d.Thumb) : null,
+                UploadedAt: null,
+                Error: null, BatchId: batch,
+                Mime: d.Mime,
+                ThumbB64: d.Thumb is { Length: > 0 } ? Convert.ToBase64String(d.Thumb) : null,
                 d.Width, d.Height, d.DurationS);
         }).ToList();
         // The placeholders stay in _copying until QueueFilesAsync ends, on success or on failure.

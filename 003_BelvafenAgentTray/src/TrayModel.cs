@@ -176,7 +176,7 @@ public sealed partial class TrayModel : IDisposable
     /// The company name.
     public string Company => ConsentText.Employer(Status?.CompanyName);
     /// The same name at the start of a sentence.
-    public string CompanyStart => ConsentText.Employer(Status?.CompanyName, firstWord: true);
+    public string CompanyStart => ConsentText.Employer(Status?.CompanyName, sentenceStart: true);
     public bool TodoSharingOn => !Tasks.IsSample && Status?.TodosVersion != null && _todos?.Backend != "off";
     public bool NotRunning => Status == null && StatusKnown;
     public bool Paused => Settings.Paused(Now);
@@ -263,7 +263,7 @@ public sealed partial class TrayModel : IDisposable
         // Reminders fire only on the main app screen, not during connect, consent or the welcome
         // view.
         if (Stage != Stage.App) return;
-        IReadOnlyList<Reminder> due = Reminders.Due(Settings, Consent == ConsentState.Active, WorkHoursOn, Timer, TaskList, Now, Now - _startedAt);
+        IReadOnlyList<Reminder> due = Reminders.Due(Settings, Consent == ConsentState.Given, WorkHoursOn, Timer, TaskList, Now, Now - _startedAt);
         if (due.Count == 0) return;
         // Persist BEFORE showing — a crash in between must not repeat the toast on restart.
         SaveSettings(Reminders.Remember(Settings, due, Now));

@@ -41,10 +41,10 @@ public sealed class ChatListView : UserControl
         // Each keystroke goes to the model; the list refreshes only when the model calls Render.
         _search.TextChanged += delegate { Model?.SetChatQuery(_search.Text); };
 
-        _empty = Ui.Text("", 13, muted: true);
+        _empty = Ui.Text("", 13, fg: "Z.Muted");
         _empty.Margin = new Thickness(24, 30, 24, 0);
         _empty.TextAlignment = TextAlignment.Center;
-        _alone = Ui.Text("No groups yet. Your admin can add you to one.", 13, muted: true);
+        _alone = Ui.Text("No groups yet. Your admin can add you to one.", 13, fg: "Z.Muted");
         _alone.Margin = new Thickness(24, 24, 24, 0);
         _alone.TextAlignment = TextAlignment.Center;
         _alone.Visibility = Visibility.Collapsed;
@@ -314,7 +314,7 @@ public sealed class ChatListView : UserControl
                 MinHeight = 38,
                 CornerRadius = new CornerRadius(8),
                 Background = Brushes.Transparent,
-                Child = Ui.Text(label, 13.5, muted: false, dimKey: destructive ? "Z.RedText" : "Z.Ink"),
+                Child = Ui.Text(label, 13.5, fg: destructive ? "Z.RedText" : "Z.Ink"),
             };
             ((TextBlock)cell.Child).VerticalAlignment = VerticalAlignment.Center;
             var item = Tv.Bare(cell, run, label);

@@ -296,7 +296,7 @@ public partial class ChatView : UserControl
         button.MinWidth = button.MinHeight = button.Height = button.Width = 34;
         AutomationProperties.SetItemStatus(button, starred ? "starred" : "not starred");
 
-        var text = Ui.Button(Ui.Text(reply, 13, color: "Z.Ink"), "Z.MenuRow",
+        var text = Ui.Button(Ui.Text(reply, 13, fg: "Z.Ink"), "Z.MenuRow",
             () => Model?.SendQuick(reply), $"Send: {reply}");
         text.MinHeight = 34;
         text.Padding = new Thickness(8, 0, 8, 0);
@@ -430,7 +430,7 @@ public partial class ChatView : UserControl
         var left = Rule();
         var right = Rule();
         Grid.SetColumn(right, 2);
-        var label = Ui.Text(text, 12, color: "Z.Muted");
+        var label = Ui.Text(text, 12, fg: "Z.Muted");
         label.Margin = new Thickness(10, 0, 10, 0);
         Grid.SetColumn(label, 1);
         grid.Children.Add(left);
@@ -443,9 +443,9 @@ public partial class ChatView : UserControl
 
     //A centred notice in the log, marked with a coloured dot and capped at
     //three lines
-    internal static FrameworkElement NoticeLine(string text, string? dot, double maxWidth = 300)
+    internal static FrameworkElement NoticeLine(string text, string? dot = null, double maxWidth = 300)
     {
-        var label = Ui.Text(text, 12, FontWeights.Medium, "Z.Muted", centered: true);
+        var label = Ui.Text(text, 12, FontWeights.Medium, "Z.Muted", wrap: true);
         label.TextAlignment = TextAlignment.Center;
         label.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
         // The label is capped at three lines' height, with the rest trimmed by the ellipsis below.
@@ -481,7 +481,7 @@ public partial class ChatView : UserControl
             // The remote id is tried first, then the local id. If neither finds an item, an empty
             // Border is returned so the row still has an element and a key.
             var item = (filed.RemoteId is { } remote ? m.ItemByRemote(remote) : null) ?? m.Item(filed.Id);
-            return item is null ? new Border() : TaskCardV2.Build(item, m, interactive: true);
+            return item is null ? new Border() : TaskCardV2.Build(item, m, thread: true);
         }
 
         //a plain spacer where the avatar is left out keeps the bubbles lined up
@@ -489,7 +489,7 @@ public partial class ChatView : UserControl
         {
             // The spacer is the same 24 pixels wide as the avatar.
             FrameworkElement avatar = row.HasAvatar
-                ? Ui.Avatar(source: null, ownerInitials, 24, "#FDEBDC")
+                ? Ui.Avatar(picture: null, ownerInitials, 24, "#FDEBDC")
                 : new Border { Width = 24 };
             avatar.VerticalAlignment = VerticalAlignment.Bottom;
             // The 22-pixel bottom margin matches MetaLine's MinHeight, so the avatar lines up with
@@ -534,7 +534,7 @@ public partial class ChatView : UserControl
         }
 
         // The row's Meta text is used as the time.
-        var time = Ui.Centered(Ui.Text(row.Meta, 12, color: "Z.Muted"), 0);
+        var time = Ui.Centered(Ui.Text(row.Meta, 12, fg: "Z.Muted"), 0);
         //a reply that is leaving breathes while it does, because holding still
         //reads as having stalled rather than as being sent
         if (row is { Pending: true } && row.Meta.StartsWith("Sending", StringComparison.Ordinal))
@@ -545,7 +545,7 @@ public partial class ChatView : UserControl
         var reply = Ui.Button("Reply", "Z.TextAction", () => m.StartReply(row),
             $"Reply to {(row.Mine ? "your message" : m.OwnerFirst)}: {Cut(row.Snippet, 60)}");
         // This local function is also used by the failed branch above it.
-        TextBlock Dot() => Ui.Centered(Ui.Text("·", color: "Z.Muted"), 4);
+        TextBlock Dot() => Ui.Centered(Ui.Text("·", fg: "Z.Muted"), 4);
 
         if (row.Mine) { line.Children.Add(reply); line.Children.Add(Dot()); line.Children.Add(time); }
         else { line.Children.Add(time); line.Children.Add(Dot()); line.Children.Add(reply); }
@@ -568,7 +568,7 @@ public partial class ChatView : UserControl
         {
             var inside = new StackPanel();
             inside.Children.Add(Ui.Text(quote.Who, 12, FontWeights.SemiBold, "Z.Ink2"));
-            var quoting = Ui.Text(quote.Text, 12, color: "Z.Ink2", wrap: true);
+            var quoting = Ui.Text(quote.Text, 12, fg: "Z.Ink2", wrap: true);
             quoting.MaxWidth = 240;
             inside.Children.Add(quoting);
             //clicking the quote brings the quoted message into view

@@ -104,7 +104,7 @@ public partial class HomeView : UserControl
             var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             text.Children.Add(Ui.Text(row.Label, 13, FontWeights.SemiBold, "Z.Ink"));
             // Notes are shown only when non-empty; Note must not be null here.
-            if (row.Note.Length > 0) text.Children.Add(Ui.Text(row.Note, 12, palette: "Z.Muted", italic: true));
+            if (row.Note.Length > 0) text.Children.Add(Ui.Text(row.Note, 12, fg: "Z.Muted", italic: true));
             grid.Children.Add(text);
 
             // Unknown statuses get the neutral fill rather than failing.
@@ -137,7 +137,7 @@ public partial class HomeView : UserControl
         foreach (Widget.TimelineEvent e in events)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
-            var time = Ui.Text(e.Time, 12, palette: "Z.Muted");
+            var time = Ui.Text(e.Time, 12, fg: "Z.Muted");
             time.FontFamily = (FontFamily)Application.Current.FindResource("Z.Mono");
             // Fixed width keeps the dots and labels lined up whatever the time text's length.
             time.Width = 62;
@@ -153,7 +153,7 @@ public partial class HomeView : UserControl
             dot.Margin = new Thickness(10, 0, 10, 0);
             row.Children.Add(dot);
 
-            var label = Ui.Text(e.Label, 12.5, palette: "Z.Ink");
+            var label = Ui.Text(e.Label, 12.5, fg: "Z.Ink");
             label.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(label);
             panel.Children.Add(row);

@@ -40,7 +40,7 @@ public sealed class LeavePanel : UserControl
         };
         AutomationProperties.SetName(_note, "Note (optional)");
 
-        _error = Ui.Text("", 12, palette: "Z.RedText", dynamic: true);
+        _error = Ui.Text("", 12, fg: "Z.RedText");
         _error.Margin = new Thickness(4, 6, 0, 0);
         _error.Visibility = Visibility.Collapsed;
         // Polite announces each new error without interrupting what the reader is saying.

@@ -88,7 +88,7 @@ public partial class MeView : UserControl
         // section inside Settings rather than a row of its own.
         rows.Add(("M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6zM19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-2.9 1.2V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-2.9-1.2l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0-1.2-2.9H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.2-2.9l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 2.9-1.2V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 2.9 1.2l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0 1.2 2.9H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z", "Settings", "Notifications, dark mode, text size", () => m.Open(Push.Settings)));
         rows.Add(("M12 3 4 6v6c0 5 3.5 8 8 9 4.5-1 8-4 8-9V6z", "Policies & terms",
-            m.Consent == Belvafen.Agent.Core.Work.ConsentState.On ? "What’s recorded · your rights · fair use · terms"
+            m.Consent == Belvafen.Agent.Core.Work.ConsentState.Given ? "What’s recorded · your rights · fair use · terms"
             : "Monitoring is off on this PC · terms", () => m.Open(Push.Privacy)));
         rows.Add(("M12 21a9 9 0 1 0 0-18 9 9 0 0 0 0 18zM9.1 9a3 3 0 0 1 5.8 1c0 2-3 3-3 3M12 17h.01", "Help", "Ask " + m.OwnerFirst + ", guides, or the Belvafen team", () => m.Open(Push.Help)));
         rows.Add(("M4 4h16v12H8l-4 4z", "Send feedback", "Goes to the Belvafen team, not your employer", () => m.OpenSheet(Sheet.Feedback)));

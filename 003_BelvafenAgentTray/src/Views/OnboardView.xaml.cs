@@ -125,7 +125,7 @@ public partial class OnboardView : UserControl
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
             g.ColumnDefinitions.Add(new ColumnDefinition());
             g.Children.Add(Ui.Text("•", 12.5, null, "Z.Ink2", false));
-            var t = Ui.Text(item, 12.5, color: "Z.Ink2");
+            var t = Ui.Text(item, 12.5, fg: "Z.Ink2");
             Grid.SetColumn(t, 1);
             g.Children.Add(t);
             panel.Children.Add(g);
@@ -166,7 +166,7 @@ public partial class OnboardView : UserControl
             row.Children.Add(tile);
             var body = new StackPanel();
             body.Children.Add(Ui.Text(head, 13.5, FontWeights.SemiBold));
-            body.Children.Add(Ui.Text(detail, 12, color: "Z.Muted"));
+            body.Children.Add(Ui.Text(detail, 12, fg: "Z.Muted"));
             Grid.SetColumn(body, 1);
             row.Children.Add(body);
             var card = new Border

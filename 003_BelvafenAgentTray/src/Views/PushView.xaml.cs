@@ -488,7 +488,7 @@ public partial class PushView : UserControl
         }
 
         var record = m.ConsentRecord;
-        var agreed = m.Consent == ConsentState.Accepted;
+        var agreed = m.Consent == ConsentState.Given;
         ConsentLine.Text = agreed
             ? $"You agreed on {(record?.AcceptedAt ?? m.Now).ToLocalTime():d MMM yyyy}. You can withdraw any time."
             : "You chose not to agree. Monitoring is off on this PC.";
@@ -553,7 +553,7 @@ public partial class PushView : UserControl
     {
         if (Model is not { } m) return;
         // Agreeing takes effect at once, while withdrawing first opens the confirmation.
-        if (m.Consent == ConsentState.Accepted) m.AskWithdraw(true);
+        if (m.Consent == ConsentState.Given) m.AskWithdraw(true);
         else m.AgreeNow();
     }
 

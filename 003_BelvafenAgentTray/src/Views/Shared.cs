@@ -81,11 +81,12 @@ internal static class Ui
 	public static Brush B(string key) => Application.Current?.TryFindResource(key) as Brush ?? Brushes.Gray;
 
 	public static TextBlock Text(string text, double size = 13.5, FontWeight? weight = null, string fg = "Z.Ink",
-		bool wrap = false, bool trim = false)
+		bool wrap = false, bool trim = false, bool italic = false)
 	{
 		TextBlock t = new()
 		{
 			Text = text, FontSize = size, FontWeight = weight ?? FontWeights.Normal,
+			FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
 		};
 		t.SetResourceReference(TextBlock.ForegroundProperty, fg);
 		if (wrap)

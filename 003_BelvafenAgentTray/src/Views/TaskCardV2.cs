@@ -29,10 +29,10 @@ internal static class TaskCardV2
         var due  = TeamTaskEngine.Due(t, ctx);
         // The verdict edge is the task's own situation — nothing is invented.
         // A task nobody has started is still, plainly, "to do": blue.
-        var tone = ev.Tone == TaskTone.Mute && pill.Tone == TaskTone.Blue ? TaskTone.Blue : ev.Tone;
+        var tone = ev.Tone == TaskTone.Neutral && pill.Tone == TaskTone.Needs ? TaskTone.Needs : ev.Tone;
         // The user's own unfinished tasks always take the orange edge, whatever the verdict tone.
         // Once such a task is finished, it falls back to the verdict tone.
-        if (it.Own && !TeamTaskEngine.IsFinished(t)) tone = TaskTone.Orange;
+        if (it.Own && !TeamTaskEngine.IsFinished(t)) tone = TaskTone.Work;
 
         var inner = new StackPanel { Margin = new Thickness(13, 10, 10, 10) };
 

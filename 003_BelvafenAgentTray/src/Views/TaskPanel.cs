@@ -109,7 +109,7 @@ internal static class TaskPanel {
             }
             inner.Children.Add(Ui.Text(label, 13.5, on ? FontWeights.SemiBold : FontWeights.Normal, on ? "Z.Ink" : "Z.Muted"));
             if (!string.IsNullOrEmpty(count)) {
-                TextBlock? c = Ui.Text(count, 12.5, color: "Z.Muted");
+                TextBlock? c = Ui.Text(count, 12.5, fg: "Z.Muted");
                 c.Margin = new(8, 0, 0, 0);
                 inner.Children.Add(c);
             }
@@ -231,7 +231,7 @@ internal static class TaskPanel {
                 + (it.Local is { } own && Widget.TaskBoard.OwnLine(own, m.TodoSharingOn) == "Your own to-do · your admin can see this"
                     ? " · you and your admin see it" : " · only you see it")
             : TeamTaskEngine.Meta(d, ctx);
-        TextBlock? metaText = Ui.Text(meta, 12.5, color: "Z.Muted", wrap: true);
+        TextBlock? metaText = Ui.Text(meta, 12.5, fg: "Z.Muted", wrap: true);
         metaText.Margin = new(0, 4, 0, 14);
         body.Children.Add(metaText);
 
@@ -252,7 +252,7 @@ internal static class TaskPanel {
         if (shows) {
             StackPanel? steps = new() { Margin = new(0, 18, 0, 0) };
             steps.Children.Add(Tv.Caps(TeamTaskEngine.StepsHead(d)));
-            if (rows.Count == 0) steps.Children.Add(Ui.Text("No steps. Mark it done when it’s finished.", 13, color: "Z.Muted", wrap: true));
+            if (rows.Count == 0) steps.Children.Add(Ui.Text("No steps. Mark it done when it’s finished.", 13, fg: "Z.Muted", wrap: true));
             for (int i = 0; i < rows.Count; i++) steps.Children.Add(Step(it, m, rows[i], i == rows.Count - 1, TeamTaskEngine.InOrder(d)));
 
             // While a help or can't-do card is open in the Happening box, these buttons are hidden
@@ -274,7 +274,7 @@ internal static class TaskPanel {
         if (!string.IsNullOrWhiteSpace(d.Note)) {
             StackPanel? more = new() { Margin = new(0, 18, 0, 0) };
             more.Children.Add(Tv.Caps("Details"));
-            more.Children.Add(Ui.Text(d.Note.Trim(), 13.5, color: "Z.Ink2", wrap: true));
+            more.Children.Add(Ui.Text(d.Note.Trim(), 13.5, fg: "Z.Ink2", wrap: true));
             body.Children.Add(more);
         }
     }
@@ -288,7 +288,7 @@ internal static class TaskPanel {
         text.LineHeight = 22;
         wrap.Children.Add(text);
         foreach (string sub in h.Sub) {
-            TextBlock? t = Ui.Text(sub, 12.5, color: "Z.Muted", wrap: true);
+            TextBlock? t = Ui.Text(sub, 12.5, fg: "Z.Muted", wrap: true);
             t.Margin = new(0, 4, 0, 0);
             wrap.Children.Add(t);
         }
@@ -352,9 +352,9 @@ internal static class TaskPanel {
             FontWeight fw = s.State == JourneyState.Now ? FontWeights.SemiBold : FontWeights.Medium;
             string key = s.State switch {
                 JourneyState.Now => "Z.TvWorkInk",
-                JourneyState.Waiting => "Z.Muted",
-                JourneyState.Help => "Z.RedText",
-                JourneyState.Done => "Z.Ok",
+                JourneyState.Next => "Z.Muted",
+                JourneyState.Red => "Z.RedText",
+                JourneyState.Ok => "Z.Ok",
                 _ => "Z.Ink" };
             TextBlock? label = Ui.Text(s.Label, 11.5, fw, key, false, true);
             label.Margin = new(0, 6, 4, 0);
@@ -402,11 +402,11 @@ internal static class TaskPanel {
 
             StackPanel? name = new() { VerticalAlignment = VerticalAlignment.Center };
             name.Children.Add(Ui.Text(p.Name, 13.5, FontWeights.SemiBold, "Z.Ink", false, true));
-            if (p.Total > 0) name.Children.Add(Ui.Text($"{p.Done} of {p.Total} {(p.Total == 1 ? "step" : "steps")}", 12, color: "Z.Muted"));
+            if (p.Total > 0) name.Children.Add(Ui.Text($"{p.Done} of {p.Total} {(p.Total == 1 ? "step" : "steps")}", 12, fg: "Z.Muted"));
             Grid.SetColumn(name, 1);
             row.Children.Add(name);
 
-            Border? w = Tv.Pill(p.Word, p.Tone == TaskTone.Mute ? TaskTone.Soft : p.Tone, 11.5);
+            Border? w = Tv.Pill(p.Word, p.Tone == TaskTone.Neutral ? TaskTone.Grey : p.Tone, 11.5);
             // Drops the pill's leading element when it has more than one child, leaving only the
             // word in the compact person row.
             if (w.Child is StackPanel ws && ws.Children.Count > 1) ws.Children.RemoveAt(0);
@@ -477,8 +477,8 @@ internal static class TaskPanel {
         TextBlock? title = Ui.Text(s.Title, 13.5, s.State == "now" ? FontWeights.SemiBold : FontWeights.Normal,
             s.Done ? "Z.Muted" : s.State == "blocked" ? "Z.Muted" : "Z.Ink", true);
         mid.Children.Add(title);
-        if (s.By.Length > 0) mid.Children.Add(Ui.Text(s.By, 12, color: "Z.Muted"));
-        else if (s.State == "blocked" && s.Lock.Length > 0) mid.Children.Add(Ui.Text(s.Lock, 12, color: "Z.Muted"));
+        if (s.By.Length > 0) mid.Children.Add(Ui.Text(s.By, 12, fg: "Z.Muted"));
+        else if (s.State == "blocked" && s.Lock.Length > 0) mid.Children.Add(Ui.Text(s.Lock, 12, fg: "Z.Muted"));
         Grid.SetColumn(mid, 1);
         grid.Children.Add(mid);
 
@@ -489,7 +489,7 @@ internal static class TaskPanel {
                     : (TeamTaskEngine.Initials(m.MyName) is { Length: > 0 } mine ? mine : "Me");
                 face = Tv.Face(ini, 24, s.OwnerIsMe ? "Z.TvMineBg" : "Z.Fill", "Z.Ink2");
             } else {
-                face = Ui.Res<Border>(new() { Width = 24, Height = 24, CornerRadius = new(12), BorderThickness = new(1.5), Child = Ui.Text("•", 12, color: "Z.Muted") },
+                face = Ui.Res<Border>(new() { Width = 24, Height = 24, CornerRadius = new(12), BorderThickness = new(1.5), Child = Ui.Text("•", 12, fg: "Z.Muted") },
                     Border.BorderBrushProperty, "Z.Faint");
             }
             // Only the placeholder face needs its bullet centred; faces drawn by Tv.Face are left
@@ -519,7 +519,7 @@ internal static class TaskPanel {
 
         StackPanel? pinned = new() { Margin = new(14, 10, 12, 12) };
         pinned.Children.Add(Ui.Text(d.Title, 14, FontWeights.Bold, "Z.Ink", true));
-        TextBlock? sub = Ui.Text(h.Text, 13, color: "Z.Ink2", wrap: true);
+        TextBlock? sub = Ui.Text(h.Text, 13, fg: "Z.Ink2", wrap: true);
         sub.Margin = new(0, 4, 0, 10);
         pinned.Children.Add(sub);
         Grid? who = new();
@@ -543,7 +543,7 @@ internal static class TaskPanel {
         List<string> firsts = [m.OwnerFirstStart];
         firsts.AddRange(others.Select(n => n.Split(' ')[0]));
         firsts.Add("you");
-        TextBlock? seeWho = Ui.Text(TeamTaskEngine.List(firsts) + " see this chat", 12.5, color: "Z.Muted", wrap: true);
+        TextBlock? seeWho = Ui.Text(TeamTaskEngine.List(firsts) + " see this chat", 12.5, fg: "Z.Muted", wrap: true);
         seeWho.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(seeWho, 1);
         who.Children.Add(seeWho);
@@ -566,7 +566,7 @@ internal static class TaskPanel {
             note.VerticalAlignment = VerticalAlignment.Top;
             note.Margin = new(0, 3, 6, 0);
             mirror.Children.Add(note);
-            TextBlock? words = Ui.Text($"This task is also posted in the {ctx.GroupName} chat. Replies on the card land here.", 12.5, color: "Z.Muted", wrap: true);
+            TextBlock? words = Ui.Text($"This task is also posted in the {ctx.GroupName} chat. Replies on the card land here.", 12.5, fg: "Z.Muted", wrap: true);
             Grid.SetColumn(words, 1);
             mirror.Children.Add(words);
             body.Children.Add(mirror);
@@ -574,7 +574,7 @@ internal static class TaskPanel {
 
         IReadOnlyList<TaskChatLine> lines = m.TaskChat(it);
         if (lines.Count == 0) {
-            TextBlock? first = Ui.Text("No messages yet. Ask a question or share an update: everyone on the task sees it.", 13, color: "Z.Muted", wrap: true);
+            TextBlock? first = Ui.Text("No messages yet. Ask a question or share an update: everyone on the task sees it.", 13, fg: "Z.Muted", wrap: true);
             first.Margin = new(4, 16, 4, 0);
             first.TextAlignment = TextAlignment.Center;
             body.Children.Add(first);
@@ -591,8 +591,8 @@ internal static class TaskPanel {
             l.Mine ? "Z.TvMineBg" : l.Owner ? "Z.Inv" : "Z.Fill", l.Owner && !l.Mine ? "Z.OnInv" : "Z.Ink");
         face.VerticalAlignment = VerticalAlignment.Bottom;
         StackPanel? body = new();
-        body.Children.Add(Ui.Text($"{l.Who} · {(l.Sending ? "Sending…" : TeamTaskEngine.Clock(l.At))}", 11.5, color: "Z.Muted"));
-        TextBlock? words = Ui.Text(l.Text, 13.5, color: "Z.Ink", wrap: true);
+        body.Children.Add(Ui.Text($"{l.Who} · {(l.Sending ? "Sending…" : TeamTaskEngine.Clock(l.At))}", 11.5, fg: "Z.Muted"));
+        TextBlock? words = Ui.Text(l.Text, 13.5, fg: "Z.Ink", wrap: true);
         words.Margin = new(0, 3, 0, 0);
         body.Children.Add(words);
         Border? inner = new() { CornerRadius = new(14), Padding = new(12, 8, 12, 10), MaxWidth = 250,
@@ -646,7 +646,7 @@ internal static class TaskPanel {
         grid.Children.Add(send);
         StackPanel? host = new();
         host.Children.Add(grid);
-        TextBlock? hint = Ui.Text("Enter sends · Shift + Enter for a new line", 11.5, color: "Z.Muted");
+        TextBlock? hint = Ui.Text("Enter sends · Shift + Enter for a new line", 11.5, fg: "Z.Muted");
         hint.Margin = new(4, 6, 0, 0);
         host.Children.Add(hint);
         wrap.Child = host;
@@ -666,7 +666,7 @@ internal static class TaskPanel {
             // task without activity shows "Nothing yet.".
             almost.AddRange((it.Task.Activity ?? []).Select(a => (Widget.OwnerTasks.Describe(a, m.OwnerFirstStart), a.At)));
         }
-        if (almost.Count == 0) { body.Children.Add(Ui.Text("Nothing yet.", 13, color: "Z.Muted")); return; }
+        if (almost.Count == 0) { body.Children.Add(Ui.Text("Nothing yet.", 13, fg: "Z.Muted")); return; }
         bool first = true;
         // Newest first; only the newest entry is highlighted with an orange dot and bold text.
         foreach ((string text, DateTimeOffset at) in almost.OrderByDescending(l => l.At)) {
@@ -681,7 +681,7 @@ internal static class TaskPanel {
             TextBlock? t = Ui.Text(text, 13.5, first ? FontWeights.SemiBold : FontWeights.Normal, "Z.Ink", true);
             Grid.SetColumn(t, 1);
             line.Children.Add(t);
-            TextBlock? when = Ui.Text(TeamTaskEngine.Sent(at, m.Now), 11.5, color: "Z.Muted");
+            TextBlock? when = Ui.Text(TeamTaskEngine.Sent(at, m.Now), 11.5, fg: "Z.Muted");
             when.Margin = new(8, 2, 0, 0);
             Grid.SetColumn(when, 2);
             line.Children.Add(when);

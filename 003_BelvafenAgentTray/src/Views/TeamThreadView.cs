@@ -56,7 +56,7 @@ public sealed class TeamThreadView : UserControl
         _mentionBox.Child = _mentionRows;
         AutomationProperties.SetName(_mentionBox, "People you can mention");
 
-        _input = Tv.Field("Message · Shift+Enter for a new line", tall: true, "Message");
+        _input = Tv.Field("Message · Shift+Enter for a new line", multiLine: true, "Message");
         _input.MinHeight = 44;
         // Registered before the send handlers below. While suggestions are open it marks Enter/Tab
         // as handled, so those later handlers never run and Enter picks a name instead of sending.
@@ -150,7 +150,7 @@ public sealed class TeamThreadView : UserControl
         {
             var (name, _) = m.ThreadHeader;
             var empty = Ui.Text(group ? "No messages yet. Say hello to the group."
-                : $"Say hi to {name.Split(' ')[0]}.", 13, theme: "Z.Muted", italic: true);
+                : $"Say hi to {name.Split(' ')[0]}.", 13, fg: "Z.Muted", italic: true);
             empty.TextAlignment = TextAlignment.Center;
             empty.Margin = new(20, 40, 20, 0);
             _lines.Children.Add(empty);
@@ -190,13 +190,13 @@ public sealed class TeamThreadView : UserControl
                 // bubble.
                 if (m.ItemByRemote(taskId) is { } posted)
                 {
-                    var card = TaskCardV2.Build(posted, m, rich: true);
+                    var card = TaskCardV2.Build(posted, m, thread: true);
                     card.Margin = new(0, 8, 0, 8);
                     _lines.Children.Add(card);
                 }
                 else
                 {
-                    var missing = Ui.Text($"{l.Who} posted a task for the group.", 12, theme: "Z.Muted");
+                    var missing = Ui.Text($"{l.Who} posted a task for the group.", 12, fg: "Z.Muted");
                     missing.HorizontalAlignment = HorizontalAlignment.Center;
                     missing.Margin = new(0, 8, 0, 8);
                     _lines.Children.Add(missing);
@@ -225,7 +225,7 @@ public sealed class TeamThreadView : UserControl
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new());
         grid.Children.Add(Ui.Res<Border>(new() { Height = 1, VerticalAlignment = VerticalAlignment.Center }, Border.BackgroundProperty, "Z.Line"));
-        var text = Ui.Text(label, 12, theme: "Z.Muted");
+        var text = Ui.Text(label, 12, fg: "Z.Muted");
         text.Margin = new(10, 0, 10, 0);
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
@@ -264,14 +264,14 @@ public sealed class TeamThreadView : UserControl
         var msg = l.Message;
         var column = new StackPanel { MaxWidth = 288, HorizontalAlignment = l.Mine ? HorizontalAlignment.Right : HorizontalAlignment.Left };
         var body = new StackPanel();
-        if (showName) body.Children.Add(Ui.Text(l.Who, 12.5, FontWeights.Bold, theme: msg.ByOwner ? "Z.OrangeInk" : "Z.Ok"));
+        if (showName) body.Children.Add(Ui.Text(l.Who, 12.5, FontWeights.Bold, fg: msg.ByOwner ? "Z.OrangeInk" : "Z.Ok"));
         // The quote strip inside the bubble: the original's author and a clipped
         // one-line snippet above the message text.
         if (msg.ReplyToId != null && (!string.IsNullOrEmpty(msg.ReplyToBody) || !string.IsNullOrEmpty(msg.ReplyToBy)))
         {
             var quoteStack = new StackPanel();
-            quoteStack.Children.Add(Ui.Text(msg.ReplyToBy ?? "", 11.5, FontWeights.SemiBold, theme: "Z.Ink2", trim: true));
-            quoteStack.Children.Add(Ui.Text(msg.ReplyToBody ?? "", 12, theme: "Z.Muted", trim: true));
+            quoteStack.Children.Add(Ui.Text(msg.ReplyToBy ?? "", 11.5, FontWeights.SemiBold, fg: "Z.Ink2", trim: true));
+            quoteStack.Children.Add(Ui.Text(msg.ReplyToBody ?? "", 12, fg: "Z.Muted", trim: true));
             var quoteBorder = new Border
             {
                 BorderThickness = new(3, 0, 0, 0),
@@ -287,7 +287,7 @@ public sealed class TeamThreadView : UserControl
         TextBlock? text;
         if (msg.Deleted)
         {
-            text = Ui.Text("This message was deleted", 13.5, theme: "Z.Muted", italic: true);
+            text = Ui.Text("This message was deleted", 13.5, fg: "Z.Muted", italic: true);
             // The font style is set italic here as well.
             text.FontStyle = FontStyles.Italic;
         }
@@ -341,7 +341,7 @@ public sealed class TeamThreadView : UserControl
         // only on the line chosen for the seen status, and only once someone has seen it.
         var time = l.Sending ? "Sending…" : TeamTaskEngine.Clock(msg.At) + (msg.Edited && !msg.Deleted ? " (edited)" : "") + (showSeen
             ? group ? msg.SeenBy > 0 ? $" · Seen by {msg.SeenBy}" : "" : msg.SeenBy > 0 ? " · Seen" : "" : "");
-        var timeText = Ui.Text(time, 12, theme: "Z.Muted");
+        var timeText = Ui.Text(time, 12, fg: "Z.Muted");
         // Who has seen it, on hover.
         if (showSeen && msg.SeenNames is { Count: > 0 } viewers)
             timeText.ToolTip = "Seen by " + string.Join(", ", viewers);
@@ -349,13 +349,13 @@ public sealed class TeamThreadView : UserControl
         // Actions under the bubble: reply, and on hover edit / delete / report.
         if (!l.Sending && !msg.Deleted && msg.Id > 0)
         {
-            meta.Children.Add(Ui.Text(" · ", 12, theme: "Z.Muted"));
+            meta.Children.Add(Ui.Text(" · ", 12, fg: "Z.Muted"));
             meta.Children.Add(Tv.Bare(Ui.Text("Reply", 12, FontWeights.SemiBold, "Z.Ink2"), () => m.StartTeamReply(msg), $"Reply to {l.Who}", null));
             if (!l.Mine && !msg.ByOwner)
             {
                 // Other people's lines can be reported; the owner's can't.
                 var report = Tv.Bare(Ui.Text("Report", 11.5, FontWeights.SemiBold, "Z.Muted"), () => m.OpenReport(m.ChatOpen ?? "", msg), "Report this message");
-                var dot = Ui.Text(" · ", 11.5, theme: "Z.Muted");
+                var dot = Ui.Text(" · ", 11.5, fg: "Z.Muted");
                 // Hidden until hover. The dot goes too, or a leading separator
                 // floats on the right edge of an untouched line.
                 report.Opacity = dot.Opacity = 0;
@@ -372,10 +372,10 @@ public sealed class TeamThreadView : UserControl
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, Opacity = 0 };
                 if (msg.File == null)
                 {
-                    actions.Children.Add(Ui.Text(" · ", 11.5, theme: "Z.Muted"));
+                    actions.Children.Add(Ui.Text(" · ", 11.5, fg: "Z.Muted"));
                     actions.Children.Add(Tv.Bare(Ui.Text("Edit", 11.5, FontWeights.SemiBold, "Z.Ink2"), () => m.StartEdit(msg), "Edit your message"));
                 }
-                actions.Children.Add(Ui.Text(" · ", 11.5, theme: "Z.Muted"));
+                actions.Children.Add(Ui.Text(" · ", 11.5, fg: "Z.Muted"));
                 actions.Children.Add(Tv.Bare(Ui.Text("Delete", 11.5, FontWeights.SemiBold, "Z.RedText"), () => m.AskDelete(msg), "Delete for everyone"));
                 meta.Children.Add(actions);
                 column.MouseEnter += (_, _) => actions.Opacity = 1;
@@ -460,7 +460,7 @@ public sealed class TeamThreadView : UserControl
         // When posting isn't allowed, only the note is shown: no input, attach or send.
         if (!canPost)
         {
-            var hint = Ui.Text(note, 13, theme: "Z.Muted", italic: true);
+            var hint = Ui.Text(note, 13, fg: "Z.Muted", italic: true);
             hint.TextAlignment = TextAlignment.Center;
             hint.Margin = new(8, 6, 8, 6);
             stack.Children.Add(hint);
@@ -475,7 +475,7 @@ public sealed class TeamThreadView : UserControl
             lane.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
             var what = new StackPanel();
             what.Children.Add(Ui.Text("Editing your message", 12, FontWeights.SemiBold, "Z.Ink2"));
-            what.Children.Add(Ui.Text(editing.Body, 12, theme: "Z.Muted", trim: true));
+            what.Children.Add(Ui.Text(editing.Body, 12, fg: "Z.Muted", trim: true));
             var swatch = Ui.Res<Border>(new Border
             {
                 BorderThickness = new(3, 0, 0, 0),
@@ -483,7 +483,7 @@ public sealed class TeamThreadView : UserControl
                 Child = what,
             }, Border.BorderBrushProperty, "Z.Orange");
             lane.Children.Add(swatch);
-            var cancel = Tv.Icon("M6 6l12 12M18 6 6 18", m.CancelEdit, "Cancel editing", "Transparent", 10, "Z.Ink2", gap: 3);
+            var cancel = Tv.Icon("M6 6l12 12M18 6 6 18", m.CancelEdit, "Cancel editing", "Transparent", 10, "Z.Ink2", thickness: 3);
             Grid.SetColumn(cancel, 1);
             lane.Children.Add(cancel);
             stack.Children.Add(lane);
@@ -498,7 +498,7 @@ public sealed class TeamThreadView : UserControl
             // If the first word of the sender's name is empty, the label says "yourself".
             what.Children.Add(Ui.Text("Replying to " + (replyTo.ByOwner ? m.OwnerFirstStart : (replyTo.ByName.Split(' ')[0] is { Length: > 0 } f ? f : "yourself")),
                 12, FontWeights.SemiBold, "Z.Ink2"));
-            what.Children.Add(Ui.Text(replyTo.Body, 12, theme: "Z.Muted", trim: true));
+            what.Children.Add(Ui.Text(replyTo.Body, 12, fg: "Z.Muted", trim: true));
             var swatch = Ui.Res<Border>(new Border
             {
                 BorderThickness = new(3, 0, 0, 0),
@@ -506,7 +506,7 @@ public sealed class TeamThreadView : UserControl
                 Child = what,
             }, Border.BorderBrushProperty, "Z.Orange");
             lane.Children.Add(swatch);
-            var cancel = Tv.Icon("M6 6l12 12M18 6 6 18", m.CancelTeamReply, "Cancel reply", "Transparent", 10, "Z.Ink2", gap: 3);
+            var cancel = Tv.Icon("M6 6l12 12M18 6 6 18", m.CancelTeamReply, "Cancel reply", "Transparent", 10, "Z.Ink2", thickness: 3);
             Grid.SetColumn(cancel, 1);
             lane.Children.Add(cancel);
             stack.Children.Add(lane);
@@ -545,7 +545,7 @@ public sealed class TeamThreadView : UserControl
             var text = _input.Text;
             // With files queued, Send uploads them with the text as caption.
             if (TrySendFile(m, text) || (!string.IsNullOrWhiteSpace(text) && m.SendTeam(text))) _input.Text = "";
-        }, tip: m.TeamEditing != null ? "Save changes" : "Send message");
+        }, aria: m.TeamEditing != null ? "Save changes" : "Send message");
         send.Margin = new(8, 0, 0, 2);
         Grid.SetColumn(send, 2);
         bar.Children.Add(send);
@@ -575,22 +575,22 @@ public sealed class TeamThreadView : UserControl
         dim.MouseLeftButtonDown += (_, e) => { m.CloseReport(); e.Handled = true; };
         shade.Children.Add(dim);
         var stack = new StackPanel { Margin = new(16, 16, 16, 14) };
-        stack.Children.Add(Ui.Text(about == null ? $"Report {name}" : "Report this message", 16, FontWeights.Bold, theme: "Z.Ink"));
+        stack.Children.Add(Ui.Text(about == null ? $"Report {name}" : "Report this message", 16, FontWeights.Bold, fg: "Z.Ink"));
         if (about is { } row)
         {
             var quote = new Border
             {
                 BorderThickness = new(3, 0, 0, 0), Padding = new(10, 6, 10, 6), Margin = new(0, 10, 0, 0), CornerRadius = new(4),
-                Child = Ui.Text($"{row.ByName.Split(' ')[0]}: {row.Body}", 12.5, theme: "Z.Ink2", italic: true),
+                Child = Ui.Text($"{row.ByName.Split(' ')[0]}: {row.Body}", 12.5, fg: "Z.Ink2", italic: true),
             };
             stack.Children.Add(Ui.Res<Border>(Ui.Res<Border>(quote, Border.BorderBrushProperty, "Z.Line2"), Border.BackgroundProperty, "Z.Fill"));
         }
-        var hint = Ui.Text(m.ReportHint, 12.5, theme: "Z.Muted", italic: true);
+        var hint = Ui.Text(m.ReportHint, 12.5, fg: "Z.Muted", italic: true);
         hint.Margin = new(0, 10, 0, 10);
         stack.Children.Add(hint);
         // The reason box is kept per chat and per message. What's typed survives rebuilds, and a
         // different message gets its own box.
-        var box = Inputs.Keep($"report:{chat}:{about?.Id}", () => Tv.Field("What happened? (optional)", tall: true));
+        var box = Inputs.Keep($"report:{chat}:{about?.Id}", () => Tv.Field("What happened? (optional)", multiLine: true));
         stack.Children.Add(box);
         var actions = new WrapPanel { Margin = new(0, 12, 0, 0) };
         // The box is emptied before sending, so a kept box doesn't bring back the old reason next
@@ -626,15 +626,15 @@ public sealed class TeamThreadView : UserControl
         dim.MouseLeftButtonDown += (_, e) => { m.CancelDelete(); e.Handled = true; };
         shade.Children.Add(dim);
         var stack = new StackPanel { Margin = new(16, 16, 16, 14) };
-        stack.Children.Add(Ui.Text("Delete for everyone?", 16, FontWeights.Bold, theme: "Z.Ink"));
+        stack.Children.Add(Ui.Text("Delete for everyone?", 16, FontWeights.Bold, fg: "Z.Ink"));
         var quote = new Border
         {
             BorderThickness = new(3, 0, 0, 0), Padding = new(10, 6, 10, 6), Margin = new(0, 10, 0, 0), CornerRadius = new(4),
-            Child = Ui.Text(about.Body, 12.5, theme: "Z.Ink2", italic: true),
+            Child = Ui.Text(about.Body, 12.5, fg: "Z.Ink2", italic: true),
         };
         stack.Children.Add(Ui.Res<Border>(Ui.Res<Border>(quote, Border.BorderBrushProperty, "Z.Line2"), Border.BackgroundProperty, "Z.Fill"));
         var explain = Ui.Text("Everyone in this chat will see “This message was deleted” instead.",
-            12.5, theme: "Z.Muted", italic: true);
+            12.5, fg: "Z.Muted", italic: true);
         explain.Margin = new(0, 10, 0, 0);
         stack.Children.Add(explain);
         var actions = new WrapPanel { Margin = new(0, 12, 0, 0) };
@@ -699,7 +699,7 @@ public sealed class TeamThreadView : UserControl
             {
                 // The role is known to be non-empty here, so its first letter can be upper-cased
                 // safely.
-                var role = Ui.Text("  " + char.ToUpperInvariant(people[i].Role![0]) + people[i].Role![1..], 12, theme: "Z.Muted");
+                var role = Ui.Text("  " + char.ToUpperInvariant(people[i].Role![0]) + people[i].Role![1..], 12, fg: "Z.Muted");
                 role.VerticalAlignment = VerticalAlignment.Center;
                 who.Children.Add(role);
             }

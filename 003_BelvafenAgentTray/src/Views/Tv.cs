@@ -36,17 +36,17 @@ internal static class Tv
     public const double ChipHeight = 32; // touch target without inflating rows
 
     /// The edge colour for a tone, the card's left rule and the says rail.
-    public static string Edge(TaskTone t) => t == TaskTone.needs ? "Z.Inv" : t == TaskTone.waiting ? "Z.Orange" : t == TaskTone.late ? "Z.RedText" : t == TaskTone.done ? "Z.Ok" : "Z.Faint";
+    public static string Edge(TaskTone t) => t == TaskTone.Needs ? "Z.Inv" : t == TaskTone.Work ? "Z.Orange" : t == TaskTone.Red ? "Z.RedText" : t == TaskTone.Ok ? "Z.Ok" : "Z.Faint";
 
     /// The pill colours for a tone: bg / fg.
     public static (string bg, string fg) PillKeys(TaskTone t)
     {
         switch (t)
         {
-            case TaskTone.needs: return ("Z.Inv", "Z.OnInv");
-            case TaskTone.waiting: return ("Z.OrangeTint", "Z.TvWorkInk");
-            case TaskTone.late: return ("Z.RedTint", "Z.RedText");
-            case TaskTone.done: return ("Z.OkTint", "Z.Ok");
+            case TaskTone.Needs: return ("Z.Inv", "Z.OnInv");
+            case TaskTone.Work: return ("Z.OrangeTint", "Z.TvWorkInk");
+            case TaskTone.Red: return ("Z.RedTint", "Z.RedText");
+            case TaskTone.Ok: return ("Z.OkTint", "Z.Ok");
             // Any tone not listed gets the neutral fill and ink.
             default: return ("Z.Fill", "Z.Ink2");
         }
@@ -57,10 +57,10 @@ internal static class Tv
     {
         switch (t)
         {
-            case TaskTone.needs: return ("Z.TvNeedsBg", "Z.Line2");
-            case TaskTone.waiting: return ("Z.TvWorkBg", "Z.TvWorkLine");
-            case TaskTone.late: return ("Z.TvRedBg", "Z.TvRedLine");
-            case TaskTone.done: return ("Z.TvOkBg", "Z.TvOkLine");
+            case TaskTone.Needs: return ("Z.TvNeedsBg", "Z.Line2");
+            case TaskTone.Work: return ("Z.TvWorkBg", "Z.TvWorkLine");
+            case TaskTone.Red: return ("Z.TvRedBg", "Z.TvRedLine");
+            case TaskTone.Ok: return ("Z.TvOkBg", "Z.TvOkLine");
             // Any tone not listed falls back to the plain surface and line.
             default: return ("Z.Surface", "Z.Line");
         }
@@ -75,7 +75,7 @@ internal static class Tv
         dot.Margin = new Thickness(0, 0, compact ? 5 : 6, 0);
         dot.VerticalAlignment = VerticalAlignment.Center;
         stack.Children.Add(dot);
-        var text = Ui.Text(label, size: compact ? 11 : size, weight: FontWeights.SemiBold, colorKey: fg);
+        var text = Ui.Text(label, size: compact ? 11 : size, weight: FontWeights.SemiBold, fg: fg);
         text.VerticalAlignment = VerticalAlignment.Center;
         stack.Children.Add(text);
         return PillBox(stack, bg, compact);
@@ -113,7 +113,7 @@ internal static class Tv
             stack.Children.Add(glyph);
         }
         // With the icon, the longer Chip wording is shown; without it, Short is shown.
-        var text = Ui.Text(icon ? due.Chip : due.Short, size: compact ? 11 : 12, weight: FontWeights.SemiBold, colorKey: fg);
+        var text = Ui.Text(icon ? due.Chip : due.Short, size: compact ? 11 : 12, weight: FontWeights.SemiBold, fg: fg);
         text.VerticalAlignment = VerticalAlignment.Center;
         stack.Children.Add(text);
         stack.VerticalAlignment = VerticalAlignment.Center;
@@ -128,7 +128,7 @@ internal static class Tv
         glyph.Margin = new Thickness(0, 0, compact ? 4 : 5, 0);
         glyph.VerticalAlignment = VerticalAlignment.Center;
         stack.Children.Add(glyph);
-        var text = Ui.Text("High", size: compact ? 11 : 12, weight: FontWeights.SemiBold, colorKey: "Z.RedText");
+        var text = Ui.Text("High", size: compact ? 11 : 12, weight: FontWeights.SemiBold, fg: "Z.RedText");
         text.VerticalAlignment = VerticalAlignment.Center;
         stack.Children.Add(text);
         return PillBox(stack, "Z.RedTint", compact, 9);
@@ -150,9 +150,9 @@ internal static class Tv
         grid.Children.Add(dot);
         // Only "needs" copy is full ink and semibold; "late" switches to red text, and the rest
         // stay muted.
-        string c = tone == TaskTone.needs ? "Z.Ink" : "Z.Ink2";
-        if (tone == TaskTone.late) c = "Z.RedText";
-        var t = Ui.Text(text, size, tone == TaskTone.needs ? FontWeights.SemiBold : FontWeights.Normal, c, wrap, !wrap);
+        string c = tone == TaskTone.Needs ? "Z.Ink" : "Z.Ink2";
+        if (tone == TaskTone.Red) c = "Z.RedText";
+        var t = Ui.Text(text, size, tone == TaskTone.Needs ? FontWeights.SemiBold : FontWeights.Normal, c, wrap, !wrap);
         // A non-wrapping line gets the same line height used for the dot's offset, so the dot
         // stays level with the text.
         if (!wrap) t.LineHeight = Math.Round(size * 1.45);
@@ -176,12 +176,12 @@ internal static class Tv
         }
         // Screen readers get the steps in order, with the current one marked, for example
         // "Journey: Sent, Read (now)".
-        AutomationProperties.SetName(grid, "Journey: " + string.Join(", ", steps.Select(s => s.Label + (s.State == JourneyState.current ? " (now)" : ""))));
+        AutomationProperties.SetName(grid, "Journey: " + string.Join(", ", steps.Select(s => s.Label + (s.State == JourneyState.Now ? " (now)" : ""))));
         return grid;
     }
 
     public static string JourneyKey(JourneyState s)
-        => s == JourneyState.past ? "Z.TvPast" : s == JourneyState.current ? "Z.Orange" : s == JourneyState.late ? "Z.RedText" : s == JourneyState.done ? "Z.Ok" : "Z.TvTrack";
+        => s == JourneyState.Past ? "Z.TvPast" : s == JourneyState.Now ? "Z.Orange" : s == JourneyState.Red ? "Z.RedText" : s == JourneyState.Ok ? "Z.Ok" : "Z.TvTrack";
 
     /// A participant: initials on a tinted disc with a surface-coloured ring.
     public static Border Face(string initials, double size = 22, string bg = "Z.Fill", string fg = "Z.Ink2")
@@ -272,7 +272,7 @@ internal static class Tv
         if (count > 0)
         {
             // Invariant culture keeps the digits the same whatever the user's locale.
-            var num = Ui.Text(count.ToString(CultureInfo.InvariantCulture), size: compact ? 11.5 : 12.5, weight: FontWeights.SemiBold, colorKey: compact ? stroke : (unread > 0 ? "Z.Ink" : "Z.Ink2"));
+            var num = Ui.Text(count.ToString(CultureInfo.InvariantCulture), size: compact ? 11.5 : 12.5, weight: FontWeights.SemiBold, fg: compact ? stroke : (unread > 0 ? "Z.Ink" : "Z.Ink2"));
             num.Margin = new Thickness(compact ? 4 : 5, 0, 0, 0);
             num.VerticalAlignment = VerticalAlignment.Center;
             stack.Children.Add(num);
@@ -317,7 +317,7 @@ internal static class Tv
     /// Faint small caps section label, as in details: "TASK", "SUBSCRIBERS".
     public static TextBlock Caps(string text)
     {
-        var tb = Ui.Text(text.ToUpperInvariant(), size: 11.5, weight: FontWeights.SemiBold, colorKey: "Z.Muted");
+        var tb = Ui.Text(text.ToUpperInvariant(), size: 11.5, weight: FontWeights.SemiBold, fg: "Z.Muted");
         // The bottom margin spaces the label from the section below it.
         tb.Margin = new Thickness(0, 0, 0, 8);
         return tb;
@@ -378,13 +378,13 @@ internal static class Tv
     public static Button Chip(string label, int count, bool on, Action pick, bool showZero = false)
     {
         var stack = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        var name = Ui.Text(label, size: 12.5, weight: on ? FontWeights.SemiBold : FontWeights.Normal, colorKey: on ? "Z.OnInv" : "Z.Ink2");
+        var name = Ui.Text(label, size: 12.5, weight: on ? FontWeights.SemiBold : FontWeights.Normal, fg: on ? "Z.OnInv" : "Z.Ink2");
         name.VerticalAlignment = VerticalAlignment.Center;
         stack.Children.Add(name);
         if (count > 0 || showZero)
         {
             // The count follows the label, "Overdue 3": bold on the on chip, muted on the others.
-            var num = Ui.Text(count.ToString(CultureInfo.InvariantCulture), size: 11, weight: on ? FontWeights.SemiBold : FontWeights.Normal, colorKey: on ? "Z.OnInv" : "Z.Muted");
+            var num = Ui.Text(count.ToString(CultureInfo.InvariantCulture), size: 11, weight: on ? FontWeights.SemiBold : FontWeights.Normal, fg: on ? "Z.OnInv" : "Z.Muted");
             num.Margin = new Thickness(4, 1, 0, 0);
             num.VerticalAlignment = VerticalAlignment.Center;
             stack.Children.Add(num);

@@ -173,7 +173,7 @@ public static partial class ChatFeed
             {
                 var what = break_.Groups["what"].Value;
                 var when = break_.Groups["when"].Value;
-                var didnt = ConsentText.Owner(owner, sentence: true);
+                var didnt = ConsentText.Owner(owner, sentenceStart: true);
                 // Without a body the note still names who declined it, using the no-note string.
                 return (Resources.Strings.Format(Resources.Strings.ChatBreakTitle, what, when),
                     text.Length > 0 ? Resources.Strings.Format(Resources.Strings.ChatBreakNote, didnt, text) : Resources.Strings.Format(Resources.Strings.ChatBreakNoNote, didnt));

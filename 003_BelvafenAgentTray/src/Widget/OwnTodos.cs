@@ -38,7 +38,7 @@ public static partial class OwnTodos
     /// <summary>What the user actually changed: the title, the due date, or a step's text. A drag between
     /// buckets is not a change a member should hear.</summary>
     public static bool Changed(MemberTask old, MemberTask edited) =>
-        old.Title != edited.Title || TaskBoard.When(old).Due != TaskBoard.When(edited).Due || old.DueDate != edited.DueDate
+        old.Title != edited.Title || TaskBoard.When(old).Day != TaskBoard.When(edited).Day || old.DueDate != edited.DueDate
         || !old.Steps.Select(s => s.Label).SequenceEqual(edited.Steps.Select(s => s.Label));
 
     /// <summary>The due phrase and ordering key of a date; an undated task sorts with Later.</summary>
@@ -66,7 +66,7 @@ public static partial class OwnTodos
         if (finished) steps = steps.Select(s => s with { Done = true }).ToList();
         var status = d.Status == "done" ? MemberTaskStatus.Done
             : finished ? t.Status
-            : t.Status == MemberTaskStatus.Undone && steps.Any(s => s.Done) ? MemberTaskStatus.Progress : t.Status;
+            : t.Status == MemberTaskStatus.New && steps.Any(s => s.Done) ? MemberTaskStatus.Progress : t.Status;
         return t with
         {
             Title = d.Title, Due = due, DueKey = key, DueDate = d.DueDate, DueOn = d.DueDate,

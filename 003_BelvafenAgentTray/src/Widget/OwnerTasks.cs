@@ -336,6 +336,10 @@ public static partial class OwnerTasks
     /// snapshot, the snapshot does not reflect it yet, and it is no older than
     /// <see cref="GiveUpAfter"/> at the snapshot's sync time. Without a snapshot nothing is
     /// dropped.</summary>
+    /// <summary>The snapshot already shows the answer: its beat is there, or a "seen" moved the task on.</summary>
+    public static bool Reflected(DeviceTask t, OutboxReply a) =>
+        ServerHas(t, a) || a.Action == "seen" && t.Status != "sent";
+
     public static IReadOnlyList<OutboxReply> Retire(IReadOnlyList<OutboxReply> actions, IReadOnlySet<string> waiting, TasksReply? snapshot)
     {
         var tasks = snapshot?.Tasks;

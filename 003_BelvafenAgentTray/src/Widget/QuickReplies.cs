@@ -22,6 +22,10 @@ public static class QuickReplies
 
     public const int RowSize = 3;
 
+    /// The starred row as saved, or the defaults while none is saved.
+    public static IReadOnlyList<string> Favourites(TraySettings settings) =>
+        settings.QuickFavourites.Count > 0 ? settings.QuickFavourites : Defaults;
+
     /// The full-row note when a fourth star is tapped.
     public const string RowFull = "The row holds 3. Unstar one first.";
 

@@ -34,7 +34,7 @@ public static class TaskNotices {
             next[t.Id] = at;
 
             var go = "task:" + OwnerTasks.IdOf(t.Id).ToString(CultureInfo.InvariantCulture);
-            var due = OwnerTasks.DueOf(t.DueAt, now).Due;
+            var due = OwnerTasks.DueOf(t.DueAt, now).Label;
             // A null marks map means a first run: only tasks still in "sent" are announced then,
             // so a fresh install does not replay history. Once any baseline exists, every unseen
             // task that is not approved or cancelled is announced.

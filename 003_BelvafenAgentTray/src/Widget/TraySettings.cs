@@ -26,7 +26,7 @@ public sealed record TraySettings
     public bool TextLarge { get; init; }
 
     /// <summary>Quiet until this instant, so a pause holds across restarts instead of resetting to unpaused.</summary>
-    public DateTimeOffset? PausedUntil { get; init; }
+    public DateTimeOffset? PausedUntil { get; set; }
 
     /// <summary>The chosen member avatar, as <c>Emoji:🙂</c> or <c>File:name.png</c>, empty for the default face.</summary>
     public string Avatar { get; init; } = "";

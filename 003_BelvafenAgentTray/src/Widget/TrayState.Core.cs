@@ -35,8 +35,8 @@ public sealed record MemberTask
     public bool NeedsOk { get; init; }
     public bool IsNew { get; init; }
     public IReadOnlyList<TaskNote> Notes { get; init; } = Array.Empty<TaskNote>();
-    public IReadOnlyList<TaskStep> Steps { get; init; } = Array.Empty<TaskStep>();
-    public bool Queued { get; init; }
+    public IReadOnlyList<TaskStep> Steps { get; set; } = Array.Empty<TaskStep>();
+    public bool Queued { get; set; }
     public bool Mine { get; init; }
     /// <summary>
     /// Left unset, this takes the enum's zero value rather than any explicit status.
