@@ -37,7 +37,7 @@ public sealed class ForegroundReporter : IDisposable
                 lock (_lock) _counts[fg] = _counts.GetValueOrDefault(fg) + 1;
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or ElementNotAvailableException or COMException) { }
-        if (++_samples % SamplesPerReport == 0) _ = ReportAsync();
+        if (Interlocked.Increment(ref _samples) % SamplesPerReport == 0) _ = ReportAsync();
     }
 
     private async Task ReportAsync()

@@ -28,7 +28,6 @@ public sealed class TrayIcon : IDisposable
         _icon.MouseClick += (_, e) => { if (e.Button == WForms.MouseButtons.Left) ShowStatus(); };
         _icon.BalloonTipClicked += (_, _) => _toastGo?.Invoke();
         _model.Toast += (entry, _) => Balloon(entry.Title, entry.Body, () => _model.OpenNotice(entry));
-        _model.OpenRequested += ShowStatus;
         _model.Changed += ShowTooltip;
         _watcher.NewItems += ToastNew;
     }

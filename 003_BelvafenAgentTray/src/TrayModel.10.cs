@@ -40,7 +40,7 @@ public sealed partial class TrayModel : IDisposable
                       + (last.TaskId is { } task ? "Task: " + TaskTitle(task) : ChatFiles.PreviewLine(last));
                 var at = c.LastAt ?? last?.At ?? DateTimeOffset.MinValue;
                 rows.Add(new ChatRowView(c.Key, c.Name, TeamTaskEngine.Initials(c.Name), c.IsGroup, false, line, last is null,
-                    at == DateTimeOffset.MinValue ? "" : When(at, now), ChatFocus == c.Key ? 0 : c.Unread, _prefs.Marked.Contains(c.Key),
+                    at == DateTimeOffset.MinValue ? "" : When(at, now), c.Unread, _prefs.Marked.Contains(c.Key),
                     _prefs.Pins.Contains(c.Key), _prefs.Muted.Contains(c.Key), person?.Status ?? "", at, c.WithMemberId,
                     c.Unread > 0 && LastMentionsMe(c)));
             }

@@ -35,7 +35,8 @@ public partial class WidgetWindow : Window
         Feedback.Closed += (_, _) => model.CloseSheet();
 
         model.Changed += Render;
-        model.Ticked += () => { if (IsVisible) Render(); };
+        // The clock moves the page on screen; the rest follows the model's changes.
+        model.Ticked += () => { if (IsVisible) RenderPage(model); };
         model.OpenRequested += ShowNear;
         model.FocusRequested += what =>
         {
@@ -78,32 +79,11 @@ public partial class WidgetWindow : Window
     private void Render()
     {
         var m = _model;
-        Stage stage = m.Stage;
-        bool app = stage == Stage.App;
+        bool app = m.Stage == Stage.App;
         bool chatTab = app && m.Tab == Tab.Chat && m.Push == Push.None;
-        bool thread = m.TeamChatOn && m.ChatOpen is not null && m.ChatOpen != "admin";
+        RenderPage(m);
 
-        Onboard.Visibility = Show(!app);
-        TabBar.Visibility = Show(app);
-        HomePage.Visibility = Show(app && m.Tab == Tab.Home && m.Push == Push.None);
-        ChatHost.Visibility = Show(chatTab);
-        ChatPage.Visibility = Show(!m.TeamChatOn || m.ChatOpen == "admin");
-        _chatList.Visibility = Show(m.TeamChatOn && m.ChatOpen is null);
-        _thread.Visibility = Show(thread);
-        TasksPage.Visibility = Show(app && m.Tab == Tab.Tasks && m.Push == Push.None);
-        MePage.Visibility = Show(app && m.Tab == Tab.Me && m.Push == Push.None);
-        PushPage.Visibility = Show(app && m.Push != Push.None);
-
-        if (!app) Onboard.Render();
-        else if (m.Push != Push.None) PushPage.Render();
-        else if (m.Tab == Tab.Home) HomePage.Render();
-        else if (m.Tab == Tab.Tasks) TasksPage.Render();
-        else if (m.Tab == Tab.Me) MePage.Render();
-        else if (ChatPage.Visibility == Visibility.Visible) ChatPage.Render();
-        else if (thread) _thread.Render();
-        else _chatList.Render();
-
-        BackButton.Visibility = Show(app && (m.Push != Push.None || (chatTab && thread)));
+        BackButton.Visibility = Show(app && (m.Push != Push.None || (chatTab && m.TeamChatOn && m.ChatOpen is not null)));
         HeaderTitle.Text = !app ? "Belvafen"
             : m.Push switch
             {
@@ -116,8 +96,9 @@ public partial class WidgetWindow : Window
                 _ => chatTab && m.ChatOpen is { } key ? m.ChatName(key) : m.Tab.ToString(),
             };
 
-        ChatCount.Text = m.ChatBadge > 9 ? "9+" : m.ChatBadge.ToString();
-        ChatBadge.Visibility = Show(m.ChatBadge > 0);
+        int chat = m.ChatBadge;
+        ChatCount.Text = chat > 9 ? "9+" : chat.ToString();
+        ChatBadge.Visibility = Show(chat > 0);
         int unread = m.Unread.All;
         MeCount.Text = unread > 9 ? "9+" : unread.ToString();
         MeBadge.Visibility = Show(unread > 0);
@@ -134,6 +115,32 @@ public partial class WidgetWindow : Window
         // A theme switch keeps the agent's state, so the mascot is told to draw again.
         if (_dark != HighContrastTheme.IsDark) { _dark = HighContrastTheme.IsDark; _zingle.Invalidate(); }
         _zingle.Apply(m.Status?.Zingle);
+    }
+
+    /// <summary>Shows the one page the stage, tab and push call for, and draws it.</summary>
+    private void RenderPage(TrayModel m)
+    {
+        bool app = m.Stage == Stage.App;
+        bool thread = m.TeamChatOn && m.ChatOpen is not null && m.ChatOpen != "admin";
+        Onboard.Visibility = Show(!app);
+        TabBar.Visibility = Show(app);
+        HomePage.Visibility = Show(app && m.Tab == Tab.Home && m.Push == Push.None);
+        ChatHost.Visibility = Show(app && m.Tab == Tab.Chat && m.Push == Push.None);
+        ChatPage.Visibility = Show(!m.TeamChatOn || m.ChatOpen == "admin");
+        _chatList.Visibility = Show(m.TeamChatOn && m.ChatOpen is null);
+        _thread.Visibility = Show(thread);
+        TasksPage.Visibility = Show(app && m.Tab == Tab.Tasks && m.Push == Push.None);
+        MePage.Visibility = Show(app && m.Tab == Tab.Me && m.Push == Push.None);
+        PushPage.Visibility = Show(app && m.Push != Push.None);
+
+        if (!app) Onboard.Render();
+        else if (m.Push != Push.None) PushPage.Render();
+        else if (m.Tab == Tab.Home) HomePage.Render();
+        else if (m.Tab == Tab.Tasks) TasksPage.Render();
+        else if (m.Tab == Tab.Me) MePage.Render();
+        else if (!m.TeamChatOn || m.ChatOpen == "admin") ChatPage.Render();
+        else if (thread) _thread.Render();
+        else _chatList.Render();
     }
 
     private void RenderPanel(TrayModel m, bool app)
