@@ -11,7 +11,7 @@ namespace Belvafen.Agent.Tests;
 /// The stand-in backend and the service started as the README starts them, each run with its own
 /// port, data folder, widget folder and pipe.
 /// </summary>
-internal sealed class AgentRun : IAsyncDisposable
+internal sealed partial class AgentRun : IAsyncDisposable
 {
     private static readonly DirectoryInfo Output = new(AppContext.BaseDirectory.TrimEnd('/'));
     private static readonly string Repo = Output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
