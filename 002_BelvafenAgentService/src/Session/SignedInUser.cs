@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
 using Belvafen.Agent.Core.Chat;
@@ -16,15 +17,16 @@ internal static partial class SignedInUser
     private static readonly Guid LocalAppDataId = new("F1B32785-6FBA-4FCF-9D55-7B8E7F157091");
 
     /// <summary>Whether the service runs as LocalSystem and so must act for the signed-in user.</summary>
+    [SupportedOSPlatformGuard("windows")]
     public static bool ServiceIsSystem { get; } = OperatingSystem.IsWindows() && UsbEnforcerSelector.IsRunningAsSystem();
 
     /// <summary>
     /// Runs <paramref name="op"/> impersonating the console user, with that user's token; returns
     /// <paramref name="whenNobody"/> when nobody is signed in.
     /// </summary>
+    [SupportedOSPlatform("windows")]
     public static T Run<T>(Func<WindowsIdentity, T> op, T whenNobody)
     {
-        if (!OperatingSystem.IsWindows()) return whenNobody;
         var session = WTSGetActiveConsoleSessionId();
         if (session == uint.MaxValue || !WTSQueryUserToken(session, out var token)) return whenNobody;
         using var handle = new SafeAccessTokenHandle(token);
@@ -33,6 +35,7 @@ internal static partial class SignedInUser
     }
 
     /// <summary>The user's %LOCALAPPDATA%, as the shell reports it for their token.</summary>
+    [SupportedOSPlatform("windows")]
     public static string? LocalAppData(WindowsIdentity user)
     {
         var id = LocalAppDataId;
@@ -48,6 +51,7 @@ internal static partial class SignedInUser
     }
 
     /// <summary>Starts <paramref name="exe"/> in the user's session, as the user; false when it can't.</summary>
+    [SupportedOSPlatform("windows")]
     public static bool Start(WindowsIdentity user, string exe)
     {
         var startup = new StartupInfo { Size = Marshal.SizeOf<StartupInfo>(), Desktop = @"winsta0\default" };
@@ -101,13 +105,13 @@ internal static partial class SignedInUser
 /// </summary>
 internal sealed class SignedInUserWidgetFolder : IWidgetFolder
 {
-    private readonly LocalWidgetFolder? _own = SignedInUser.ServiceIsSystem ? null : new LocalWidgetFolder();
+    private readonly LocalWidgetFolder _own = new();
 
-    public T Use<T>(Func<string, T> op, T whenNobody = default!) => _own is not null
-        ? _own.Use(op, whenNobody)
-        : SignedInUser.Run(user => SignedInUser.LocalAppData(user) is { } appData
+    public T Use<T>(Func<string, T> op, T whenNobody = default!) => SignedInUser.ServiceIsSystem
+        ? SignedInUser.Run(user => SignedInUser.LocalAppData(user) is { } appData
             ? op(Path.Combine(appData, LocalWidgetFolder.WidgetFolderName))
-            : whenNobody, whenNobody);
+            : whenNobody, whenNobody)
+        : _own.Use(op, whenNobody);
 }
 
 /// <summary>
@@ -116,9 +120,11 @@ internal sealed class SignedInUserWidgetFolder : IWidgetFolder
 /// </summary>
 internal sealed class SignedInUserFiles : IUserFiles
 {
-    private readonly LocalUserFiles? _own = SignedInUser.ServiceIsSystem ? null : new LocalUserFiles();
+    private readonly LocalUserFiles _own = new();
 
-    public T AsUser<T>(Func<T> op, T whenNobody) => _own is not null ? _own.AsUser(op, whenNobody) : SignedInUser.Run(_ => op(), whenNobody);
+    public T AsUser<T>(Func<T> op, T whenNobody) =>
+        SignedInUser.ServiceIsSystem ? SignedInUser.Run(_ => op(), whenNobody) : _own.AsUser(op, whenNobody);
 
-    public string? CurrentUser() => _own is not null ? _own.CurrentUser() : SignedInUser.Run(user => user.User?.Value, null);
+    public string? CurrentUser() =>
+        SignedInUser.ServiceIsSystem ? SignedInUser.Run(user => user.User?.Value, null) : _own.CurrentUser();
 }
