@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Belvafen.Agent.Core.Work;
 using Belvafen.Agent.Tray.Views;
 using Belvafen.Agent.Tray.Widget;
 
@@ -10,7 +11,7 @@ namespace Belvafen.Agent.Tray;
 
 /// <summary>
 /// The widget: the onboarding stages, then the Home / Chat / Tasks / Me tabs, the pushed pages,
-/// the task panel, the sheets that have a view and the snack bar. It draws the model on every
+/// the task panel, the sheets and the snack bar. It draws the model on every
 /// change and hands the model its window hooks.
 /// </summary>
 public partial class WidgetWindow : Window
@@ -22,6 +23,8 @@ public partial class WidgetWindow : Window
     private int? _panelKey;
     private Sheet _sheet;
     private bool _dark;
+    /// <summary>The reasons the widget already opened on its own; the day's start counts once a day.</summary>
+    private readonly HashSet<string> _autoOpened = new();
 
     public WidgetWindow(TrayModel model)
     {
@@ -29,10 +32,13 @@ public partial class WidgetWindow : Window
         _model = model;
         Onboard.Model = HomePage.Model = ChatPage.Model = TasksPage.Model = MePage.Model = PushPage.Model = model;
         _chatList.Model = _thread.Model = Leave.Model = model;
+        Reason.Model = Ask.Model = Note.Model = NewTask.Model = Photo.Model = Issue.Model = model;
         ChatHost.Children.Add(_chatList);
         ChatHost.Children.Add(_thread);
         _zingle = new ZinglePlayer(Zingle);
         Feedback.Closed += (_, _) => model.CloseSheet();
+        // The task list keeps its last card clear of the snack bar.
+        SnackBar.SizeChanged += (_, _) => TasksPage.SetSnackLift(SnackBar.Visibility == Visibility.Visible ? SnackBar.ActualHeight + SnackBar.Margin.Bottom : 0);
 
         model.Changed += Render;
         // The clock moves the page on screen; the rest follows the model's changes.
@@ -52,7 +58,8 @@ public partial class WidgetWindow : Window
             model.WindowVisible = IsVisible;
             _zingle.SetOnScreen(IsVisible);
             if (IsVisible) model.OnShown();
-            else model.OnHidden();
+            // Hiding closes the sheet, so the next one opens blank even when it is the same.
+            else { model.OnHidden(); _sheet = Sheet.None; }
         };
         PreviewKeyDown += OnKey;
         // Closing only hides: the widget lives as long as the tray icon.
@@ -115,6 +122,24 @@ public partial class WidgetWindow : Window
         // A theme switch keeps the agent's state, so the mascot is told to draw again.
         if (_dark != HighContrastTheme.IsDark) { _dark = HighContrastTheme.IsDark; _zingle.Invalidate(); }
         _zingle.Apply(m.Status?.Zingle);
+        AutoOpen(m);
+    }
+
+    /// <summary>Opens the widget on its own, once for each reason the member is needed: to connect, to answer the notice, to start the day.</summary>
+    private void AutoOpen(TrayModel m)
+    {
+        AutoOpenReason why = m.Stage switch
+        {
+            Stage.Connect => AutoOpenReason.Connect,
+            Stage.Consent => AutoOpenReason.Consent,
+            Stage.App when m.Timer.State == WorkState.NotStarted && m.WorkHoursOn && m.Settings.DayRemind
+                && m.Consent == ConsentState.Given => AutoOpenReason.StartDay,
+            _ => AutoOpenReason.None,
+        };
+        string key = why == AutoOpenReason.StartDay ? why + DateTime.Today.ToString("yyyy-MM-dd") : why.ToString();
+        if (why == AutoOpenReason.None || !_autoOpened.Add(key)) return;
+        // After this draw, so showing the window does not draw again inside it.
+        Dispatcher.BeginInvoke(() => ShowNear());
     }
 
     /// <summary>Shows the one page the stage, tab and push call for, and draws it.</summary>
@@ -160,25 +185,59 @@ public partial class WidgetWindow : Window
     private void RenderSheet(TrayModel m, bool app)
     {
         Sheet sheet = app ? m.Sheet : Sheet.None;
-        bool feedback = sheet == Sheet.Feedback, leave = sheet == Sheet.Leave;
-        SheetHost.Visibility = Show(feedback || leave);
-        Feedback.Visibility = Show(feedback);
-        Leave.Visibility = Show(leave);
-        SheetTitle.Text = feedback ? "Send feedback" : "Ask for leave";
+        SheetHost.Visibility = Show(sheet != Sheet.None);
+        Feedback.Visibility = Show(sheet == Sheet.Feedback);
+        Leave.Visibility = Show(sheet == Sheet.Leave);
+        Reason.Visibility = Show(sheet is Sheet.Break or Sheet.Out);
+        Ask.Visibility = Show(sheet is Sheet.Ask or Sheet.Cant);
+        Note.Visibility = Show(sheet == Sheet.Note);
+        NewTask.Visibility = Show(sheet == Sheet.NewTask);
+        Photo.Visibility = Show(sheet == Sheet.Photo);
+        Issue.Visibility = Show(sheet == Sheet.Issue);
+        SheetTitle.Text = sheet switch
+        {
+            Sheet.Break => "Take a break",
+            Sheet.Out => "End your day",
+            Sheet.Ask => "Ask " + m.OwnerFirst,
+            Sheet.Cant => "Can’t do it",
+            Sheet.Note => "Add a note",
+            Sheet.NewTask => m.Form.EditId is null ? "New to-do" : "Edit to-do",
+            Sheet.Photo => "Your picture",
+            Sheet.Feedback => "Send feedback",
+            Sheet.Issue => "Report an issue",
+            Sheet.Leave => "Ask for leave",
+            _ => "",
+        };
         // A sheet opens blank, each time it opens.
         if (sheet != _sheet)
         {
-            if (feedback) Feedback.Reset();
-            if (leave) Leave.Reset();
             _sheet = sheet;
+            switch (sheet)
+            {
+                case Sheet.Feedback: Feedback.Reset(); break;
+                case Sheet.Leave: Leave.Reset(); break;
+                case Sheet.Break or Sheet.Out: Reason.Reset(); break;
+                case Sheet.Ask or Sheet.Cant: Ask.Reset(); break;
+                case Sheet.Note: Note.Reset(); break;
+                case Sheet.NewTask: NewTask.Reset(); break;
+                case Sheet.Issue: Issue.Reset(); break;
+            }
         }
-        if (leave) Leave.Render();
+        switch (sheet)
+        {
+            case Sheet.Leave: Leave.Render(); break;
+            case Sheet.Break or Sheet.Out: Reason.Render(); break;
+            case Sheet.Ask or Sheet.Cant: Ask.Render(); break;
+            case Sheet.Note: Note.Render(); break;
+            case Sheet.NewTask: NewTask.Render(); break;
+            case Sheet.Photo: Photo.Render(); break;
+        }
     }
 
     private void RenderSnack(TrayModel m)
     {
         SnackBar.Visibility = Show(m.Snack is not null);
-        if (m.Snack is not { } snack) return;
+        if (m.Snack is not { } snack) { TasksPage.SetSnackLift(0); return; }
         SnackText.Text = snack.Text;
         SnackActions.Children.Clear();
         foreach (var (text, act) in snack.Actions)
@@ -188,7 +247,6 @@ public partial class WidgetWindow : Window
             button.SetResourceReference(ForegroundProperty, "Z.OnInv");
             SnackActions.Children.Add(button);
         }
-        TasksPage.SetSnackLift(SnackBar.ActualHeight);
     }
 
     private static Visibility Show(bool on) => on ? Visibility.Visible : Visibility.Collapsed;

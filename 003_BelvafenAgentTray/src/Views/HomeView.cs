@@ -3,6 +3,7 @@ namespace Belvafen.Agent.Tray.Views;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Belvafen.Agent.Tray.Widget;
 
 /// <summary>
 /// Home: the one screen people land on (D90). An update banner on top, then notes, leave, what needs
@@ -17,6 +18,8 @@ public partial class HomeView : UserControl
     public TrayModel? Model { get; set; }
 
     private readonly UpdateCard Update = new UpdateCard { Margin = new Thickness(0, 0, 0, 12) };
+    /// <summary>What the day buttons were last built for.</summary>
+    private string _dayShown = "";
 
     public HomeView()
     {
@@ -74,6 +77,7 @@ public partial class HomeView : UserControl
         NoNeeds.Visibility = needs.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
         TodayCard.Visibility = m.WorkHoursOn ? Visibility.Visible : Visibility.Collapsed;
+        RenderDay(m);
         // The timeline is rebuilt even while the card is hidden, so it is current the moment
         // logging turns on.
         RenderTimeline(Timeline, m.Timeline);
@@ -81,6 +85,41 @@ public partial class HomeView : UserControl
         NoTimeline.Visibility = m.Timeline.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // The reminder appears only when both logging and chat are off.
         ProtectedCard.Visibility = !m.WorkHoursOn && !m.ChatOn ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// The day's state and its buttons: Start day, Take a break or End break, and End day in the
+    /// work menu.
+    /// </summary>
+    private void RenderDay(TrayModel m)
+    {
+        WorkTimerState t = m.Timer;
+        DayLine.Text = t.State switch
+        {
+            WorkState.Working => "Working · " + DayLog.HoursMinutes(m.Running),
+            WorkState.OnBreak => $"On a break · {t.BreakReason ?? "Break"} · {DayLog.HoursMinutes(m.Running)}",
+            WorkState.Ended => "Day ended · " + DayLog.HoursMinutes(m.Worked) + " worked",
+            WorkState.Moved => "Your day moved to " + t.MovedTo,
+            _ => "Not started yet",
+        };
+        // Rebuilt only when what they offer changes, not on every tick, so no click is lost to a
+        // redraw.
+        string shown = t.State + ":" + m.WorkMenuOpen;
+        if (shown == _dayShown) return;
+        _dayShown = shown;
+        DayButtons.Children.Clear();
+        WorkMenu.Children.Clear();
+        if (t.CanStart)
+            DayButtons.Children.Add(Tv.Btn(t.State switch { WorkState.Ended => "Start again", WorkState.Moved => "Start day here", _ => "Start day" }, true, m.StartDay));
+        else
+        {
+            var main = t.State == WorkState.OnBreak ? Tv.Btn("End break", true, m.EndBreak) : Tv.Btn("Take a break", true, m.AskBreak);
+            main.Margin = new Thickness(0, 0, 8, 0);
+            DayButtons.Children.Add(main);
+            DayButtons.Children.Add(Tv.Icon(Tv.IcoMore, () => m.SetWorkMenu(!m.WorkMenuOpen), "More", m.WorkMenuOpen ? "Z.Fill" : "Transparent", 18, "Z.Ink2", 3));
+            WorkMenu.Children.Add(Ui.Button("End day", "Z.MenuRow", m.AskOut));
+        }
+        WorkMenu.Visibility = m.WorkMenuOpen && !t.CanStart ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void OnAskLeave(object sender, RoutedEventArgs e) => Model?.OpenLeave();

@@ -11,7 +11,8 @@ public partial class TasksView : UserControl
 
     public TasksView() => InitializeComponent();
     public TrayModel? Model { get; set; }
-    public void SetSnackLift(double snackHeight) { }
+    /// <summary>Room under the last card for the snack bar, so it never hides a card.</summary>
+    public void SetSnackLift(double snackHeight) => Rows.Margin = new Thickness(0, 0, 0, snackHeight);
 
     public void Render()
     {
