@@ -69,19 +69,19 @@ public static class ChatFiles
     public static ChatFile? FromJson(JsonElement e)
     {
         if (e.ValueKind != JsonValueKind.Object || Id(e, "id") is not { Length: > 0 } id) return null;
-        var name = Str(e, "name") ?? "";
+        var name = ChatJson.Text(e, "name") ?? "";
         string? senderName = null, senderFirst = null;
         if (e.TryGetProperty("sender", out var s))
         {
-            if (s.ValueKind == JsonValueKind.Object) { senderName = Str(s, "name"); senderFirst = Str(s, "first_name"); }
+            if (s.ValueKind == JsonValueKind.Object) { senderName = ChatJson.Text(s, "name"); senderFirst = ChatJson.Text(s, "first_name"); }
             else if (s.ValueKind == JsonValueKind.String) senderName = s.GetString();
         }
         return new ChatFile(
-            id, name, Long(e, "size") ?? 0, Str(e, "mime"), Str(e, "kind") ?? KindOf(name), Str(e, "caption"),
-            Bool(e, "risky") ?? false, Time(e, "expires_at"), Bool(e, "expired") ?? false, Str(e, "url"),
-            Str(e, "batch_id"), (int?)Long(e, "width"), (int?)Long(e, "height"), Double(e, "duration_s"),
-            Str(e, "thumb_url"), senderName, senderFirst, Bool(e, "mine"), Bool(e, "available"), Str(e, "state"),
-            Time(e, "created_at"), Str(e, "sha256"));
+            id, name, ChatJson.Long(e, "size") ?? 0, ChatJson.Text(e, "mime"), ChatJson.Text(e, "kind") ?? KindOf(name), ChatJson.Text(e, "caption"),
+            ChatJson.Bool(e, "risky") ?? false, ChatJson.Time(e, "expires_at"), ChatJson.Bool(e, "expired") ?? false, ChatJson.Text(e, "url"),
+            ChatJson.Text(e, "batch_id"), (int?)ChatJson.Long(e, "width"), (int?)ChatJson.Long(e, "height"), Double(e, "duration_s"),
+            ChatJson.Text(e, "thumb_url"), senderName, senderFirst, ChatJson.Bool(e, "mine"), ChatJson.Bool(e, "available"), ChatJson.Text(e, "state"),
+            ChatJson.Time(e, "created_at"), ChatJson.Text(e, "sha256"));
     }
 
     /// <summary>A file object from a whole reply body; null when it is not one.</summary>
@@ -93,17 +93,17 @@ public static class ChatFiles
         if (e.ValueKind == JsonValueKind.Object && e.TryGetProperty("files", out var inner)) e = inner;
         if (e.ValueKind != JsonValueKind.Object) return null;
         return new ChatFilesInfo(
-            Bool(e, "allowed") ?? false,
-            Long(e, "max_bytes") is { } max and > 0 ? max : 1073741824L,
-            (int)Math.Clamp(Long(e, "keep_days") ?? 30, 0, 3650));
+            ChatJson.Bool(e, "allowed") ?? false,
+            ChatJson.Long(e, "max_bytes") is { } max and > 0 ? max : 1073741824L,
+            (int)Math.Clamp(ChatJson.Long(e, "keep_days") ?? 30, 0, 3650));
     });
 
     /// <summary>The serve ticket; null unless its URLs pass <see cref="RelayUri"/> and it has not already run out at <paramref name="now"/>.</summary>
     public static ServeTicket? ServeTicketFromJson(string json, DateTimeOffset now) => Parse(json, e =>
         e.ValueKind == JsonValueKind.Object
-        && Str(e, "ticket") is { Length: > 0 } ticket
-        && RelayUri(Str(e, "wait_url")) is { } wait
-        && RelayUri(Str(e, "push_base")) is { } push
+        && ChatJson.Text(e, "ticket") is { Length: > 0 } ticket
+        && RelayUri(ChatJson.Text(e, "wait_url")) is { } wait
+        && RelayUri(ChatJson.Text(e, "push_base")) is { } push
         && Expiry(e, now) is { } expires
             ? new ServeTicket(ticket, wait, push, expires)
             : null);
@@ -111,9 +111,9 @@ public static class ChatFiles
     /// <summary>One file's download ticket. The inline URL falls back to the file URL; the status URL may be missing.</summary>
     public static FileTicket? TicketFromJson(string json, DateTimeOffset now) => Parse(json, e =>
         e.ValueKind == JsonValueKind.Object
-        && RelayUri(Str(e, "url")) is { } url
+        && RelayUri(ChatJson.Text(e, "url")) is { } url
         && Expiry(e, now) is { } expires
-            ? new FileTicket(url, RelayUri(Str(e, "inline_url")) ?? url, RelayUri(Str(e, "status_url"))!, expires, Str(e, "sha256"))
+            ? new FileTicket(url, RelayUri(ChatJson.Text(e, "inline_url")) ?? url, RelayUri(ChatJson.Text(e, "status_url"))!, expires, ChatJson.Text(e, "sha256"))
             : null);
 
     /// <summary>The files the backend lists as shared from this PC: a bare array or one in
@@ -127,8 +127,8 @@ public static class ChatFiles
         return root.EnumerateArray()
             .Where(e => e.ValueKind == JsonValueKind.Object && IsValidId(Id(e, "id")))
             .Select(e => new SharedFile(
-                Id(e, "id")!.ToLowerInvariant(), Str(e, "name") ?? "", Long(e, "size") ?? 0, Str(e, "chat_key") ?? "",
-                Time(e, "created_at") ?? default, Str(e, "state") ?? "ok", Str(e, "chat_name")))
+                Id(e, "id")!.ToLowerInvariant(), ChatJson.Text(e, "name") ?? "", ChatJson.Long(e, "size") ?? 0, ChatJson.Text(e, "chat_key") ?? "",
+                ChatJson.Time(e, "created_at") ?? default, ChatJson.Text(e, "state") ?? "ok", ChatJson.Text(e, "chat_name")))
             .ToList();
     });
 
@@ -137,7 +137,7 @@ public static class ChatFiles
         e.ValueKind == JsonValueKind.Object
         && Id(e, "job") is { Length: > 0 } job
         && Id(e, "file_id") is { } file && IsValidId(file)
-            ? new RelayJob(job, file.ToLowerInvariant(), Math.Max(0, Long(e, "offset") ?? 0))
+            ? new RelayJob(job, file.ToLowerInvariant(), Math.Max(0, ChatJson.Long(e, "offset") ?? 0))
             : null);
 
     /// <summary>A relay URL fit to be called: absolute, and https unless the host is loopback
@@ -313,38 +313,16 @@ public static class ChatFiles
     // An expiry as sent (expires_at), or as seconds from now (expires_in); null when there is none or it has passed.
     private static DateTimeOffset? Expiry(JsonElement e, DateTimeOffset now)
     {
-        var at = Time(e, "expires_at") ?? (Long(e, "expires_in") is { } s ? now.AddSeconds(s) : null);
+        var at = ChatJson.Time(e, "expires_at") ?? (ChatJson.Long(e, "expires_in") is { } s ? now.AddSeconds(s) : null);
         return at > now ? at : null;
     }
 
     private static string Ext(string? name) => Path.GetExtension((name ?? "").Trim().TrimEnd('.', ' '));
 
-    private static string? Str(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-
     // An id sent as a string or as a number.
     private static string? Id(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetRawText() : Str(e, name);
-
-    private static long? Long(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) ? v.ValueKind switch
-        {
-            JsonValueKind.Number when v.TryGetInt64(out var x) => x,
-            JsonValueKind.String when long.TryParse(v.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var x) => x,
-            _ => null,
-        } : null;
+        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetRawText() : ChatJson.Text(e, name);
 
     private static double? Double(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out var d) ? d : null;
-
-    private static bool? Bool(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) ? v.ValueKind switch
-        {
-            JsonValueKind.True => true,
-            JsonValueKind.False => false,
-            _ => null,
-        } : null;
-
-    private static DateTimeOffset? Time(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String && v.TryGetDateTimeOffset(out var d) ? d : null;
 }

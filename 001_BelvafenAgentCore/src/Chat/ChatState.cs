@@ -331,10 +331,10 @@ public static class ChatJson
         return new TeamMember(id, Text(e, "name") ?? Text(e, "full_name") ?? "", Text(e, "role"), status);
     }
 
-    private static string? Text(JsonElement e, string name) =>
+    internal static string? Text(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
-    private static long? Long(JsonElement e, string name) =>
+    internal static long? Long(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) ? LongOf(v) : null;
 
     /// <summary>
@@ -357,7 +357,7 @@ public static class ChatJson
     /// <summary>
     /// Only JSON true and false count. Strings like "true" and numbers read as absent.
     /// </summary>
-    private static bool? Bool(JsonElement e, string name) =>
+    internal static bool? Bool(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) ? v.ValueKind switch
         {
             JsonValueKind.True => true,
@@ -368,7 +368,7 @@ public static class ChatJson
     /// <summary>
     /// Only string timestamps are read. Numeric epoch values and unparseable strings give null.
     /// </summary>
-    private static DateTimeOffset? Time(JsonElement e, string name) =>
+    internal static DateTimeOffset? Time(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
         && v.TryGetDateTimeOffset(out var d) ? d : null;
 }
