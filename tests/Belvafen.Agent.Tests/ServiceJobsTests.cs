@@ -85,6 +85,7 @@ public class ServiceJobsTests
         await using var run = await AgentRun.StartAsync();
         await run.EnrollAsync(Alex, "ZM-4K7M-2QXP");
         await run.WaitForAsync(s => s.State == AgentState.Connected);
+        Directory.CreateDirectory(run.WidgetFolder);
         File.WriteAllText(Path.Combine(run.WidgetFolder, "work-timing.json"),
             $$"""{"date":"{{DateTime.Now:yyyy-MM-dd}}","state":"Working","workedSeconds":120,"breakSeconds":0}""");
 
