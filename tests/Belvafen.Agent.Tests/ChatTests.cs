@@ -7,10 +7,7 @@ using Belvafen.Agent.Core.Messages;
 
 namespace Belvafen.Agent.Tests;
 
-/// <summary>Team chat, leave and chat files as the service runs them: the tray's outbox in, the pipe and the stand-in out.
-/// They run alone, so their services don't slow the other runs.</summary>
-[Collection(nameof(ChatTests))]
-[CollectionDefinition(nameof(ChatTests), DisableParallelization = true)]
+/// <summary>Team chat, leave and chat files as the service runs them: the tray's outbox in, the pipe and the stand-in out.</summary>
 public class ChatTests
 {
     private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3, 4];
