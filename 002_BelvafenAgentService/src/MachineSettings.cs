@@ -101,9 +101,8 @@ internal static class MachineSettings
 
     /// <summary>
     /// Registry64 pins the 64-bit view, so the same key is read whether the process runs as 32- or
-    /// 64-bit.
+    /// 64-bit. Off Windows there is no registry, so the key reads as absent.
     /// </summary>
-    /// Off Windows there is no registry, so the key reads as absent.
     private static RegistryKey? OpenKey(bool writable) => OperatingSystem.IsWindows()
         ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
             .OpenSubKey(AgentInfo.RegistryKeyPath, writable)

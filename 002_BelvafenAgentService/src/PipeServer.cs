@@ -37,32 +37,48 @@ internal sealed partial class PipeServer(
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var pipe = Create();
+        NamedPipeServerStream? pipe = null;
         while (!stoppingToken.IsCancellationRequested)
         {
             try
             {
+                pipe ??= Create();
                 await pipe.WaitForConnectionAsync(stoppingToken);
+                // The next instance listens before this one is answered and closed, so the pipe
+                // never goes away between two clients. Each client is answered on its own.
+                NamedPipeServerStream? next = null;
+                try
+                {
+                    next = Create();
+                }
+                finally
+                {
+                    _ = ServeAsync(pipe, stoppingToken);
+                    pipe = next;
+                }
             }
             catch (OperationCanceledException)
             {
                 break;
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
+                // Another program holding the name, or a broken instance: try again shortly rather
+                // than stop the service.
                 LogPipeFailed(ex.Message);
-                await pipe.DisposeAsync();
-                pipe = Create();
-                continue;
+                if (pipe is not null) await pipe.DisposeAsync();
+                pipe = null;
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
-
-            // The next instance listens before this one is answered and closed, so the pipe never
-            // goes away between two clients. Each client is answered on its own.
-            var next = Create();
-            _ = ServeAsync(pipe, stoppingToken);
-            pipe = next;
         }
-        await pipe.DisposeAsync();
+        if (pipe is not null) await pipe.DisposeAsync();
     }
 
     /// <summary>On Windows only the signed-in (interactive) users, the system and administrators may connect.</summary>
@@ -91,7 +107,7 @@ internal sealed partial class PipeServer(
                 var request = await ReadRequestAsync(reader, ct);
                 await writer.WriteLineAsync(Answer(request).AsMemory(), ct);
             }
-            catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 LogPipeFailed(ex.Message);
             }

@@ -25,7 +25,6 @@ public sealed record ChatPrefsRequest(
 // Find-or-create the 1:1 chat with another member by id.
 public sealed record DirectChatRequest(long MemberId);
 
-
 /// <summary>
 /// Error and Line are both optional and default to null, so a result may carry neither.
 /// </summary>

@@ -22,7 +22,7 @@ public sealed class IdentityStore(string dataDirectory)
     public void Delete() => _file.Delete();
 }
 
-/// <summary>The mark a removed PC keeps (removed.json) until it is enrolled again.</summary>
+/// <summary>The mark a removed PC keeps (removed.json); it is read only while there is no identity.</summary>
 public sealed class RemovalMarker(string dataDirectory)
 {
     private readonly JsonFile<RemovalRecord> _file = new(Path.Combine(dataDirectory, "removed.json"), IdentityJsonContext.Default.RemovalRecord);

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Extensions.Options;
 using Belvafen.Agent.Core;
 using Belvafen.Agent.Core.Events;
@@ -49,7 +50,9 @@ public static class FeatureModuleRegistration
         services.AddSingleton<BrowserDomainSampler>();
         // One throttle across policy changes, so a rebuilt module does not announce a site again.
         services.AddSingleton(_ => new BlockedSiteThrottle());
-        services.AddSingleton<Func<AgentPolicy?, IFeatureModule>>(sp => policy => BuildWeb(sp, policy));
+        services.AddSingleton(sp => new FeatureModuleBuilder(
+            policy => JsonSerializer.Serialize(policy.Web) + sp.GetRequiredService<WebBlockSetStore>().Current?.Version,
+            policy => BuildWeb(sp, policy)));
 
         // Remote software.
         services.AddSingleton<IInstalledSoftwareSource>(sp => OperatingSystem.IsWindows()
@@ -66,13 +69,15 @@ public static class FeatureModuleRegistration
                 sp.GetRequiredService<IProcessTerminator>(),
                 sp.GetRequiredService<ILogger<ProcessKillRemoteSoftwareBlocker>>()),
             loggers: sp.GetRequiredService<ILoggerFactory>()));
-        services.AddSingleton<Func<AgentPolicy?, IFeatureModule>>(sp => policy => BuildRemoteSoftware(sp, policy));
+        services.AddSingleton(sp => new FeatureModuleBuilder(
+            policy => JsonSerializer.Serialize(policy.RemoteSoftware), policy => BuildRemoteSoftware(sp, policy)));
 
         // Data transfer.
         services.AddSingleton<IDriveEnumerator, DriveInfoEnumerator>();
         services.AddSingleton<IFolderWatcherFactory, FileSystemFolderWatcherFactory>();
         services.AddSingleton<ITransferLimitResponder, UsbLockdownResponder>();
-        services.AddSingleton<Func<AgentPolicy?, IFeatureModule>>(sp => policy => BuildDataTransfer(sp, policy));
+        services.AddSingleton(sp => new FeatureModuleBuilder(
+            policy => JsonSerializer.Serialize(policy.DataTransfer), policy => BuildDataTransfer(sp, policy)));
 
         services.AddSingleton<FeatureModuleHost>();
         services.AddSingleton<IFeaturePolicyApply>(sp => sp.GetRequiredService<FeatureModuleHost>());
@@ -100,9 +105,9 @@ public static class FeatureModuleRegistration
                 ? Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts")
                 : Path.Combine(DataDirectory(sp), "hosts");
 
-    private static WebFeatureModule BuildWeb(IServiceProvider sp, AgentPolicy? policy)
+    private static WebFeatureModule BuildWeb(IServiceProvider sp, AgentPolicy policy)
     {
-        var options = WebPolicyMap.FromPolicy(sp.GetRequiredService<IOptions<WebFeatureOptions>>().Value, policy?.Web);
+        var options = WebPolicyMap.FromPolicy(sp.GetRequiredService<IOptions<WebFeatureOptions>>().Value, policy.Web);
         var blocklist = Blocklist.From(sp.GetRequiredService<WebBlockSetStore>().Current, options);
         return new WebFeatureModule(
             sp.GetRequiredService<WebProtection>(),
@@ -123,10 +128,10 @@ public static class FeatureModuleRegistration
             sp.GetRequiredService<MetricsStore>());
     }
 
-    private static RemoteSoftwareModule BuildRemoteSoftware(IServiceProvider sp, AgentPolicy? policy)
+    private static RemoteSoftwareModule BuildRemoteSoftware(IServiceProvider sp, AgentPolicy policy)
     {
         var options = RemoteSoftwarePolicyMap.FromPolicy(
-            sp.GetRequiredService<IOptions<RemoteSoftwareOptions>>().Value, policy?.RemoteSoftware);
+            sp.GetRequiredService<IOptions<RemoteSoftwareOptions>>().Value, policy.RemoteSoftware);
         var metrics = sp.GetRequiredService<MetricsStore>();
         var events = sp.GetRequiredService<EventQueue>();
         return new RemoteSoftwareModule(
@@ -141,10 +146,10 @@ public static class FeatureModuleRegistration
             sp.GetRequiredService<ILogger<RemoteSoftwareModule>>());
     }
 
-    private static DataTransferModule BuildDataTransfer(IServiceProvider sp, AgentPolicy? policy)
+    private static DataTransferModule BuildDataTransfer(IServiceProvider sp, AgentPolicy policy)
     {
         var options = DataTransferPolicyMap.FromPolicy(
-            sp.GetRequiredService<IOptions<DataTransferOptions>>().Value, policy?.DataTransfer);
+            sp.GetRequiredService<IOptions<DataTransferOptions>>().Value, policy.DataTransfer);
         // On Windows the add-in drops its reports under the data directory; here a try writes them
         // into the stub folder.
         var reports = OperatingSystem.IsWindows()
@@ -163,16 +168,23 @@ public static class FeatureModuleRegistration
 }
 
 /// <summary>
-/// Starts and stops the feature modules with the host, and rebuilds them from each policy the
-/// sync applies: a module takes its options and blocklist when it is built.
+/// One feature module: its part of the policy (as text, to tell a change) and how to build it from
+/// the policy.
+/// </summary>
+internal sealed record FeatureModuleBuilder(Func<AgentPolicy, string> Part, Func<AgentPolicy, IFeatureModule> Build);
+
+/// <summary>
+/// Starts and stops the feature modules with the host, and hands each its part of the policy the
+/// sync applies: a module takes its options and blocklist when it is built, so a module whose part
+/// changed is rebuilt, and the others keep running.
 /// </summary>
 internal sealed class FeatureModuleHost(
-    IEnumerable<Func<AgentPolicy?, IFeatureModule>> builders,
+    IEnumerable<FeatureModuleBuilder> builders,
     PolicyStore store,
     ILogger<FeatureModuleHost> logger) : IHostedService, IFeaturePolicyApply
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private List<IFeatureModule> _running = [];
+    private readonly Dictionary<FeatureModuleBuilder, (string Part, IFeatureModule Module)> _running = [];
     private AgentPolicy? _policy;
     private bool _started;
 
@@ -183,7 +195,7 @@ internal sealed class FeatureModuleHost(
         {
             _started = true;
             // With a cached policy the worker's ApplyCached starts the modules right after; without
-            // one they run on the local settings until the first sync.
+            // one they start on the released policy, monitoring nothing until the first sync.
             if (_policy is null && store.Load() is null)
                 await StartModulesAsync();
         }
@@ -199,7 +211,9 @@ internal sealed class FeatureModuleHost(
         try
         {
             _started = false;
-            await StopModulesAsync(ct);
+            foreach (var (_, module) in _running.Values)
+                await StopModuleAsync(module, ct);
+            _running.Clear();
         }
         finally
         {
@@ -213,9 +227,7 @@ internal sealed class FeatureModuleHost(
         try
         {
             _policy = policy;
-            if (!_started) return;
-            await StopModulesAsync(ct);
-            await StartModulesAsync();
+            if (_started) await StartModulesAsync();
         }
         finally
         {
@@ -223,16 +235,25 @@ internal sealed class FeatureModuleHost(
         }
     }
 
+    /// <summary>Builds and starts each module that isn't running on its current part of the policy.</summary>
     private async Task StartModulesAsync()
     {
-        foreach (var build in builders)
+        var policy = _policy ?? AgentPolicy.Released;
+        foreach (var builder in builders)
         {
             try
             {
-                var module = build(_policy);
+                var part = builder.Part(policy);
+                if (_running.TryGetValue(builder, out var running))
+                {
+                    if (running.Part == part) continue;
+                    _running.Remove(builder);
+                    await StopModuleAsync(running.Module, CancellationToken.None);
+                }
+                var module = builder.Build(policy);
                 // The modules stop through StopAsync, not through a caller's token.
                 await module.StartAsync(CancellationToken.None);
-                _running.Add(module);
+                _running[builder] = (part, module);
             }
             catch (Exception e)
             {
@@ -241,20 +262,15 @@ internal sealed class FeatureModuleHost(
         }
     }
 
-    private async Task StopModulesAsync(CancellationToken ct)
+    private async Task StopModuleAsync(IFeatureModule module, CancellationToken ct)
     {
-        var running = _running;
-        _running = [];
-        foreach (var module in running)
+        try
         {
-            try
-            {
-                await module.StopAsync(ct);
-            }
-            catch (Exception e)
-            {
-                logger.LogError(e, "Stopping the {Module} feature failed", module.Name);
-            }
+            await module.StopAsync(ct);
+        }
+        catch (Exception e)
+        {
+            logger.LogError(e, "Stopping the {Module} feature failed", module.Name);
         }
     }
 }

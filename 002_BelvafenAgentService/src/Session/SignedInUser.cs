@@ -55,12 +55,18 @@ internal static partial class SignedInUser
     public static bool Start(WindowsIdentity user, string exe)
     {
         var startup = new StartupInfo { Size = Marshal.SizeOf<StartupInfo>(), Desktop = @"winsta0\default" };
-        if (!CreateProcessAsUserW(user.Token, exe, null, 0, 0, false, 0, 0, Path.GetDirectoryName(exe), ref startup, out var info))
-            return false;
+        // The user's own environment (their TEMP, APPDATA and profile), not the service's.
+        if (!CreateEnvironmentBlock(out var environment, user.Token, false)) return false;
+        var created = CreateProcessAsUserW(user.Token, exe, null, 0, 0, false, CreateUnicodeEnvironment, environment,
+            Path.GetDirectoryName(exe), ref startup, out var info);
+        DestroyEnvironmentBlock(environment);
+        if (!created) return false;
         CloseHandle(info.Process);
         CloseHandle(info.Thread);
         return true;
     }
+
+    private const uint CreateUnicodeEnvironment = 0x400;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct StartupInfo
@@ -94,6 +100,14 @@ internal static partial class SignedInUser
         nint threadAttributes, bool inheritHandles, uint flags, nint environment, string? directory,
         ref StartupInfo startup, out ProcessInformation info);
 
+    [LibraryImport("userenv.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool CreateEnvironmentBlock(out nint environment, nint token, [MarshalAs(UnmanagedType.Bool)] bool inherit);
+
+    [LibraryImport("userenv.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool DestroyEnvironmentBlock(nint environment);
+
     [LibraryImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool CloseHandle(nint handle);
@@ -108,7 +122,7 @@ internal sealed class SignedInUserWidgetFolder : IWidgetFolder
     private readonly LocalWidgetFolder _own = new();
 
     public T Use<T>(Func<string, T> op, T whenNobody = default!) => SignedInUser.ServiceIsSystem
-        ? SignedInUser.Run(user => SignedInUser.LocalAppData(user) is { } appData
+        ? SignedInUser.Run(user => OperatingSystem.IsWindows() && SignedInUser.LocalAppData(user) is { } appData
             ? op(Path.Combine(appData, LocalWidgetFolder.WidgetFolderName))
             : whenNobody, whenNobody)
         : _own.Use(op, whenNobody);
@@ -126,5 +140,5 @@ internal sealed class SignedInUserFiles : IUserFiles
         SignedInUser.ServiceIsSystem ? SignedInUser.Run(_ => op(), whenNobody) : _own.AsUser(op, whenNobody);
 
     public string? CurrentUser() =>
-        SignedInUser.ServiceIsSystem ? SignedInUser.Run(user => user.User?.Value, null) : _own.CurrentUser();
+        SignedInUser.ServiceIsSystem ? SignedInUser.Run(user => OperatingSystem.IsWindows() ? user.User?.Value : null, null) : _own.CurrentUser();
 }

@@ -71,7 +71,7 @@ internal sealed partial class AgentUpdater(
             state.SetUpdateStage(UpdateStages.Ready);
             LogInstalled(offer.Version);
         }
-        catch (Exception ex) when (ex is UpdateException or IOException or UnauthorizedAccessException or Win32Exception)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             TryDelete(RelaunchMark);
             state.SetUpdateStage(UpdateStages.Failed, ex is UpdateException ? ex.Message : "The update couldn't be installed. Please try again later.");
@@ -125,9 +125,18 @@ internal sealed partial class PostUpdateRelauncher(AgentUpdater updater, ILogger
         if (!File.Exists(updater.RelaunchMark)) return Task.CompletedTask;
         AgentUpdater.TryDelete(updater.RelaunchMark);
         var tray = Path.Combine(AppContext.BaseDirectory, "Belvafen.Agent.Tray.exe");
-        var started = File.Exists(tray) && (SignedInUser.ServiceIsSystem
-            ? SignedInUser.Run(user => SignedInUser.Start(user, tray), false)
-            : Process.Start(new ProcessStartInfo(tray) { UseShellExecute = false }) is not null);
+        var started = false;
+        try
+        {
+            if (File.Exists(tray) && SignedInUser.ServiceIsSystem)
+                started = SignedInUser.Run(user => OperatingSystem.IsWindows() && SignedInUser.Start(user, tray), false);
+            else if (File.Exists(tray))
+                using (Process.Start(new ProcessStartInfo(tray) { UseShellExecute = false }))
+                    started = true;
+        }
+        catch (Win32Exception)
+        {
+        }
         LogRelaunched(started);
         return Task.CompletedTask;
     }

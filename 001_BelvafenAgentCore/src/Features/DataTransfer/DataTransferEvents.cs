@@ -63,19 +63,8 @@ public static class DataTransferEvents
         return AgentEvent.Create(DataTransferEventTypes.UsbLockedDown, EventSeverity.Critical, payload, at);
     }
 
-    /// <summary>A size for people, in 1024 steps: 512 gives "512 B", 52428800 gives "50 MB", 1610612736 gives "1.5 GB".</summary>
-    public static string HumanSize(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = Math.Max(0, bytes);
-        var unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-        return value.ToString(unit == 0 ? "0" : "0.#", CultureInfo.InvariantCulture) + " " + units[unit];
-    }
+    /// <summary>A size for people, as chat files show it: 512 gives "512 B", 52428800 gives "50 MB".</summary>
+    public static string HumanSize(long bytes) => Chat.ChatFiles.FormatSize(bytes);
 
     private static AgentEvent Copy(string type, string kind, TransferTarget target, int files, long totalBytes,
         IReadOnlyList<string> names, long warnBytes, DateTimeOffset? at)
