@@ -14,7 +14,6 @@ public sealed class ForegroundReporter : IDisposable
 {
     private static readonly TimeSpan Every = TimeSpan.FromSeconds(5);
     private const int SamplesPerReport = 12;
-    private static readonly string[] Browsers = ["chrome", "msedge", "firefox", "brave", "opera", "vivaldi"];
 
     private readonly Dictionary<(string App, string? Domain), int> _counts = new();
     private readonly Lock _lock = new();
@@ -63,7 +62,7 @@ public sealed class ForegroundReporter : IDisposable
         if (window == 0 || GetWindowThreadProcessId(window, out uint pid) == 0) return null;
         using var process = Process.GetProcessById((int)pid);
         string app = process.ProcessName;
-        return (app, Browsers.Contains(app, StringComparer.OrdinalIgnoreCase) ? Site(window) : null);
+        return (app, BrowserApps.IsBrowser(app) ? Site(window) : null);
     }
 
     /// <summary>The host in the browser's address bar, without "www."; null when it can't be read.</summary>

@@ -22,7 +22,7 @@ public sealed class TrayIcon : IDisposable
     public TrayIcon()
     {
         _watcher = new NotificationWatcher(_store, TimeSpan.FromSeconds(5));
-        _model = new TrayModel(_store, _watcher, StartUpdateAsync, c => AgentPipeClient.SetPictureAsync(c, TimeSpan.FromSeconds(5))!);
+        _model = new TrayModel(_store, _watcher, StartUpdateAsync);
         _window = new WidgetWindow(_model);
         _icon = new WForms.NotifyIcon { Icon = DrawIcon(), Text = "Belvafen", ContextMenuStrip = Menu() };
         _icon.MouseClick += (_, e) => { if (e.Button == WForms.MouseButtons.Left) ShowStatus(); };

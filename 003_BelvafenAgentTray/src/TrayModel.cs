@@ -9,7 +9,6 @@ using Belvafen.Agent.Tray.Widget;
 
 namespace Belvafen.Agent.Tray;
 
-
 public sealed partial class TrayModel : IDisposable
 {
     readonly WorkTimerStore _timerStore = new();

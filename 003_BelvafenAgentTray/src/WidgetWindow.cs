@@ -1,6 +1,8 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Belvafen.Agent.Core.Work;
@@ -41,8 +43,8 @@ public partial class WidgetWindow : Window
         SnackBar.SizeChanged += (_, _) => TasksPage.SetSnackLift(SnackBar.Visibility == Visibility.Visible ? SnackBar.ActualHeight + SnackBar.Margin.Bottom : 0);
 
         model.Changed += Render;
-        // The clock moves the page on screen; the rest follows the model's changes.
-        model.Ticked += () => { if (IsVisible) RenderPage(model); };
+        // The clock moves only what shows live time; the rest follows the model's changes.
+        model.Ticked += () => { if (IsVisible) RenderClock(model); };
         model.OpenRequested += ShowNear;
         model.FocusRequested += what =>
         {
@@ -64,8 +66,32 @@ public partial class WidgetWindow : Window
         PreviewKeyDown += OnKey;
         // Closing only hides: the widget lives as long as the tray icon.
         Closing += (_, e) => { e.Cancel = true; TuckAway(); };
+        MePage.ShortcutOn = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Belvafen.lnk"));
+        // Ctrl+Alt+Z opens the widget, as the welcome tip says; held by another app, it stays off.
+        nint handle = new WindowInteropHelper(this).EnsureHandle();
+        if (RegisterHotKey(handle, HotKeyId, ModControl | ModAlt, 'Z'))
+        {
+            HwndSource.FromHwnd(handle).AddHook(OnHotKey);
+            Closed += (_, _) => UnregisterHotKey(handle, HotKeyId);
+        }
         Render();
     }
+
+    private const int HotKeyId = 1, WmHotKey = 0x0312;
+    private const uint ModAlt = 0x1, ModControl = 0x2;
+
+    /// <summary>Ctrl+Alt+Z brings the widget up, as a click on the tray icon does.</summary>
+    private nint OnHotKey(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
+    {
+        if (msg == WmHotKey && wParam == HotKeyId) { ShowNear(); handled = true; }
+        return 0;
+    }
+
+    [DllImport("user32.dll")]
+    private static extern bool RegisterHotKey(nint window, int id, uint modifiers, uint key);
+
+    [DllImport("user32.dll")]
+    private static extern bool UnregisterHotKey(nint window, int id);
 
     /// <summary>Shows the widget above the notification area and brings it forward.</summary>
     public void ShowNear()
@@ -166,6 +192,18 @@ public partial class WidgetWindow : Window
         else if (!m.TeamChatOn || m.ChatOpen == "admin") ChatPage.Render();
         else if (thread) _thread.Render();
         else _chatList.Render();
+    }
+
+    /// <summary>On the clock: the day's timer on Home and the My time page; the lists keyed to the minute redraw only when it turns.</summary>
+    private void RenderClock(TrayModel m)
+    {
+        if (m.Stage != Stage.App) return;
+        if (m.Push == Push.Time) PushPage.Render();
+        else if (m.Push != Push.None) return;
+        else if (m.Tab == Tab.Home) HomePage.RenderDay(m);
+        else if (m.Tab == Tab.Tasks) TasksPage.Render();
+        else if (m.Tab == Tab.Chat && m.TeamChatOn && m.ChatOpen is null) _chatList.Render();
+        else if (m.Tab == Tab.Chat && m.TeamChatOn && m.ChatOpen != "admin") _thread.Render();
     }
 
     private void RenderPanel(TrayModel m, bool app)

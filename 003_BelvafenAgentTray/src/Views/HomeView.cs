@@ -91,7 +91,7 @@ public partial class HomeView : UserControl
     /// The day's state and its buttons: Start day, Take a break or End break, and End day in the
     /// work menu.
     /// </summary>
-    private void RenderDay(TrayModel m)
+    internal void RenderDay(TrayModel m)
     {
         WorkTimerState t = m.Timer;
         DayLine.Text = t.State switch

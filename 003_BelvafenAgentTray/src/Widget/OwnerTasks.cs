@@ -331,15 +331,15 @@ public static partial class OwnerTasks
             && x.At >= a.CreatedAtUtc - Skew);
     }
 
+    /// <summary>The snapshot already shows the answer: its beat is there, or a "seen" moved the task on.</summary>
+    public static bool Reflected(DeviceTask t, OutboxReply a) =>
+        ServerHas(t, a) || a.Action == "seen" && t.Status != "sent";
+
     /// <summary>The queued actions still owed after this snapshot. One whose send is still
     /// waiting is always kept. Otherwise an action is kept only while its task is in the
     /// snapshot, the snapshot does not reflect it yet, and it is no older than
     /// <see cref="GiveUpAfter"/> at the snapshot's sync time. Without a snapshot nothing is
     /// dropped.</summary>
-    /// <summary>The snapshot already shows the answer: its beat is there, or a "seen" moved the task on.</summary>
-    public static bool Reflected(DeviceTask t, OutboxReply a) =>
-        ServerHas(t, a) || a.Action == "seen" && t.Status != "sent";
-
     public static IReadOnlyList<OutboxReply> Retire(IReadOnlyList<OutboxReply> actions, IReadOnlySet<string> waiting, TasksReply? snapshot)
     {
         var tasks = snapshot?.Tasks;

@@ -24,7 +24,7 @@ public static class QuickReplies
 
     /// The starred row as saved, or the defaults while none is saved.
     public static IReadOnlyList<string> Favourites(TraySettings settings) =>
-        settings.QuickFavourites.Count > 0 ? settings.QuickFavourites : Defaults;
+        settings.QuickFavourites ?? Defaults;
 
     /// The full-row note when a fourth star is tapped.
     public const string RowFull = "The row holds 3. Unstar one first.";

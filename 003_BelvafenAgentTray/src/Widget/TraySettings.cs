@@ -47,7 +47,7 @@ public sealed record TraySettings
     public string ChatPattern { get; init; } = "";
 
     /// <summary>The tray targets pinned for one-tap opening, stored as folder paths.</summary>
-    public IReadOnlyList<string> QuickFavourites { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string>? QuickFavourites { get; init; }
 
     public string? SaveFolder { get; init; }
 

@@ -127,8 +127,8 @@ public sealed class WorkTimerStore
 
     public WorkTimerStore(string? directory = null) => _directory = directory ?? WidgetPaths.Directory;
 
-    string FilePath => Path.Combine(_directory, "work-timing.json");
-    string LogPath => Path.Combine(_directory, "work-timing-log.jsonl");
+    string FilePath => Path.Combine(_directory, Path.GetFileName(WidgetPaths.WorkTiming));
+    string LogPath => Path.Combine(_directory, Path.GetFileName(WidgetPaths.WorkTimingLog));
 
     /// <summary>The saved day, or a fresh one when there is none, it is unreadable, or it is from an earlier day.</summary>
     public WorkTimerState Load(DateTimeOffset now)
