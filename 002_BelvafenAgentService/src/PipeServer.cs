@@ -32,9 +32,6 @@ internal sealed partial class PipeServer(
     ForegroundInbox usage,
     ILogger<PipeServer> logger) : BackgroundService
 {
-    /// <summary>The pipe's name; a test gives its own.</summary>
-    internal string Name { get; init; } = PipeName;
-
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         NamedPipeServerStream? pipe = null;
@@ -86,13 +83,13 @@ internal sealed partial class PipeServer(
     {
         const PipeOptions options = PipeOptions.Asynchronous;
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, options);
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, options);
 
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+        return NamedPipeServerStreamAcl.Create(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, options, 0, 0, security);
     }
 

@@ -128,11 +128,14 @@ internal sealed partial class PostUpdateRelauncher(AgentUpdater updater, ILogger
         var started = false;
         try
         {
-            if (File.Exists(tray) && SignedInUser.ServiceIsSystem)
-                started = SignedInUser.Run(user => OperatingSystem.IsWindows() && SignedInUser.Start(user, tray), false);
-            else if (File.Exists(tray))
-                using (Process.Start(new ProcessStartInfo(tray) { UseShellExecute = false }))
-                    started = true;
+            if (File.Exists(tray))
+            {
+                if (SignedInUser.ServiceIsSystem)
+                    started = SignedInUser.Run(user => OperatingSystem.IsWindows() && SignedInUser.Start(user, tray), false);
+                else
+                    using (Process.Start(new ProcessStartInfo(tray) { UseShellExecute = false }))
+                        started = true;
+            }
         }
         catch (Win32Exception)
         {
