@@ -37,9 +37,10 @@ public static class MachineInfo {
 
 	/// <summary>
 	/// A stable id of this installation of the operating system: Windows' MachineGuid, else the
-	/// systemd machine id, else the host name.
+	/// systemd machine id, else the host name; a second agent's instance name is added, so it enrolls
+	/// as a PC of its own.
 	/// </summary>
-	public static string MachineId { get; } = ReadMachineId() ?? Environment.MachineName;
+	public static string MachineId { get; } = AgentInstance.Suffixed(ReadMachineId() ?? Environment.MachineName, "-");
 
 	private static string? ReadMachineId() {
 		try {

@@ -1,4 +1,7 @@
+using System.Diagnostics;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
@@ -34,6 +37,7 @@ internal sealed partial class PipeServer(
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
+        if (OperatingSystem.IsWindows()) AllowTrayToCheckService();
         NamedPipeServerStream? pipe = null;
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -91,6 +95,30 @@ internal sealed partial class PipeServer(
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
         return NamedPipeServerStreamAcl.Create(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, options, 0, 0, security);
+    }
+
+    /// <summary>
+    /// Lets the signed-in (interactive) users read which program this process runs, which the tray
+    /// checks before it writes to the pipe; the entries already on the process are kept.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static void AllowTrayToCheckService()
+    {
+        using var self = Process.GetCurrentProcess();
+        var security = new ProcessSecurity(self.SafeHandle);
+        security.AddAccessRule(new AccessRule<int>(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
+            ProcessQueryLimitedInformation, AccessControlType.Allow));
+        security.Save(self.SafeHandle);
+    }
+
+    private const int ProcessQueryLimitedInformation = 0x1000;
+
+    /// <summary>The process's own access list, read and written as a kernel object.</summary>
+    [SupportedOSPlatform("windows")]
+    private sealed class ProcessSecurity(SafeHandle process)
+        : ObjectSecurity<int>(false, ResourceType.KernelObject, process, AccessControlSections.Access)
+    {
+        public void Save(SafeHandle process) => Persist(process);
     }
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken ct)

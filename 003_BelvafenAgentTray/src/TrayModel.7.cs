@@ -214,8 +214,9 @@ public sealed partial class TrayModel : System.IDisposable
         var map = new System.Collections.Generic.Dictionary<long, (string, string)>();
         try
         {
+            // Only edits and deletes change a message; a reply or a report only points at one.
             foreach (var it in _outbox.PendingChat().Where(i => i.MessageId is { } &&
-                     i.ChatKey == key))
+                     i.Action is "edit" or "delete" && i.ChatKey == key))
             {
                 // Items are read in outbox order and a later item overwrites an earlier one for
                 // the same id, except that once a delete is seen it stays. So edit, delete, edit

@@ -77,6 +77,8 @@ public partial class WidgetWindow : Window
         Render();
     }
 
+    private static readonly ScaleTransform LargeText = new(1.15, 1.15);
+
     private const int HotKeyId = 1, WmHotKey = 0x0312;
     private const uint ModAlt = 0x1, ModControl = 0x2;
 
@@ -141,6 +143,8 @@ public partial class WidgetWindow : Window
             label.SetResourceReference(TextBlock.ForegroundProperty, m.Tab == tab ? "Z.Orange" : "Z.Muted");
         }
 
+        // Settings → Text size → Large draws the whole widget larger.
+        ((FrameworkElement)Content).LayoutTransform = m.Settings.TextLarge ? LargeText : Transform.Identity;
         RenderPanel(m, app);
         RenderSheet(m, app);
         RenderSnack(m);

@@ -54,9 +54,11 @@ api.MapPost("enroll", (HttpRequest r) => Admin(r, b =>
 
 api.MapPost("heartbeat", (HttpContext c) => Dev(c, (d, b) =>
 {
+    var was = H.S(d.Beat, "work_state");
     (d.Host, d.BeatAt, d.Beat) = (H.S(b, "hostname") ?? H.S(b, "device") ?? d.Host, DateTimeOffset.UtcNow, b.DeepClone());
     d.Consent = H.S(b["consent"], "state") ?? d.Consent;
     foreach (var e in H.Objs(b["work_events"])) Db.Keep("work_events", new JsonObject { ["device_id"] = d.Id, ["event"] = e.DeepClone() });
+    if (H.S(b, "work_state") == "working" && was != "working") Db.MoveDay(d);
     var (u, required) = (Db.Update, H.B(Db.Update, "required") == true);
     var r = new JsonObject
     {
@@ -65,6 +67,7 @@ api.MapPost("heartbeat", (HttpContext c) => Dev(c, (d, b) =>
         ["consent_state"] = d.Consent, ["usb_restore"] = d.UsbRestore, ["company_name"] = H.S(Db.Company, "name"),
         ["owner_name"] = H.S(Db.Company, "owner_name"), ["picture"] = Db.Pictures.GetValueOrDefault(d.Member)?.DeepClone(),
         ["web_list_version"] = H.S(Db.Blocklist, "version"), ["work_rules"] = Db.RulesFor(d.Member),
+        ["day_moved"] = Db.Today(d.Moved), ["day_carry"] = Db.Today(d.Carry),
     };
     d.UsbRestore = false;
     return J(r);
@@ -323,7 +326,7 @@ api.MapPost("leave", (HttpContext c) => Dev(c, (d, b) =>
 {
     var date = H.S(b, "date");
     if (!IsDate(date)) return Field("date", "Date has wrong format. Use YYYY-MM-DD.");
-    if (string.CompareOrdinal(date, DateTime.Today.ToString("yyyy-MM-dd")) < 0) return Field("date", "Pick today or a later day.");
+    if (string.CompareOrdinal(date, DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd")) < 0) return Field("date", "Pick a day in the last 30 days or later.");
     if (Db.Leave.Any(l => H.L(l, "member") == d.Member && H.S(l, "date") == date && H.S(l, "status") != "declined")) return Field("date", "You already asked for this day.");
     var ask = new JsonObject
     {
@@ -436,18 +439,23 @@ stub.MapPost("tasks/{id:long}/status", (HttpRequest r, long id) => Admin(r, b =>
 stub.MapPost("chat", (HttpRequest r) => Admin(r, b =>
 {
     var from = H.L(b, "from_member_id") ?? 0;
-    var conv = H.L(b, "conversation_id") is { } cid ? Db.Conversations.FirstOrDefault(x => H.L(x, "id") == cid)
+    var task = H.L(b, "task_id") is { } tid ? Db.Tasks.FirstOrDefault(t => H.L(t, "id") == tid) : null;
+    if (H.L(b, "task_id") is not null && task is null) return Detail(404, "No such task.");
+    var conv = task is not null ? null : H.L(b, "conversation_id") is { } cid ? Db.Conversations.FirstOrDefault(x => H.L(x, "id") == cid)
         : from > 0 ? Db.Direct(from, H.L(b, "to_member_id") ?? Db.ActiveMember(null)) : null;
-    if (conv is null) return Detail(400, "Name a conversation_id, or a from_member_id for a direct chat.");
+    if (conv is null && task is null) return Detail(400, "Name a conversation_id, a task_id, or a from_member_id for a direct chat.");
     if (H.S(b, "file_name") is { } fileName)
     {
         var bytes = System.Text.Encoding.UTF8.GetBytes(H.S(b, "file_text") ?? "Hello from the stand-in backend.\n");
         var f = Db.AddFile(fileName, bytes.Length, "text/plain", from, null);
         (f.Bytes, b["file_id"]) = (bytes, f.Id);
     }
-    var id = H.L(conv, "id")!.Value;
-    var (line, refusal) = Db.Line(from, b, Db.ConvMsgs[id], "conv:" + id, H.S(conv, "name"));
-    return line is null ? refusal! : J(line.DeepClone(), 201);
+    var id = H.L(task ?? conv, "id")!.Value;
+    var (line, refusal) = task is null ? Db.Line(from, b, Db.ConvMsgs[id], "conv:" + id, H.S(conv, "name"))
+        : Db.Line(from, b, Db.TaskChat[id], "task:" + id, H.S(task, "title"));
+    if (line is null) return refusal!;
+    if (task is not null) line["task_id"] = id;
+    return J(line.DeepClone(), 201);
 }));
 
 stub.MapPost("leave/{id:long}", (HttpRequest r, long id) => Admin(r, b =>
@@ -477,6 +485,16 @@ stub.MapPost("blocklist", (HttpRequest r) => Admin(r, b =>
     Db.Policy["version"] = (H.L(Db.Policy, "version") ?? 0) + 1;
     return J(Db.Blocklist.DeepClone());
 }));
+
+// A new zingle over the seeded one (its fields and files), or none today.
+stub.MapPost("zingle", (HttpRequest r) => Admin(r, b =>
+{
+    var z = (Db.ZingleSeed ?? new JsonObject()).DeepClone().AsObject();
+    Merge(z, b);
+    (z["id"], z["updated_at"]) = (H.L(b, "id") ?? Db.NextId(), H.S(b, "updated_at") ?? Now());
+    return J((Db.Zingle = z).DeepClone(), 201);
+}));
+stub.MapDelete("zingle", (HttpRequest r) => Admin(r, b => { Db.Zingle = null; return Results.NoContent(); }));
 
 stub.MapPost("update", (HttpRequest r) => Admin(r, b => J(Db.OfferUpdate(b).DeepClone())));
 stub.MapDelete("update", (HttpRequest r) => Admin(r, b => { Db.Update = null; return Results.NoContent(); }));

@@ -15,6 +15,8 @@ sealed class Device
     public string? Consent;
     public bool Removed, UsbRestore;
     public JsonNode? Beat;
+    /// <summary>Today's work day, moved from this PC to another of the member's, or carried here from one.</summary>
+    public JsonObject? Moved, Carry;
     public DateTimeOffset? BeatAt, WaitAt;
     public int Waiting;
     public readonly Channel<Job> Jobs = Channel.CreateUnbounded<Job>();
@@ -94,7 +96,7 @@ static class Db
     public static readonly object Gate = new();
     public static string Base = "http://127.0.0.1:5080/";
     public static JsonObject Company = new(), Policy = new(), Blocklist = new(), WorkRules = new(), ChatFiles = new();
-    public static JsonObject? Zingle, UpdateSeed, Update;
+    public static JsonObject? Zingle, ZingleSeed, UpdateSeed, Update;
     public static List<JsonObject> Members = [], Messages = [], Tasks = [], Leave = [], Conversations = [];
     public static readonly List<Device> Devices = [];
     public static readonly Dictionary<long, List<JsonObject>> ConvMsgs = [], TaskChat = [];
@@ -118,7 +120,8 @@ static class Db
         Resolve(root);
         (Company, Policy, Blocklist) = (root["company"]!.AsObject(), root["policy"]!.AsObject(), root["blocklist"]!.AsObject());
         (WorkRules, ChatFiles) = (root["work_rules"] as JsonObject ?? new(), root["chat_files"] as JsonObject ?? new());
-        (Zingle, UpdateSeed) = (root["zingle"] as JsonObject, root["update"] as JsonObject);
+        (ZingleSeed, UpdateSeed) = (root["zingle"] as JsonObject, root["update"] as JsonObject);
+        Zingle = ZingleSeed?.DeepClone().AsObject();
         Beat = (int)(H.L(root, "next_heartbeat_seconds") ?? 30);
         foreach (var f in new[] { "zingle/zingle-still.png", "zingle/zingle-animated.gif", "pictures/picture.jpg" })
             Blobs[f] = File.ReadAllBytes(Path.Combine(dir, "files", Path.GetFileName(f)));
@@ -338,6 +341,30 @@ static class Db
         }, member, owner);
         return Files[f.Id] = f;
     }
+
+    /// <summary>
+    /// A device starts working while another of the member's last reported working or a break today:
+    /// the day moves to it, carrying what the other reported (its last heartbeat and its kept work events).
+    /// </summary>
+    public static void MoveDay(Device d)
+    {
+        var today = DateTime.Today;
+        if (Devices.LastOrDefault(o => o != d && o.Member == d.Member && !o.Removed && o.BeatAt?.LocalDateTime.Date == today
+            && H.S(o.Beat, "work_state") is "working" or "on_break") is not { } from) return;
+        var events = Posted.GetValueOrDefault("work_events", []).Where(e => H.L(e, "device_id") == from.Id)
+            .Select(e => e["event"]).Where(e => H.T(e, "at")?.LocalDateTime.Date == today).ToList();
+        var at = H.Now();
+        (from.Moved, from.Carry) = (new JsonObject { ["to_hostname"] = d.Host, ["at"] = at }, null);
+        (d.Moved, d.Carry) = (null, new JsonObject
+        {
+            ["at"] = at, ["worked_seconds"] = H.L(from.Beat, "worked_seconds") ?? 0, ["break_seconds"] = H.L(from.Beat, "break_seconds") ?? 0,
+            ["breaks"] = events.Count(e => H.S(e, "state") == "on_break"),
+            ["first_start"] = events.Where(e => H.S(e, "state") == "working").Select(e => H.S(e, "at")).FirstOrDefault(), ["from_hostname"] = from.Host,
+        });
+    }
+
+    /// <summary>A moved or carried day, only on the day it happened.</summary>
+    public static JsonObject? Today(JsonObject? day) => H.T(day, "at")?.LocalDateTime.Date == DateTime.Today ? day!.DeepClone().AsObject() : null;
 
     public static JsonObject RulesFor(long member)
     {

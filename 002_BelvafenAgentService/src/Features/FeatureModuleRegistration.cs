@@ -73,7 +73,8 @@ public static class FeatureModuleRegistration
             policy => JsonSerializer.Serialize(policy.RemoteSoftware), policy => BuildRemoteSoftware(sp, policy)));
 
         // Data transfer.
-        services.AddSingleton<IDriveEnumerator, DriveInfoEnumerator>();
+        services.AddSingleton<IDriveEnumerator>(sp => OperatingSystem.IsWindows()
+            ? new DriveInfoEnumerator() : new StubDriveEnumerator(StubFolder(sp)));
         services.AddSingleton<IFolderWatcherFactory, FileSystemFolderWatcherFactory>();
         services.AddSingleton<ITransferLimitResponder, UsbLockdownResponder>();
         services.AddSingleton(sp => new FeatureModuleBuilder(
