@@ -172,10 +172,8 @@ api.MapGet("tasks/{id:long}/chat", (HttpContext c, long id) => Dev(c, (d, b) =>
 api.MapPost("tasks/{id:long}/chat", (HttpContext c, long id) => Dev(c, (d, b) =>
 {
     if (TaskFor(id, d.Member) is not { } t) return Detail(404, "No such task.");
-    var (line, refusal) = Db.Line(d.Member, b, Db.TaskChat[id], "task:" + id, H.S(t, "title"));
-    if (line is null) return refusal!;
-    line["task_id"] = id;
-    return J(Db.ChatOut(line, d.Member, 0), 201);
+    var (line, refusal) = Db.TaskLine(d.Member, b, t);
+    return line is null ? refusal! : J(Db.ChatOut(line, d.Member, 0), 201);
 }));
 
 api.MapPost("tasks/{id:long}/chat/read", (HttpContext c, long id) => Dev(c, (d, b) =>
@@ -450,12 +448,9 @@ stub.MapPost("chat", (HttpRequest r) => Admin(r, b =>
         var f = Db.AddFile(fileName, bytes.Length, "text/plain", from, null);
         (f.Bytes, b["file_id"]) = (bytes, f.Id);
     }
-    var id = H.L(task ?? conv, "id")!.Value;
-    var (line, refusal) = task is null ? Db.Line(from, b, Db.ConvMsgs[id], "conv:" + id, H.S(conv, "name"))
-        : Db.Line(from, b, Db.TaskChat[id], "task:" + id, H.S(task, "title"));
-    if (line is null) return refusal!;
-    if (task is not null) line["task_id"] = id;
-    return J(line.DeepClone(), 201);
+    var id = H.L(conv, "id") ?? 0;
+    var (line, refusal) = task is not null ? Db.TaskLine(from, b, task) : Db.Line(from, b, Db.ConvMsgs[id], "conv:" + id, H.S(conv, "name"));
+    return line is null ? refusal! : J(line.DeepClone(), 201);
 }));
 
 stub.MapPost("leave/{id:long}", (HttpRequest r, long id) => Admin(r, b =>

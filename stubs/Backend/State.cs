@@ -320,6 +320,15 @@ static class Db
         return (line, null);
     }
 
+    /// <summary>A new line in a task's thread, marked with its task, or the refusal the client reads.</summary>
+    public static (JsonObject? Line, IResult? Refusal) TaskLine(long author, JsonNode b, JsonObject task)
+    {
+        var id = H.L(task, "id")!.Value;
+        var (line, refusal) = Line(author, b, TaskChat[id], "task:" + id, H.S(task, "title"));
+        if (line is not null) line["task_id"] = id;
+        return (line, refusal);
+    }
+
     // ---- files, heartbeat extras ----
 
     public static JsonObject FileOut(FileRec f, long me)
