@@ -812,6 +812,12 @@ public sealed partial class ChatFileSync
         catch (OperationCanceledException) when (serviceCt.IsCancellationRequested)
         {
         }
+        catch (OperationCanceledException e)
+        {
+            _logger.LogWarning("A download from the chat failed: {Error}", e.Message);
+            if (part != null) DeletePart(part);
+            Set(d, d.State with { State = "failed", Error = "Couldn't download. Try again." });
+        }
         catch (DeviceRejectedException)
         {
             Set(d, d.State with { State = "failed", Error = "Couldn't download. Try again." });
