@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
+using System.Security.Principal;
 
 namespace Belvafen.Agent.Core.Chat;
 
@@ -140,9 +141,14 @@ public static class SharedCopies
             Directory.CreateDirectory(root);
             var security = new DirectorySecurity();
             security.SetSecurityDescriptorSddlForm(FolderSddl(userSid));
-            // The folder is created with its lock in one step. If it already exists, its ACL is
-            // left untouched.
-            new DirectoryInfo(folder).Create(security);
+            // The folder is created with its lock in one step. If it already exists, it is only
+            // used when the owner's SID (or Administrators) owns it.
+            var dir = new DirectoryInfo(folder);
+            dir.Create(security);
+            var owner = dir.GetAccessControl(AccessControlSections.Owner).GetOwner(typeof(SecurityIdentifier));
+            if (!new SecurityIdentifier(userSid).Equals(owner)
+                && !new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Equals(owner))
+                return null;
             return folder;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or PlatformNotSupportedException)
