@@ -145,8 +145,8 @@ public sealed class SharedFileStore
 
     private List<SharedEntry> Load()
     {
-        // The file is read only once; later calls use the cached list, so changes made to the file
-        // from outside are not seen.
+        // The file is read until it loads once; later calls use the cached list, so changes made to
+        // the file from outside are not seen.
         if (_entries is not null) return _entries;
         _entries = [];
         try
@@ -156,13 +156,17 @@ public sealed class SharedFileStore
                     ?.Where(e => e is not null && ChatFiles.IsValidId(e.Id) && !string.IsNullOrWhiteSpace(e.LocalRef))
                     .ToList() ?? [];
         }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { _entries = []; }
+        catch (JsonException) { _entries = []; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _entries = null; return []; }
 
         return _entries;
     }
 
     private void Save(List<SharedEntry> entries)
     {
+        // Without a loaded list the file could not be read, so it is left untouched. A malformed
+        // file loads as an empty list and is replaced.
+        if (_entries is null) return;
         // The memory copy is updated first, so it stays current even when writing fails.
         _entries = entries;
         if (_path is null) return;
