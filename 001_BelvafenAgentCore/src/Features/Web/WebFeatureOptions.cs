@@ -88,6 +88,7 @@ public static class WebPolicyMap
             Enabled = block.Enabled,
             SampleIntervalSeconds = defaults.SampleIntervalSeconds,
             CollectForegroundUsage = defaults.CollectForegroundUsage,
+            CollectWebDomains = defaults.CollectWebDomains,
             IncludeDetails = defaults.IncludeDetails,
 
             // Blocking is the server's choice.
