@@ -88,7 +88,7 @@ public sealed class NotificationWriter
 
     private static int MergeInto(string path, IReadOnlyList<AgentMessage> messages, string kind)
     {
-        var file = Load(path);
+        if (!TryLoad(path, out var file)) return 0;
         // Ids already in the file; an incoming id found here is never re-added, so the device's
         // Read flag on it is kept.
         var known = new HashSet<string>(file.Items.Select(i => i.Id), StringComparer.Ordinal);
@@ -181,15 +181,23 @@ public sealed class NotificationWriter
 
     private static WidgetNotificationFile Load(string path)
     {
+        TryLoad(path, out var file);
+        return file;
+    }
+
+    private static bool TryLoad(string path, out WidgetNotificationFile file)
+    {
+        file = new();
         try
         {
-            // A missing, unreadable or malformed file yields an empty list, so a later save
-            // replaces it instead of failing the sync.
+            // A missing or malformed file yields an empty list, so a later save replaces it
+            // instead of failing the sync. An unreadable file yields an empty list and false.
             if (File.Exists(path))
-                return JsonSerializer.Deserialize<WidgetNotificationFile>(File.ReadAllText(path), Json) ?? new();
+                file = JsonSerializer.Deserialize<WidgetNotificationFile>(File.ReadAllText(path), Json) ?? new();
         }
-        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { }
-        return new();
+        catch (JsonException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        return true;
     }
 
     private static void Save(string path, WidgetNotificationFile file)
