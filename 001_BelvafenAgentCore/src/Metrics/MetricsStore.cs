@@ -105,9 +105,9 @@ public sealed class MetricsStore
         }
 
         // Buckets are stored as round-trip "O" text and compared as strings. That ordering matches
-        // time order only when every bucket carries the same offset, since local Now keeps its own
-        // offset.
-        var bucket = HourBucket(at ?? DateTimeOffset.Now)
+        // time order only when every bucket carries the same offset, so every time is kept in UTC,
+        // whatever offset the caller's carries.
+        var bucket = HourBucket((at ?? DateTimeOffset.UtcNow).ToUniversalTime())
             .ToString("O", CultureInfo.InvariantCulture);
 
         // The lock serializes writers within this process; each call still opens its own unpooled
@@ -210,7 +210,7 @@ public sealed class MetricsStore
     {
         // Flooring first makes any time within an hour delete that whole hour, for example 13:45
         // deletes through the 13:00 bucket.
-        var bucket = HourBucket(through).ToString("O", CultureInfo.InvariantCulture);
+        var bucket = HourBucket(through.ToUniversalTime()).ToString("O", CultureInfo.InvariantCulture);
         lock (_lock)
         {
             using var connection = Open();
