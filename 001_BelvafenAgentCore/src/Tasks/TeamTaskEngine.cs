@@ -58,8 +58,8 @@ public static partial class TeamTaskEngine
         var people = t.People;
         if (people is { Count: 1 }) return people[0].MemberId;
         // A list with two or more people and nobody marked as us gives no one. The task's Member
-        // is only the answer for the old shape with no list at all.
-        if (t.People != null) return null;
+        // is only the answer for the old shape with no list, or with an empty one.
+        if (people is { Count: > 1 }) return null;
         return t.Member;
     }
 
