@@ -50,9 +50,8 @@ public sealed class ConsentGate(ConsentReader reader, TimeProvider? clock = null
 	/// </summary>
 	public ConsentReport? ForHeartbeat() {
 		ConsentRecord? record = Current();
-		// Record is read before State; State calls Current again, and a reread between the two can
-		// give them different readings.
-		return State() switch {
+		// The state is worked out from this same reading, so record and state always agree.
+		return ConsentNotice.StateOf(record, NoticeVersion) switch {
 			ConsentState.Given => new ConsentReport("given", record!.Version, record.AcceptedAt),
 			ConsentState.Declined => new ConsentReport("declined", record!.Version, record.AcceptedAt),
 			_ => null
