@@ -74,7 +74,8 @@ public sealed record ChatPrefs(
         // restored prefs still beat the server's neutral window during the resync burst
         // that #5029 first closed. Per-row flag wins, mirroring core `AgentShell`.
         bool IsOrphan(string key) =>
-            key.StartsWith("conv:", StringComparison.Ordinal) && !byKey.ContainsKey(key);
+            key.StartsWith("conv:", StringComparison.Ordinal) && !byKey.ContainsKey(key)
+            && !local.Known.Contains(key);
 
         // A pin survives unless it is an orphan. A key the listing omits is kept. A listed key is
         // kept only while the server still flags it pinned or a local toggle for it is pending.
