@@ -188,9 +188,10 @@ public sealed partial class TrayModel : IDisposable
         if (TeamEditing is not null) return SaveEdit(text);
         var body = (text ?? "").Trim();
         if (body.Length == 0 || ChatOpen is not { } key || !ThreadPosting.Can) return false;
-        // Without a running agent QueueChat says so, and the text stays in the box.
-        if (Status?.ChatVersion is null) { QueueChat("send", key, body); return false; }
-        QueueChat("send", key, body, TeamReplyTo?.Id, ChatKeys.Parse(key) is ("direct", var member) ? member : null);
+        // Without a running agent, or when the outbox write fails, QueueChat says so, and the text
+        // stays in the box.
+        if (!QueueChat("send", key, body, TeamReplyTo?.Id, ChatKeys.Parse(key) is ("direct", var member) ? member : null))
+            return false;
         TeamReplyTo = null;
         Raise();
         _ = RefreshChatAsync();

@@ -57,27 +57,27 @@ public sealed partial class TrayModel : System.IDisposable
             ? direct.Key
             : r.Item1;
         // A blank note is replaced with a fixed line so the queued report never has an empty body.
-        QueueChat("report", key,
-            string.IsNullOrWhiteSpace(note) ? "Reported from the Belvafen app" : note.Trim(), r.Item2?.Id);
+        if (!QueueChat("report", key,
+            string.IsNullOrWhiteSpace(note) ? "Reported from the Belvafen app" : note.Trim(), r.Item2?.Id)) return;
         Report = null;
         ShowSnack("Reported to " + OwnerFirst + ". Only " +
             (r.Item2 is not null ? "that message" : "your last 5 messages with " + r.Item3) + " went with it.",
             ("OK", CloseSnack));
     }
 
-    void QueueChat(string action, string key, string body, long? messageId = null, long? memberId = null)
+    bool QueueChat(string action, string key, string body, long? messageId = null, long? memberId = null)
     {
         // A null ChatVersion is taken to mean the agent isn't running; nothing is written to the
         // outbox then, so the action is dropped rather than queued for later.
         if (Status?.ChatVersion is null)
         {
             ShowSnack("Belvafen isn’t running, so this can’t be sent yet. Try again in a moment.", ("OK", CloseSnack));
-            return;
+            return false;
         }
-        // Any outbox write failure is reported to the user and swallowed; callers can't tell
+        // Any outbox write failure is reported to the user and swallowed; the result tells
         // whether the append happened.
-        try { _outbox.AppendChat(action, key, body, messageId, memberId); }
-        catch (System.Exception) { ShowSnack("That didn’t save. Try again.", ("OK", CloseSnack)); }
+        try { _outbox.AppendChat(action, key, body, messageId, memberId); return true; }
+        catch (System.Exception) { ShowSnack("That didn’t save. Try again.", ("OK", CloseSnack)); return false; }
     }
 
     System.Collections.Generic.IReadOnlyList<OutboxReply> PendingChat(string key)
