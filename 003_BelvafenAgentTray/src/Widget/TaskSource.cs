@@ -35,6 +35,7 @@ public sealed class LocalTaskSource : ITaskSource
 
     private readonly string _path;
     private List<MemberTask> _tasks;
+    private bool _unread; // an existing file could not be read, so it is not overwritten
 
     public LocalTaskSource(bool samples, string? directory = null, Func<DateTimeOffset>? clock = null)
     {
@@ -122,6 +123,7 @@ public sealed class LocalTaskSource : ITaskSource
             // Changed fires only on a successful read; a missing or unparsable file leaves both
             // the list and listeners untouched.
             _tasks = next;
+            _unread = false;
             Changed?.Invoke();
         }
     }
@@ -134,14 +136,24 @@ public sealed class LocalTaskSource : ITaskSource
                 ? JsonSerializer.Deserialize<List<MemberTask>>(File.ReadAllText(_path), Json)
                 : null;
         }
+        catch (JsonException)
+        {
+            return null; // a bad file: keep what is on screen, and the next save replaces it
+        }
         catch
         {
+            _unread = true;
             return null; // unreadable file: keep what is on screen
         }
     }
 
     private void Write()
     {
+        if (_unread)
+        {
+            return; // an existing file that could not be read is left as it is until a Reload succeeds
+        }
+
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
