@@ -334,8 +334,8 @@ public sealed class MessageOutbox
     }
 
     /// <summary>
-    /// A missing, unreadable or malformed file loads as an empty outbox. The next save then writes
-    /// only what that call holds.
+    /// A missing or malformed file loads as an empty outbox. The next save then writes only what
+    /// that call holds. An unreadable file loads as an empty outbox that is never saved over it.
     /// </summary>
     private static OutboxFile Load(string path)
     {
@@ -349,15 +349,20 @@ public sealed class MessageOutbox
                 return f;
             }
         }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        catch (JsonException)
         {
             // يُعاد التكوين في الحفظ التالي.
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return new OutboxFile { Unread = true };
         }
         return new OutboxFile();
     }
 
     private static bool Save(string path, OutboxFile file)
     {
+        if (file.Unread) return false;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -379,5 +384,8 @@ public sealed class MessageOutbox
     private sealed class OutboxFile
     {
         public List<OutboxReply> Items { get; set; } = new();
+
+        [System.Text.Json.Serialization.JsonIgnore]
+        public bool Unread { get; init; }
     }
 }
