@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
+using Microsoft.Extensions.Logging.Abstractions;
 using Belvafen.Agent.Core.Backend;
 using Belvafen.Agent.Core.Chat;
 using Belvafen.Agent.Core.Messages;
@@ -289,6 +290,22 @@ public class ChatTests
             result = await new ChatFileTransfer(http).FetchAsync(new Uri("http://127.0.0.1/relay/fetch/t"), stream, 10, null, CancellationToken.None);
         Assert.Equal((RelayFetchOutcome.Done, 10L, 4L), (result.Outcome, result.Length, from));
         Assert.Equal(whole, File.ReadAllBytes(part));
+    }
+
+    [Fact]
+    public async Task BackendDownloadThatTimesOutFailsAndCanBeAskedAgain()
+    {
+        var folder = CoreRulesTests.TempDir();
+        using var http = new HttpClient(new Answer(_ => throw new TaskCanceledException())) { BaseAddress = new Uri("http://127.0.0.1/") };
+        var sync = new ChatFileSync(new BackendClient(http), new ChatFileTransfer(http), new MessageOutbox(folder),
+            new LocalWidgetFolder(folder), new LocalUserFiles(), NullLogger<ChatFileSync>.Instance, folder);
+        var ask = new FileAsk(FileAsk.Download, Guid1, "a.txt", 3, folder, Legacy: true);
+        sync.Ask(ask);
+        await sync.SyncFetchAsync("token", CancellationToken.None);
+        await sync.IdleAsync();
+        Assert.Equal(FileState.Failed, sync.Snapshot.Downloads!.Single().State);
+        Assert.Empty(Directory.GetFiles(folder, "*.part"));
+        Assert.True(sync.Ask(ask).Downloads!.Single().Busy);
     }
 
     private static TeamConversation Conv(ChatReply reply, long id) => reply.Conversations!.Single(c => c.Id == id);

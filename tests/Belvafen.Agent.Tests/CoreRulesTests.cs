@@ -112,6 +112,23 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void FilesLockedForAMomentAreNotSavedOver()
+    {
+        var dir = TempDir();
+        string[] names = ["notifications.json", "messages-outbox.json", "shared-files.json"];
+        foreach (var name in names) File.WriteAllText(Path.Combine(dir, name), "[]");
+        var locks = names.Select(n => new FileStream(Path.Combine(dir, n), FileMode.Open, FileAccess.Read, FileShare.None)).ToList();
+        try
+        {
+            Assert.Equal(0, new NotificationWriter(dir).MergeChat([new AgentMessage(1, "Hi", "Hello", "info", DateTimeOffset.UnixEpoch)]));
+            new MessageOutbox(dir).Append("Hello");
+            new Core.Chat.SharedFileStore(dir).Add(new Core.Chat.SharedEntry("f1", "a.txt", 1, "a.txt", DateTime.UnixEpoch, "conv:1", DateTimeOffset.UnixEpoch));
+        }
+        finally { locks.ForEach(l => l.Dispose()); }
+        Assert.All(names, n => Assert.Equal("[]", File.ReadAllText(Path.Combine(dir, n))));
+    }
+
+    [Fact]
     public void ReleasedPolicyIsWellFormedAndMonitorsNothing()
     {
         Assert.True(AgentPolicy.Released.IsWellFormed);

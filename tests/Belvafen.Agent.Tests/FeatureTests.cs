@@ -47,6 +47,11 @@ public class FeatureTests
         Assert.Null(list.Find("casino.example"));
     }
 
+    [Fact]
+    public void PolicyKeepsTheLocalChoiceNotToCollectDomains() =>
+        Assert.False(WebPolicyMap.FromPolicy(new WebFeatureOptions { CollectWebDomains = false },
+            new WebPolicy(true, WebMode.Block, [], [])).CollectWebDomains);
+
     [Theory]
     [InlineData("https://News.Example.com:8443/a?b", "news.example.com")]
     [InlineData("user:pw@Host.Example", "host.example")]
