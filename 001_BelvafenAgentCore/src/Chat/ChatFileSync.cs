@@ -156,9 +156,9 @@ public sealed partial class ChatFileSync
                     if (ValidTarget(ask) && _downloads.GetValueOrDefault(id) is not { State.Busy: true })
                     {
                         // One still running is left as it is; any other is started again.
-                        var existing = new Download(ask, _clock(), new CancellationTokenSource());
-                        _downloads[id] = existing;
-                        _starting.Add(existing);
+                        var download = new Download(ask, _clock(), new CancellationTokenSource());
+                        _downloads[id] = download;
+                        _starting.Add(download);
                     }
                     break;
                 case "cancel":

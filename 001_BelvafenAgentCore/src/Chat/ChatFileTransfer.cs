@@ -271,10 +271,10 @@ public sealed class ChatFileTransfer
             progress?.Invoke(received);
         }
 
-        var declaredDirection = response.Content.Headers.ContentType?.MediaType;
+        var declaredType = response.Content.Headers.ContentType?.MediaType;
         return new FileFetchResult(FileFetchOutcome.Done,
             string.IsNullOrWhiteSpace(declaredName) ? null : declaredName,
-            declaredDirection);
+            declaredType);
     }
 
     /// <summary>

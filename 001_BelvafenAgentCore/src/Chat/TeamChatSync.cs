@@ -161,12 +161,12 @@ public sealed class TeamChatSync
             // A batch that posted anything forces a list pull now, so the client sees its own
             // change without waiting up to fifteen seconds.
             if (now >= _nextList || drained.Chat) await PullListAsync(deviceToken, now, ct);
-            var onScreen = FocusKey(now)?.StartsWith("task:", StringComparison.Ordinal) == true;
+            var taskFocused = FocusKey(now)?.StartsWith("task:", StringComparison.Ordinal) == true;
             // Task chats are still pulled while team chat is "off", because they do not depend on
             // the conversation list. FocusKey turns null once the last Focus call is more than
             // twelve seconds old, which stops the fast polling.
             if (FocusKey(now) is { } focus && (now >= _nextThread || drained.Chat)
-                && (onScreen || _backendState != "off"))
+                && (taskFocused || _backendState != "off"))
             {
                 await PullThreadAsync(deviceToken, focus, ct);
                 _nextThread = _clock() + FocusEvery;
@@ -241,12 +241,12 @@ public sealed class TeamChatSync
             _nextPeople = now + PeopleEvery;
         }
 
-        IReadOnlyList<long> noticed;
+        IReadOnlyList<long> deletedIds;
         lock (_lock)
         {
             // A conversation that was in the last live list and is missing from this one was
             // deleted on the server.
-            noticed = _backendState == "on" && conversations.Count > 0
+            deletedIds = _backendState == "on" && conversations.Count > 0
                 ? _conversations.Select(c => c.Id)
                     .Where(id => conversations.All(c => c.Id != id)).ToList()
                 : [];
@@ -257,7 +257,7 @@ public sealed class TeamChatSync
                     : c)
                 .ToList();
         }
-        foreach (var id in noticed) Drop(id);
+        foreach (var id in deletedIds) Drop(id);
 
         _nextList = now + ListEvery;
     }
@@ -377,7 +377,7 @@ public sealed class TeamChatSync
 
         var attempted = new List<string>();
         var deleted = new HashSet<string>(StringComparer.Ordinal);
-        var teamChanged = false;
+        var leaveAsked = false;
         try
         {
             foreach (var item in items)
@@ -394,7 +394,7 @@ public sealed class TeamChatSync
                 // Only a day-off ask, which shares the "leave" action name with the focus key,
                 // sets this. That makes the day-off list refetch straight after the ask instead of
                 // waiting out its five-minute schedule.
-                teamChanged |= item.Action == LeaveFocus;
+                leaveAsked |= item.Action == LeaveFocus;
 
                 // A 410 on an edit, a delete or a report may mean only the message is gone, not
                 // the conversation: when the conversation is still in the backend's list, the
@@ -445,7 +445,7 @@ public sealed class TeamChatSync
             // never reached stay for the next heartbeat.
             _outbox.Remove(attempted);
         }
-        return new Drained(attempted.Count > 0, teamChanged);
+        return new Drained(attempted.Count > 0, leaveAsked);
     }
 
     private void AddNotice(ChatNotice notice)
@@ -512,11 +512,11 @@ public sealed class TeamChatSync
             return new(ChatWriteOutcome.Refused);
         }
 
-        long tid;
+        long targetId;
         string kind;
         if (ChatKeys.Parse(item.ChatKey) is (var k, var id))
         {
-            (kind, tid) = (k, id);
+            (kind, targetId) = (k, id);
         }
         else if (item.Action == "direct" && item.MemberId is { } member)
         {
@@ -535,10 +535,10 @@ public sealed class TeamChatSync
                 {
                     // The task chat first; the task's note is used only when the backend has no
                     // chat route for it.
-                    var direct = await _backend.PostTaskChatAsync(token, tid, item.Body, ct);
-                    if (direct != ChatWriteOutcome.Off)
-                        return new(direct);
-                    var noted = await _backend.PostTaskActionAsync(token, tid, "note", item.Body,
+                    var taskChat = await _backend.PostTaskChatAsync(token, targetId, item.Body, ct);
+                    if (taskChat != ChatWriteOutcome.Off)
+                        return new(taskChat);
+                    var noted = await _backend.PostTaskActionAsync(token, targetId, "note", item.Body,
                         null, null, ct);
                     return new(noted.Item1 == TaskActionOutcome.Done ? ChatWriteOutcome.Done
                         : ChatWriteOutcome.Refused);
@@ -546,32 +546,32 @@ public sealed class TeamChatSync
                 if (kind == "direct")
                 {
                     // The first send to a new contact is what creates the conversation.
-                    var (startOutcome, started) = await StartDirectAsync(token, tid, ct);
+                    var (startOutcome, started) = await StartDirectAsync(token, targetId, ct);
                     // A start reported Done but with no conversation cannot be posted to, so it is
                     // treated as refused.
                     if (started is null) return new(startOutcome == ChatWriteOutcome.Done
                         ? ChatWriteOutcome.Refused : startOutcome);
-                    tid = started.Id;
+                    targetId = started.Id;
                 }
-                return new(await _backend.PostConversationMessageAsync(token, tid, item.Body, item.MessageId, ct));
+                return new(await _backend.PostConversationMessageAsync(token, targetId, item.Body, item.MessageId, ct));
 
             case "edit" when kind == "conv" && item.MessageId is { } editId && item.Body.Length > 0:
-                return await _backend.EditConversationMessageAsync(token, tid, editId, item.Body, ct);
+                return await _backend.EditConversationMessageAsync(token, targetId, editId, item.Body, ct);
 
             case "delete" when kind == "conv" && item.MessageId is { } deleteId:
-                return await _backend.DeleteConversationMessageAsync(token, tid, deleteId, ct);
+                return await _backend.DeleteConversationMessageAsync(token, targetId, deleteId, ct);
 
             case "report" when kind == "conv":
-                return new(await _backend.ReportChatAsync(token, tid, item.MessageId,
+                return new(await _backend.ReportChatAsync(token, targetId, item.MessageId,
                     string.IsNullOrWhiteSpace(item.Body) ? "Reported from the Belvafen app" : item.Body, ct));
 
             case "direct":
                 // An existing conversation with the member is reused, so a replay does not start
                 // a second one.
-                return new((await StartDirectAsync(token, kind == "direct" ? tid : item.MemberId ?? tid, ct)).Outcome);
+                return new((await StartDirectAsync(token, kind == "direct" ? targetId : item.MemberId ?? targetId, ct)).Outcome);
 
             case "mute" or "unread" or "unmute" or "pin" or "unpin" when kind == "conv":
-                return await _backend.UpdateConversationPrefsAsync(token, tid, item.Action switch
+                return await _backend.UpdateConversationPrefsAsync(token, targetId, item.Action switch
                 {
                     "pin" => new ChatPrefsRequest(true, null, null),
                     "unpin" => new ChatPrefsRequest(false, null, null),
@@ -581,7 +581,7 @@ public sealed class TeamChatSync
                 }, ct);
 
             case "read" when kind == "conv":
-                return new(await _backend.MarkConversationReadAsync(token, tid, ct));
+                return new(await _backend.MarkConversationReadAsync(token, targetId, ct));
         }
         return new(ChatWriteOutcome.Refused);
     }
@@ -599,11 +599,11 @@ public sealed class TeamChatSync
             {
                 // Stored at once, so a follow-up send does not wait for the next list pull to
                 // find the conversation.
-                var withId = started.WithMemberId is null
+                var stored = started.WithMemberId is null
                     ? started with { WithMemberId = memberId, Kind = "direct" }
                     : started;
                 // Any existing row with the same id is replaced rather than duplicated.
-                _conversations = _conversations.Where(c => c.Id != withId.Id).Append(withId).ToList();
+                _conversations = _conversations.Where(c => c.Id != stored.Id).Append(stored).ToList();
             }
         }
         return (outcome, started);

@@ -113,9 +113,9 @@ public sealed class NotificationWriter
                 changed = true;
             }
             // A changed attachment replaces the stored one.
-            if (filesById.TryGetValue(file.Items[i].Id, out var retired) && retired != file.Items[i].File)
+            if (filesById.TryGetValue(file.Items[i].Id, out var incoming) && incoming != file.Items[i].File)
             {
-                file.Items[i] = file.Items[i] with { File = retired };
+                file.Items[i] = file.Items[i] with { File = incoming };
                 changed = true;
             }
         }

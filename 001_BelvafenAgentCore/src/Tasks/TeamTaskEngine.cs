@@ -220,7 +220,7 @@ public static partial class TeamTaskEngine
         // late, and neither is your own approved to-do.
         var open = !IsFinished(t) && StatusOf(t) != "review" && (!c.Own || StatusOf(t) != "approved");
 
-        var drop = day is 0 or 1 ? $"Due {word}{(time.Length > 0 ? " " + time : "")}" : $"Due {word}{(time.Length > 0 ? ", " + time : "")}";
+        var chip = day is 0 or 1 ? $"Due {word}{(time.Length > 0 ? " " + time : "")}" : $"Due {word}{(time.Length > 0 ? ", " + time : "")}";
         if (open && day < 0)
         {
             // The day is negative here, so -3 reads "3 days late".
@@ -235,9 +235,9 @@ public static partial class TeamTaskEngine
             if (minutes <= 0) { var gone = "Was due " + time; return new TaskDue(gone, gone, "over", true); }
             // From an hour on it rounds to whole hours, half to even. 90 min reads "in 2 h" and
             // 150 min also reads "in 2 h".
-            drop += " · in " + (minutes >= 60 ? $"{(int)Math.Round(minutes / 60.0)} h" : $"{minutes} min");
+            chip += " · in " + (minutes >= 60 ? $"{(int)Math.Round(minutes / 60.0)} h" : $"{minutes} min");
         }
-        return new TaskDue(drop, absolute, open && day == 0 ? "today" : "", false);
+        return new TaskDue(chip, absolute, open && day == 0 ? "today" : "", false);
     }
 
     /// <summary>When a task falls on — so a list built on the phone can still ask "is it on today?" the way the server's own filter does.</summary>
@@ -345,14 +345,14 @@ public static partial class TeamTaskEngine
 
         // Whether everyone it was sent to has got it themselves — which is the "Seen" step being about
         // them, not about having been sent it.
-        var open = status == "sent" ? 0 : Pieces();
+        var seenCount = status == "sent" ? 0 : CountSeen();
         // If nobody on the list shows any sign of having it, everyone is counted. A list that
         // carries no per-person reads then doesn't read as 0 seen.
-        int Pieces() => t.People is { Count: > 0 } p && p.Any(x => x.SeenAt != null || x.State != null && x.State != "sent")
+        int CountSeen() => t.People is { Count: > 0 } p && p.Any(x => x.SeenAt != null || x.State != null && x.State != "sent")
             ? p.Count(x => x.SeenAt != null || x.State != null && x.State != "sent") : people.Count;
         // This counts the people whose row says Done, and it fills the "Done n/m" node. Review and
         // approved count everyone.
-        var seen = status is "approved" or "review" ? people.Count : people.Count(p => Person(t, p, c).Word == "Done");
+        var doneCount = status is "approved" or "review" ? people.Count : people.Count(p => Person(t, p, c).Word == "Done");
 
         DateTimeOffset? At(params string[] names) =>
             acts.Where(a => names.Contains((a.Action ?? "").ToLowerInvariant())).Select(a => (DateTimeOffset?)a.At).Min();
@@ -369,8 +369,8 @@ public static partial class TeamTaskEngine
         };
 
         // The team counts appear only when more than one person is on the task.
-        var nodes = new[] { "Sent", team ? $"Seen {open}/{people.Count}" : "Seen", "Working",
-            team ? $"Done {seen}/{people.Count}" : "Done", "OK" };
+        var nodes = new[] { "Sent", team ? $"Seen {seenCount}/{people.Count}" : "Seen", "Working",
+            team ? $"Done {doneCount}/{people.Count}" : "Done", "OK" };
         return nodes.Select((l, i) =>
         {
             var state = i < idx ? JourneyState.Ok : i == idx ? JourneyState.Now : JourneyState.Next;
@@ -382,8 +382,8 @@ public static partial class TeamTaskEngine
             if (i == 2 && status is "help" or "cantdo") state = JourneyState.Red;
             // Times show only up to the current node, so a later time never appears ahead of the
             // task.
-            var the = i <= idx && times[i] is { } at ? Clock(at) : "";
-            return new JourneyStep(l, the, state);
+            var time = i <= idx && times[i] is { } at ? Clock(at) : "";
+            return new JourneyStep(l, time, state);
         }).ToList();
     }
 
@@ -436,7 +436,7 @@ public static partial class TeamTaskEngine
         var (total, done, cur) = Steps(t);
         var status = StatusOf(t);
         var team = Team(t, c);
-        var done2 = IsFinished(t);
+        var finished = IsFinished(t);
         var me = Me(t, c);
 
         return steps.Select((s, i) =>
@@ -445,13 +445,13 @@ public static partial class TeamTaskEngine
             // asked.
             var current = !s.Done && i == cur && status is "progress" or "help";
             // Steps done in any order on a team task have no single "now" step.
-            var waiting = current && !done2 && (InOrder(t) || !team);
+            var waiting = current && !finished && (InOrder(t) || !team);
             // In order, every undone step after the current one is locked until it comes up.
             var locked = InOrder(t) && !s.Done && cur >= 0 && i > cur;
             var showTick = IsMine(t, s, c) && !s.Done && !locked;
             // The tick may show and still be off: before the task is started, or once it is
             // finished.
-            var canTick = showTick && status is not ("sent" or "seen") && !done2;
+            var canTick = showTick && status is not ("sent" or "seen") && !finished;
             var byYou = s.OwnerId is { } ow && (ow == me || t.People == null);
 
             // The reason shows only on undone steps. Locked comes first, then a step owned by

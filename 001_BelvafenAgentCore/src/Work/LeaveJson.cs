@@ -26,14 +26,14 @@ public static class LeaveJson
         if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("id", out var id)) return null;
         // The id may come as a JSON number or as a numeric string; anything else, including
         // fractions or values beyond long, drops the item.
-        var stable = id.ValueKind == JsonValueKind.String && long.TryParse(id.GetString(),
+        var parsedId = id.ValueKind == JsonValueKind.String && long.TryParse(id.GetString(),
             NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? (long?)n
             : id.ValueKind == JsonValueKind.Number && id.TryGetInt64(out var l) ? l
             : null;
-        if (stable is not { } sid) return null;
+        if (parsedId is not { } leaveId) return null;
         // Only a literal true marks a half day; a string "true" or 1 counts as a full day.
         bool half = e.TryGetProperty("half", out var h) && h.ValueKind == JsonValueKind.True;
-        return new LeaveAsk(sid,
+        return new LeaveAsk(leaveId,
             S(e, "date") ?? "", half,
             (S(e, "status") ?? "requested").ToLowerInvariant(),
             S(e, "note") ?? "",

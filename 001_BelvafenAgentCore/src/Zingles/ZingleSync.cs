@@ -139,7 +139,7 @@ public sealed class ZingleSync {
 		lock (_lock) {
 			(zingle, still, animated) = (_zingle, _stillCache, _animatedCache);
 		}
-		ZingleStatus? asking = null;
+		ZingleStatus? status = null;
 		List<string> copies = [];
 		// Status is set only when the still reaches the widget folder, so a widget never points at
 		// a missing still.
@@ -149,12 +149,12 @@ public sealed class ZingleSync {
 			if (widgetAnimated is not null) {
 				copies.Add(Path.GetFileName(widgetAnimated));
 			}
-			asking = new ZingleStatus(zingle.Id, zingle.Alt, widgetStill, widgetAnimated);
+			status = new ZingleStatus(zingle.Id, zingle.Alt, widgetStill, widgetAnimated);
 		}
 		// Every other picture in the widget folder goes
 		_widget.Use(dir => { ZingleFiles.DeleteExcept(dir, copies); return true; }, false);
 		// Published last, after the files it names are in place.
-		Volatile.Write(ref _status, asking);
+		Volatile.Write(ref _status, status);
 	}
 
 	/// <summary>Remembers what was agreed with the backend, then puts it out on the widget folder</summary>
