@@ -691,7 +691,7 @@ public sealed class BackendClient
     {
         // The 2 MiB limit (2097152 bytes) is passed as DownloadSmallAsync's bound, so it holds
         // even without a Content-Length.
-        byte[]? bytes = await DownloadSmallAsync(url, 2 * 1024 * 1024, ct);
+        byte[]? bytes = await DownloadSmallAsync(url, ZingleFiles.MaxBytes, ct);
         // ZingleFiles.Sniff both validates the bytes and names the extension. Anything it does not
         // recognise is treated like a dead URL.
         if (bytes is null || ZingleFiles.Sniff(bytes) is not { } extension)
@@ -721,8 +721,8 @@ public sealed class BackendClient
         }
         if (code is >= 400 and < 500 and not 429)
         {
-            var (failureStyle, message) = await ReadRefusalAsync(response, ct);
-            return new PictureResult(PictureOutcome.Refused, null, failureStyle, message);
+            var (refusalCode, message) = await ReadRefusalAsync(response, ct);
+            return new PictureResult(PictureOutcome.Refused, null, refusalCode, message);
         }
         response.EnsureSuccessStatusCode();
 
@@ -996,8 +996,7 @@ public sealed class BackendClient
 
     private static ByteArrayContent JsonBody<T>(T value, JsonTypeInfo<T> type)
     {
-        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(value, type);
-        var content = new ByteArrayContent(bytes);
+        var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value, type));
         content.Headers.ContentType = new MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
         return content;
     }
@@ -1148,8 +1147,7 @@ public sealed class BackendClient
 
         if (statusCode is >= 400 and < 500 and not 429)
         {
-            string? sentence = await RefusalSentenceAsync(response, ct);
-            return new(ChatWriteOutcome.Refused, null, sentence, statusCode);
+            return new(ChatWriteOutcome.Refused, null, await RefusalSentenceAsync(response, ct), statusCode);
         }
 
         response.EnsureSuccessStatusCode();
@@ -1329,10 +1327,10 @@ public sealed class BackendClient
 
         // The "code" returned is the first error field's name. An empty name, from a non-object
         // body or the fallback, becomes null.
-        var (errorCode, message) = await ReadFirstErrorAsync(response, ct);
+        var (field, message) = await ReadFirstErrorAsync(response, ct);
         return new(
             outcome,
-            errorCode.Length > 0 ? errorCode : null,
+            field.Length > 0 ? field : null,
             message.StartsWith("The backend refused", StringComparison.Ordinal) ? null : message);
     }
 

@@ -207,7 +207,7 @@ public static class ChatJson
             WithMemberId: withId,
             Unread: Int(e, "unread") ?? Int(e, "unread_count") ?? 0,
             Last: last,
-            LastAt: Time(e, "last_message_at") ?? (last?.At is { } at && at != default ? at : (DateTimeOffset?)null),
+            LastAt: Time(e, "last_message_at") ?? (last?.At is { } at && at != default ? at : null),
             Muted: Bool(e, "muted") == true,
             Pinned: Bool(e, "pinned") == true,
             ReadOnly: readOnly);

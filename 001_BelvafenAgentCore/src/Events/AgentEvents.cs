@@ -5,7 +5,7 @@ using Belvafen.Agent.Core.Usb;
 namespace Belvafen.Agent.Core.Events;
 
 /// <summary>
-/// Builds the Phase-4 USB events from what the tray and the service already know. The shapes are the
+/// Builds the USB events from what the tray and the service already know. The shapes are the
 /// contract's (<c>contracts/events.md</c>) - nothing here is free-form. Data is built through
 /// <see cref="JsonObject"/>, never by concatenating values, so a weird device name cannot break it.
 /// </summary>

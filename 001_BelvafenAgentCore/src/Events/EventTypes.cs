@@ -8,16 +8,16 @@ namespace Belvafen.Agent.Core.Events;
 /// </summary>
 public static partial class EventTypes
 {
-    /// <summary>A removable drive was attached (Phase 4.B).</summary>
+    /// <summary>A removable drive was attached.</summary>
     public const string UsbConnected = "usb.connected";
 
-    /// <summary>A removable drive was ejected because <c>UsbBlock</c> is on (Phase 4.B).</summary>
+    /// <summary>A removable drive was ejected because <c>UsbBlock</c> is on.</summary>
     public const string UsbBlocked = "usb.blocked";
 
-    /// <summary>The USB mode just changed under the tray control (Phase 4.C).</summary>
+    /// <summary>The USB mode just changed under the tray control.</summary>
     public const string UsbPolicyApplied = "usb.policy_applied";
 
-    /// <summary>The operator put USB storage back the way it was when the agent started (Phase 4.C).</summary>
+    /// <summary>The operator put USB storage back the way it was when the agent started.</summary>
     public const string UsbRestored = "usb.restored";
 
     /// <summary>

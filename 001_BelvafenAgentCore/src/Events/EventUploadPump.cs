@@ -7,7 +7,7 @@ namespace Belvafen.Agent.Core.Events;
 public sealed record UploadReport(UploadOutcome Outcome, int Sent, int Dropped);
 
 /// <summary>
-/// Drains <c>events.db</c> to the backend (Phase 4.B).
+/// Drains <c>events.db</c> to the backend.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -48,7 +48,7 @@ public sealed class EventUploadPump
             {
                 // Each round reads at most 100 rows, so a round moves at most 20 × 100 = 2000
                 // events.
-                var batch = _queue.PeekBatch(100);
+                var batch = _queue.PeekBatch(BackendClient.MaxEventsPerUpload);
                 // An empty queue ends the round early, and the report is Done with zero counts.
                 if (batch.Count == 0) break;
 

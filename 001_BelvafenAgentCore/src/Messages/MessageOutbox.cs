@@ -13,10 +13,7 @@ public sealed class MessageOutbox
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private readonly IWidgetFolder _folder;
 
-    /// <summary>
-    /// The cast picks the IWidgetFolder constructor for the local folder.
-    /// </summary>
-    public MessageOutbox(string? directory = null) : this((IWidgetFolder)new LocalWidgetFolder(directory))
+    public MessageOutbox(string? directory = null) : this(new LocalWidgetFolder(directory))
     {
     }
 
@@ -355,14 +352,14 @@ public sealed class MessageOutbox
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return new OutboxFile { Unread = true };
+            return new OutboxFile { Unreadable = true };
         }
         return new OutboxFile();
     }
 
     private static bool Save(string path, OutboxFile file)
     {
-        if (file.Unread) return false;
+        if (file.Unreadable) return false;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -386,6 +383,6 @@ public sealed class MessageOutbox
         public List<OutboxReply> Items { get; set; } = new();
 
         [System.Text.Json.Serialization.JsonIgnore]
-        public bool Unread { get; init; }
+        public bool Unreadable { get; init; }
     }
 }

@@ -55,10 +55,10 @@ public sealed class MetricsUploadPump
             // Batches go out in order, and deletion happens only after all of them succeed. A
             // failure partway through keeps every row, so earlier batches are sent again on the
             // next run.
-            for (var offset = 0; offset < rows.Count; offset += 1000)
+            for (var offset = 0; offset < rows.Count; offset += BackendClient.MaxMetricsPerUpload)
             {
                 var batch = rows.Skip(offset)
-                    .Take(1000)
+                    .Take(BackendClient.MaxMetricsPerUpload)
                     .Select(r => new MetricUpload(
                         r.BucketStart,
                         r.Category,

@@ -180,18 +180,18 @@ public sealed class PictureSync
         // A new photo's decoded copy is written now, so the tray can show it before the backend has
         // it. One id therefore names two files: the queued item (the picture to send) and its copy
         // (what the tray shows).
-        var replaced = _outbox.ReplacePicture(choice.Action, key);
-        if (replaced is null)
+        var queued = _outbox.ReplacePicture(choice.Action, key);
+        if (queued is null)
         {
             return new PipeProtocol.EnrollAck(false, "Your picture couldn't be saved on this PC. Try again.");
         }
 
         // The copy is written outside the lock because it is file I/O. A null copy just means the
         // tray shows initials until the server photo arrives.
-        var copy = photo is null ? null : WriteWidgetCopy(PendingFileName(replaced.Id), photo);
+        var copy = photo is null ? null : WriteWidgetCopy(PendingFileName(queued.Id), photo);
         lock (_lock)
         {
-            _pending = replaced;
+            _pending = queued;
             _pendingFile = copy;
             _failures = 0;
             _retryAt = DateTimeOffset.MinValue;
@@ -301,7 +301,7 @@ public sealed class PictureSync
                 await _backend.SetAvatarAsync(deviceToken, item.Body, ct),
             "photo" when photo is not null => await _backend.SetPhotoAsync(deviceToken, photo, ct),
             "remove" => await _backend.RemovePictureAsync(deviceToken, ct),
-            _ => (PictureResult?)null,
+            _ => null,
         };
 
         // The item is removed whatever the outcome, so a refused or undecodable change is never

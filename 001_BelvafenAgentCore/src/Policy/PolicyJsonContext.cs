@@ -9,7 +9,7 @@ namespace Belvafen.Agent.Core.Policy;
 //    it is re-applied on the next WCD launch.
 //  - The deployment payload: the backend DEFAULT_JSON heredoc decodes to the
 //    same AgentPolicy shape (snake_case). Blocking must start within the
-//    30-second first-run window per agent-spec rule 12 - decoding that
+//    30-second first-run window - decoding that
 //    payload through a reflection-built serializer would eat a large share
 //    of the budget, so it routes through this context.
 //

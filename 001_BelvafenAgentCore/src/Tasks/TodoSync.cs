@@ -52,8 +52,7 @@ public sealed class TodoSync
 
         // Warm-start: the last synced device to-dos, until the first refresh overrides
         // them (a stale view beats a blank one).
-        var cached = LoadCache();
-        if (cached is { } c)
+        if (LoadCache() is { } c)
             Publish("on", c.Todos, c.MemberId, c.SyncedAt);
     }
 

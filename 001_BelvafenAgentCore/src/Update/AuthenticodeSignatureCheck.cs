@@ -4,7 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace Belvafen.Agent.Core.Update;
 
 /// Checks an installer's Authenticode signature before the elevated helper
-/// installs it as SYSTEM (Phase 12-B).
+/// installs it as SYSTEM.
 ///
 /// Two gates, both required:
 ///   1. WinVerifyTrust: the embedded signature verifies. A trusted chain, or a

@@ -169,10 +169,7 @@ public sealed class ConsentReader
     private const string FileName = "consent.json";
     private readonly IWidgetFolder _folder;
 
-    /// <summary>
-    /// The cast selects the folder overload instead of recursing into this constructor.
-    /// </summary>
-    public ConsentReader(string? directory = null) : this((IWidgetFolder)new LocalWidgetFolder(directory)) { }
+    public ConsentReader(string? directory = null) : this(new LocalWidgetFolder(directory)) { }
     public ConsentReader(IWidgetFolder folder) => _folder = folder;
 
     /// <summary>Null when there's no agreement on file for this account.</summary>

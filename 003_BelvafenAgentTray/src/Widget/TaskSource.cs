@@ -35,7 +35,7 @@ public sealed class LocalTaskSource : ITaskSource
 
     private readonly string _path;
     private List<MemberTask> _tasks;
-    private bool _unread; // an existing file could not be read, so it is not overwritten
+    private bool _unreadable; // an existing file could not be read, so it is not overwritten
 
     public LocalTaskSource(bool samples, string? directory = null, Func<DateTimeOffset>? clock = null)
     {
@@ -123,7 +123,7 @@ public sealed class LocalTaskSource : ITaskSource
             // Changed fires only on a successful read; a missing or unparsable file leaves both
             // the list and listeners untouched.
             _tasks = next;
-            _unread = false;
+            _unreadable = false;
             Changed?.Invoke();
         }
     }
@@ -142,14 +142,14 @@ public sealed class LocalTaskSource : ITaskSource
         }
         catch
         {
-            _unread = true;
+            _unreadable = true;
             return null; // unreadable file: keep what is on screen
         }
     }
 
     private void Write()
     {
-        if (_unread)
+        if (_unreadable)
         {
             return; // an existing file that could not be read is left as it is until a Reload succeeds
         }

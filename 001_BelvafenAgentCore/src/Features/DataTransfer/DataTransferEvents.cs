@@ -12,7 +12,7 @@ namespace Belvafen.Agent.Core.Features.DataTransfer;
 public static class DataTransferEvents
 {
     /// <summary>Each text field is capped at 200 characters.</summary>
-    private const int MaxField = 200;
+    private const int MaxField = AgentEvent.MaxFieldLength;
 
     /// <summary>File names stop once they reach this many UTF-8 bytes, so the event stays under its 4096-byte cap.</summary>
     private const int MaxNameBytes = 2048;

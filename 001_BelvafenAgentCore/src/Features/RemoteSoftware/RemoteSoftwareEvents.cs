@@ -15,7 +15,7 @@ namespace Belvafen.Agent.Core.Features.RemoteSoftware;
 public static class RemoteSoftwareEvents
 {
     // Each text field is capped at 200 characters.
-    private const int MaxField = 200;
+    private const int MaxField = AgentEvent.MaxFieldLength;
 
     /// <summary>
     /// Builds a software.installed event. The summary always names the product, using "unknown"

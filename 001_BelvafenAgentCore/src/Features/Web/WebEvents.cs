@@ -7,7 +7,7 @@ namespace Belvafen.Agent.Core.Features.Web;
 public static class WebEvents
 {
     /// <summary>Field bound — an oversized value is clipped before it goes into the event.</summary>
-    const int MaxField = 200;
+    const int MaxField = AgentEvent.MaxFieldLength;
 
     /// <summary>
     /// The block list now in force (or cleared). <c>blocked_count</c> is the number of domains in force.
