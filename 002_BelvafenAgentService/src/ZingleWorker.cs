@@ -60,8 +60,8 @@ internal sealed partial class ZingleWorker: BackgroundService
 
                 if (now >= next)
                 {
-                    bool run = await _zingles.CheckAsync(stoppingToken);
-                    if (run)
+                    bool done = await _zingles.CheckAsync(stoppingToken);
+                    if (done)
                     {
                         failures = 0;
                         next = now + CheckInterval;
@@ -69,10 +69,9 @@ internal sealed partial class ZingleWorker: BackgroundService
                     else
                     {
                         // Back off instead of retrying every tick — see RetryAfter.
-                        DateTimeOffset failedAt = now;
                         // The counter is incremented before it is passed, so the first failure
                         // asks RetryAfter for attempt 1, not 0.
-                        next = failedAt + ZingleSync.RetryAfter(++failures);
+                        next = now + ZingleSync.RetryAfter(++failures);
                     }
                 }
                 else
@@ -97,13 +96,12 @@ internal sealed partial class ZingleWorker: BackgroundService
                 LogFailed(ex.Message);
                 // A thrown failure shares the counter with a false result, so both advance one
                 // backoff schedule. The wait stays a full tick here.
-                DateTimeOffset failedAt = DateTimeOffset.UtcNow;
-                next = failedAt + ZingleSync.RetryAfter(++failures);
+                next = DateTimeOffset.UtcNow + ZingleSync.RetryAfter(++failures);
             }
 
-            bool revived = await _zingles.WaitAsync(wait, stoppingToken);
+            bool trayAsked = await _zingles.WaitAsync(wait, stoppingToken);
 
-            if (revived)
+            if (trayAsked)
             {
                 // A tray just started and wants the answer now, not at the next check.
                 LogTrayStarted();

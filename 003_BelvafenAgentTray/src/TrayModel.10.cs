@@ -10,8 +10,6 @@ public sealed partial class TrayModel : IDisposable
     /// <summary>Whether any of the chat's small menus is open.</summary>
     public bool MenuOpen => ChatMenuOpen || QuickOpen || EmojiOpen || RowMenu is not null;
 
-    /// <summary>The focus text of a task: its main button's label, the same one the card binds.</summary>
-    static string mt(TaskItem i) => BindLabel(i);
 
     /// <summary>A reply typed into a card's box goes to the task's chat.</summary>
     public void ReplyOnCard(TaskItem item, string text) => SendTaskChat(item, text);

@@ -88,10 +88,10 @@ public sealed partial class TrayModel : IDisposable
         if (t.RemoteId is not { } remote) return null;
         try
         {
-            var action1 = _outbox.AppendTaskAction(remote, action, note, stepId, stepDone);
-            _actions.Add(action1);
+            var queued = _outbox.AppendTaskAction(remote, action, note, stepId, stepDone);
+            _actions.Add(queued);
             PendingInOutbox.Add(remote);
-            return action1;
+            return queued;
         }
         catch (Exception) { return null; }
     }

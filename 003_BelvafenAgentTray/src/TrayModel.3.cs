@@ -166,7 +166,7 @@ public sealed partial class TrayModel : IDisposable
     public void ToggleCard(int id)
     {
         // Pressing the open card again closes it, but either way the task is marked read.
-        OpenCard = OpenCard == id ? (int?)null : id;
+        OpenCard = OpenCard == id ? null : id;
         ReadTask(id);
         Raise();
     }

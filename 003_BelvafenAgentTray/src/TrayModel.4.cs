@@ -62,11 +62,10 @@ public sealed partial class TrayModel : IDisposable
             Mine = true, Status = MemberTaskStatus.New, SentAt = Now,
         };
         task.Steps = [.. t.StepList.Select(l => new TaskStep(l, false))];
-        var own = task;
-        SaveOwn(TodoSharingOn ? OwnTodos.Share(own, _todos?.MemberId) : own);
+        SaveOwn(TodoSharingOn ? OwnTodos.Share(task, _todos?.MemberId) : task);
         // Switch the board to a view that shows the new task, so it never seems to vanish after
         // saving.
-        if (!TaskBoard.InView(own, View, Now, null, Filter)) View = TaskBoard.ViewFor(own, Now);
+        if (!TaskBoard.InView(task, View, Now, null, Filter)) View = TaskBoard.ViewFor(task, Now);
         OpenCard = id;
         Sheet = Sheet.None;
         ShowSnack($"Added: {title}", [("OK", CloseSnack)]);
@@ -341,7 +340,7 @@ public sealed partial class TrayModel : IDisposable
     /// agent that has not been updated yet.</summary>
     public long? MeId =>
         _todos?.MemberId is { } id ? id :
-        _remote?.Tasks?.Select(t => t.Me?.MemberId).FirstOrDefault(x => x != null) is { } phaseId ? phaseId
+        _remote?.Tasks?.Select(t => t.Me?.MemberId).FirstOrDefault(x => x != null) is { } taskMeId ? taskMeId
         : MeFromTasks();
 
     /// <summary>Fallback: the one member who appears on every task that lists people is

@@ -199,10 +199,10 @@ public sealed partial class TrayModel : IDisposable
         get
         {
             IReadOnlyList<TaskItem> open = NeedsYouTasks;
-            // Priority follows the order of the fallbacks; the text prefixes must match what mt
+            // Priority follows the order of the fallbacks; the text prefixes must match what BindLabel
             // returns, or that tier is silently skipped.
-            return open.FirstOrDefault(i => mt(i).StartsWith("Tick", StringComparison.Ordinal))
-                   ?? open.FirstOrDefault(i => mt(i).StartsWith("Start again", StringComparison.Ordinal))
+            return open.FirstOrDefault(i => BindLabel(i).StartsWith("Tick", StringComparison.Ordinal))
+                   ?? open.FirstOrDefault(i => BindLabel(i).StartsWith("Start again", StringComparison.Ordinal))
                    ?? open.FirstOrDefault(i => TeamTaskEngine.StatusOf(i.Task) == "progress")
                    ?? open.FirstOrDefault();
         }
@@ -370,13 +370,13 @@ public sealed partial class TrayModel : IDisposable
     {
         // Items without a remote id are local-only, and no action is queued for them.
         if (item.RemoteId is not { } id) return;
-        (string intent, string kind, long? sid, bool? all) =
+        (string backendAction, string backendNote, long? backendStepId, bool? stepDone) =
             TaskActions.ForBackend(action, note, stepId, TeamTaskEngine.IsTeamShape(item.Task));
         try
         {
             // The outbox append is recorded in memory only if it succeeds; a failed append drops
             // the action without any message.
-            _actions.Add(_outbox.AppendTaskAction(id, intent, kind, sid, all));
+            _actions.Add(_outbox.AppendTaskAction(id, backendAction, backendNote, backendStepId, stepDone));
             PendingInOutbox.Add(id);
         }
         catch (Exception) { }

@@ -439,8 +439,7 @@ public sealed partial class TrayModel : IDisposable
     /// <summary>The download state of one file - null before the first answer.</summary>
     public FileState? DownloadOf(ChatFile f)
     {
-        var reply = _files;
-        return reply?.Downloads?.FirstOrDefault(s =>
+        return _files?.Downloads?.FirstOrDefault(s =>
             string.Equals(s.Id, f.Id, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -482,7 +481,7 @@ public sealed partial class TrayModel : IDisposable
             return;
         }
         if (confirmed) CloseSnack(); // the pre-confirmed card is answered - gone
-        string? inFrame = f.FirstName(senderFirst);
+        string? senderFirstName = f.FirstName(senderFirst);
 
         FileAsk ask;
         if (saveAs || Settings.AskWhere)
@@ -492,12 +491,12 @@ public sealed partial class TrayModel : IDisposable
             // recorded for it.
             if (picked is null || !Path.IsPathFullyQualified(picked)) return;
             // An explicit path: the file lands exactly there.
-            ask = new FileAsk("download", f.Id, f.Name, f.Size, null, picked, f.IsLegacy, f.Sha256, inFrame);
+            ask = new FileAsk("download", f.Id, f.Name, f.Size, null, picked, f.IsLegacy, f.Sha256, senderFirstName);
         }
         else
         {
             ask = new FileAsk("download", f.Id, f.Name, f.Size, SaveFolder, Target: null,
-                f.IsLegacy, f.Sha256, inFrame); // her chosen folder, else her own Downloads\Belvafen
+                f.IsLegacy, f.Sha256, senderFirstName); // her chosen folder, else her own Downloads\Belvafen
         }
 
         // Both records are written before the request goes out, so the first reply that shows the
@@ -616,8 +615,7 @@ public sealed partial class TrayModel : IDisposable
         // The cap is 5 MiB (5 * 1024 * 1024 = 5,242,880 bytes). A non-legacy file needs a ThumbUrl
         // instead.
         if (f.IsLegacy ? !f.IsImage || f.Size > 5 * 1024 * 1024 : f.ThumbUrl is null) return null;
-        var reply = _files;
-        var state = reply?.Previews?.FirstOrDefault(s =>
+        var state = _files?.Previews?.FirstOrDefault(s =>
             string.Equals(s.Id, f.Id, StringComparison.OrdinalIgnoreCase));
         if (state is { State: "done", Path: { } path })
         {
@@ -646,9 +644,8 @@ public sealed partial class TrayModel : IDisposable
     /// <summary>Stop sharing a file; the file itself stays on this PC.</summary>
     public void StopSharing(string id)
     {
-        var acknowledged = Status?.FilesVersion;
         // With no running machine the stop is not sent and no snack claims it happened.
-        if (acknowledged is null) return;
+        if (Status?.FilesVersion is null) return;
 
         RefreshFilesAsync(new FileAsk("stop", id, null, 0, null, null, false, null, null));
         ShowSnack("Stopped sharing it. The file stays on your PC.", ("OK", CloseSnack));

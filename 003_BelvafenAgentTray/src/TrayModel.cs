@@ -184,13 +184,13 @@ public sealed partial class TrayModel : IDisposable
     {
         get
         {
-            IReadOnlyList<MemberTask> fake = Tasks.Load();
+            IReadOnlyList<MemberTask> local = Tasks.Load();
             // When remote tasks are off, the local source is the whole list.
-            if (!RemoteOn) return fake;
+            if (!RemoteOn) return local;
             var yours = OwnerTasks.Overlay(_remote!.Tasks ?? [], _actions).Select(d => OwnerTasks.ToMemberTask(d, OwnerFirstStart, Now, PendingInOutbox.Contains(d.Id)));
             // With remote tasks on, only the member's own local tasks are kept, followed by the
             // admin's tasks with the outbox overlay applied.
-            return [.. fake.Where(t => t.Mine), .. yours];
+            return [.. local.Where(t => t.Mine), .. yours];
         }
     }
     /// Tasks started but still inside the hold. The screen paints them held until it passes.

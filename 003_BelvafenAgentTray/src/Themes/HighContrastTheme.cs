@@ -58,7 +58,7 @@ public static class HighContrastTheme
                 "Z.Link" => SystemColors.HotTrackBrush,
                 _ when key.Contains("Tint") || key.Contains("Bg") || key.Contains("Fill") || key.Contains("Surface")
                     || key.Contains("Soft") || key is "Z.Hover" or "Z.DimCard" or "Z.TvTrack" => SystemColors.WindowBrush,
-                _ => (Brush)SystemColors.WindowTextBrush,
+                _ => SystemColors.WindowTextBrush,
             };
         return contrast;
     }

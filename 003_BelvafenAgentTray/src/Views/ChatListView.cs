@@ -94,12 +94,12 @@ public sealed class ChatListView : UserControl
         var rows = m.ChatRows;
         // The "no groups yet" hint shows only on the unfiltered, unsearched list; a filter or a
         // query already explains an empty result on its own.
-        var phantom = m.ChatAlone && m.ChatFilter == ChatChip.All && m.ChatQuery.Trim().Length == 0;
+        var showAlone = m.ChatAlone && m.ChatFilter == ChatChip.All && m.ChatQuery.Trim().Length == 0;
         // The cache key covers everything the rendered output reads: row identities, filter, open
         // menu, chip counts, the group-less state and the clock to the minute, so relative times
         // refresh when the minute changes. Anything new that Render or Row reads must join this
         // key, or the view keeps showing stale cards.
-        var key = string.Join("#", rows) + $"|{m.ChatFilter}|{m.ConvMenu}|{m.ChatUnreadRows}|{m.ChatGroupCount}|{phantom}|{m.Now:yyyyMMddHHmm}";
+        var key = string.Join("#", rows) + $"|{m.ChatFilter}|{m.ConvMenu}|{m.ChatUnreadRows}|{m.ChatGroupCount}|{showAlone}|{m.Now:yyyyMMddHHmm}";
         if (key == _shown)
         {
             return;
@@ -117,7 +117,7 @@ public sealed class ChatListView : UserControl
             _rows.Children.Add(Row(m, r));
         }
         _empty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        _alone.Visibility = phantom ? Visibility.Visible : Visibility.Collapsed;
+        _alone.Visibility = showAlone ? Visibility.Visible : Visibility.Collapsed;
         // A whitespace-only query counts as no query, so the Unread and Groups chips keep their
         // own empty text instead of "No chats match".
         _empty.Text = m.ChatFilter == ChatChip.Unread && m.ChatQuery.Trim().Length == 0

@@ -78,7 +78,7 @@ public partial class ChatView : UserControl
         var note = m.Status?.State switch
         {
             AgentState.Connected or AgentState.UpdateRequired => null,
-            AgentState.Offline => (string?)null,
+            AgentState.Offline => null,
             null => "Belvafen isn't running right now. Your messages are sent once it starts.",
             _ => "This PC isn't connected to Belvafen yet.",
         };
@@ -678,14 +678,13 @@ public partial class ChatView : UserControl
         // it.
         if (row is Panel panel)
         {
-            var under = panel;
             // The original background is kept so that it can be put back once the wash is done.
-            var saved = under.Background;
-            under.Background = wash.Background;
+            var saved = panel.Background;
+            panel.Background = wash.Background;
             var timer = new System.Windows.Threading.DispatcherTimer
             { Interval = TimeSpan.FromSeconds(2.5) };
             // The timer stops itself on its first tick, so each wash runs once.
-            timer.Tick += (_, _) => { timer.Stop(); under.Background = saved; };
+            timer.Tick += (_, _) => { timer.Stop(); panel.Background = saved; };
             timer.Start();
         }
     }

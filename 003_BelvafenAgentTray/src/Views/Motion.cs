@@ -163,11 +163,11 @@ internal static class Motion
         // Stopping the old animations is left to the new ones, so the start values are read while
         // any running animation still shows. Re-folding mid-animation starts from the current
         // on-screen height and opacity, not from the old target.
-        double from = el.ActualHeight, from32 = el.Opacity;
+        double fromHeight = el.ActualHeight, fromOpacity = el.Opacity;
         // Base values are set first because Ease uses FillBehavior.Stop. When the animation ends,
         // the element rests on these targets instead of snapping back.
         el.Height = height; el.Opacity = opacity;
-        el.BeginAnimation(FrameworkElement.HeightProperty, Ease(from, height, 160));
-        el.BeginAnimation(UIElement.OpacityProperty, Ease(from32, opacity, 120));
+        el.BeginAnimation(FrameworkElement.HeightProperty, Ease(fromHeight, height, 160));
+        el.BeginAnimation(UIElement.OpacityProperty, Ease(fromOpacity, opacity, 120));
     }
 }

@@ -83,16 +83,16 @@ public partial class PushView : UserControl
         var week = m.Week;
 
         // Tiles fill a two-column grid in this order, so four entries make two rows.
-        var days = new (string Label, string Value)[]
+        var tiles = new (string Label, string Value)[]
         {
             ("Worked today", DayLog.HoursMinutes(m.Worked)),
             ("Breaks today", m.BreaksToday.ToString()),
             ("Started at", m.DayStarted?.ToLocalTime().ToString("h:mm tt") ?? "—"),
-            ("Last 5 days", DayLog.HoursMinutes(TimeSpan.FromHours(week.Sum(d => d.Hours)))),
+            ("Last 5 tiles", DayLog.HoursMinutes(TimeSpan.FromHours(week.Sum(d => d.Hours)))),
         };
 
         TimeTiles.Children.Clear();
-        foreach (var (label, value) in days)
+        foreach (var (label, value) in tiles)
         {
             var stack = new StackPanel();
             stack.Children.Add(Ui.Text(label, 12, null, "Z.Ink3"));

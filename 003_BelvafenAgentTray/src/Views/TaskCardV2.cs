@@ -40,10 +40,10 @@ internal static class TaskCardV2
         var top = new WrapPanel();
         // The helper skips null elements, so a pill or due badge that returns nothing leaves no
         // gap.
-        void Bev(FrameworkElement? el) { if (el == null) return; el.Margin = new Thickness(0, 0, 6, 3); top.Children.Add(el); }
-        Bev(Tv.Pill(pill.Label, pill.Tone, 12));
-        Bev(Tv.Due(due, false, true));
-        if (string.Equals(t.Priority, "high", System.StringComparison.OrdinalIgnoreCase)) Bev(Tv.High(true));
+        void AddToTop(FrameworkElement? el) { if (el == null) return; el.Margin = new Thickness(0, 0, 6, 3); top.Children.Add(el); }
+        AddToTop(Tv.Pill(pill.Label, pill.Tone, 12));
+        AddToTop(Tv.Due(due, false, true));
+        if (string.Equals(t.Priority, "high", System.StringComparison.OrdinalIgnoreCase)) AddToTop(Tv.High(true));
         inner.Children.Add(top);
 
         // Title.
@@ -73,16 +73,16 @@ internal static class TaskCardV2
         // person showing a face-pile of that one person adds nothing.
         if (people.Count > 1)
         {
-            var anna = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            var peopleRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             // Initials are derived here and passed already resolved.
-            anna.Children.Add(Tv.Faces(people.Select(p => TeamTaskEngine.Initials(p.Name)).ToList(), 22));
+            peopleRow.Children.Add(Tv.Faces(people.Select(p => TeamTaskEngine.Initials(p.Name)).ToList(), 22));
             // Up to three people are listed by first name. Beyond three, a count is shown instead,
             // for example "5 people".
             var by = Ui.Text(people.Count > 3 ? $"{people.Count} people" : TeamTaskEngine.List(people.Select(p => p.Name.Split(' ')[0])), 11.5, null, "Z.Muted");
             by.Margin = new Thickness(6, 0, 0, 0);
             by.VerticalAlignment = VerticalAlignment.Center;
-            anna.Children.Add(by);
-            bottom.Children.Add(anna);
+            peopleRow.Children.Add(by);
+            bottom.Children.Add(peopleRow);
         }
 
         // Thread cards carry the chat in their footer; everywhere else the

@@ -181,9 +181,9 @@ internal static class TaskPanel {
                 VerticalAlignment = VerticalAlignment.Top, Margin = new(0, 50, 14, 0), MinWidth = 170,
                 Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 24, ShadowDepth = 6, Opacity = 0.18, Direction = 270 } };
             Border sheetTinted = Ui.Res<Border>(Ui.Res<Border>(sheet, Border.BackgroundProperty, "Z.Surface"), Border.BorderBrushProperty, "Z.Line");
-            Border catch2 = new() { Background = Brushes.Transparent }; // click off closes it
-            catch2.MouseLeftButtonDown += (_, e) => { m.TogglePanelMenu(); e.Handled = true; };
-            stack.Children.Add(catch2);
+            Border clickCatcher = new() { Background = Brushes.Transparent }; // click off closes it
+            clickCatcher.MouseLeftButtonDown += (_, e) => { m.TogglePanelMenu(); e.Handled = true; };
+            stack.Children.Add(clickCatcher);
             stack.Children.Add(sheetTinted);
             // Focus moves to the first menu item when the sheet appears so keyboard users land
             // inside the menu.
@@ -428,11 +428,11 @@ internal static class TaskPanel {
         // At 0.999 or more a single ArcSegment can't draw a closed circle because its start and
         // end points coincide, so a full ellipse is used instead.
         if (pct >= 0.999) return Ui.Res<Ellipse>(new() { StrokeThickness = 2.5 }, Shape.StrokeProperty, key);
-        double r = pct * 2 * Math.PI;
+        double angle = pct * 2 * Math.PI;
         // Centre is (18,18) in the 36px box, and the radius 16.75 keeps the 2.5px stroke inside
         // it. The angle is measured clockwise from 12 o'clock; for example 0.25 ends at (34.75,
         // 18).
-        Point end = new(18 + 16.75 * Math.Sin(r), 18 - 16.75 * Math.Cos(r));
+        Point end = new(18 + 16.75 * Math.Sin(angle), 18 - 16.75 * Math.Cos(angle));
         PathFigure fig = new() {
             StartPoint = new(18, 18 - 16.75),
             Segments = { new ArcSegment(end, new(16.75, 16.75), 0, pct > 0.5, SweepDirection.Clockwise, true) }
@@ -655,21 +655,21 @@ internal static class TaskPanel {
 
     // ───── Activity ─────
     static void ActivityTab(StackPanel body, TaskItem it, TrayModel m) {
-        List<(string Text, DateTimeOffset At)> almost = [];
+        List<(string Text, DateTimeOffset At)> entries = [];
         if (it.Own && it.Local is { } own) {
-            almost.Add(("You added it", own.SentAt));
-            almost.AddRange(own.Activity.Select(a => (a.Text, a.At)));
+            entries.Add(("You added it", own.SentAt));
+            entries.AddRange(own.Activity.Select(a => (a.Text, a.At)));
             // The finish entry gets the DoneAt time so it sorts with the rest of the entries.
-            if (own.DoneAt is { } why) almost.Add(("You ticked the last step. Done", why));
+            if (own.DoneAt is { } doneAt) entries.Add(("You ticked the last step. Done", doneAt));
         } else {
             // Team task entries are worded by OwnerTasks.Describe with the owner's first name; a
             // task without activity shows "Nothing yet.".
-            almost.AddRange((it.Task.Activity ?? []).Select(a => (Widget.OwnerTasks.Describe(a, m.OwnerFirstStart), a.At)));
+            entries.AddRange((it.Task.Activity ?? []).Select(a => (Widget.OwnerTasks.Describe(a, m.OwnerFirstStart), a.At)));
         }
-        if (almost.Count == 0) { body.Children.Add(Ui.Text("Nothing yet.", 13, fg: "Z.Muted")); return; }
+        if (entries.Count == 0) { body.Children.Add(Ui.Text("Nothing yet.", 13, fg: "Z.Muted")); return; }
         bool first = true;
         // Newest first; only the newest entry is highlighted with an orange dot and bold text.
-        foreach ((string text, DateTimeOffset at) in almost.OrderByDescending(l => l.At)) {
+        foreach ((string text, DateTimeOffset at) in entries.OrderByDescending(l => l.At)) {
             Grid? line = new() { Margin = new(0, 0, 0, 12) };
             line.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
             line.ColumnDefinitions.Add(new());

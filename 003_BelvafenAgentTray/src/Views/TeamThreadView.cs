@@ -298,8 +298,8 @@ public sealed class TeamThreadView : UserControl
             stack.Margin = new(0, showName ? 4 : 0, 0, 0);
             body.Children.Add(stack);
             // A batch shows one caption, taken from its last file.
-            var joined = batch[^1].Caption;
-            text = !string.IsNullOrEmpty(joined) ? BodyText(joined, names, 13.5) : null;
+            var caption = batch[^1].Caption;
+            text = !string.IsNullOrEmpty(caption) ? BodyText(caption, names, 13.5) : null;
         }
         else if (msg.File is { } file)
         {

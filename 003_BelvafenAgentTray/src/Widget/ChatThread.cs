@@ -18,7 +18,7 @@ public static class ChatThread
         var rows = new List<ThreadRow>();
         // Only tasks whose Mine flag is false become cards, so the member's own tasks never get a
         // card row.
-        var mine = tasks.Where(t => !t.Mine).ToList();
+        var assigned = tasks.Where(t => !t.Mine).ToList();
         // Ids of tasks already carded from a chat message; the fallback loop skips these so no
         // task is carded twice.
         var carded = new HashSet<int>();
@@ -28,7 +28,7 @@ public static class ChatThread
             // A chat item linked to a task is replaced by the task card at the message's time, not
             // shown as text.
             if (item.TaskId is { } taskId &&
-                mine.FirstOrDefault(t => t.RemoteId == taskId) is { } card)
+                assigned.FirstOrDefault(t => t.RemoteId == taskId) is { } card)
             {
                 carded.Add(card.Id);
                 rows.Add(new ThreadRow { Key = $"task:{card.Id}", Kind = ThreadKind.Task, Task = card, At = item.CreatedAtUtc });
@@ -73,7 +73,7 @@ public static class ChatThread
         }
 
         // Tasks without a chat message still get a card at their send time.
-        foreach (var card in mine.Where(t => !carded.Contains(t.Id)))
+        foreach (var card in assigned.Where(t => !carded.Contains(t.Id)))
             rows.Add(new ThreadRow { Key = $"task:{card.Id}", Kind = ThreadKind.Task, Task = card, At = card.SentAt });
 
         // Sorting happens before the outbox rows are appended, so pending and failed rows always

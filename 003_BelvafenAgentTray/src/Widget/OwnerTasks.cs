@@ -123,7 +123,7 @@ public static partial class OwnerTasks
     public static string Describe(DeviceTaskActivity a, string ownerFirst)
     {
         var me = IsMember(a.By);
-        var loud = me ? "You" : ownerFirst;
+        var actor = me ? "You" : ownerFirst;
         // The note is shown quoted as the step title, or "a step" when it is blank.
         var step = string.IsNullOrWhiteSpace(a.Note) ? "a step" : "“" + a.Note!.Trim() + "”";
         var action = (a.Action ?? "").ToLowerInvariant();
@@ -144,15 +144,15 @@ public static partial class OwnerTasks
             "due_moved" => ownerFirst + " moved the due date",
             "restore" or "restored" => ownerFirst + " restored it",
             "review" or "done" => "You marked it done",
-            "step_done" => me ? WhoMember(a, "") + "ticked " + step : loud + " ticked " + step,
-            "step_undone" => loud + " unticked " + step,
-            "note" => loud + " added a note",
+            "step_done" => me ? WhoMember(a, "") + "ticked " + step : actor + " ticked " + step,
+            "step_undone" => actor + " unticked " + step,
+            "note" => actor + " added a note",
             "approve" or "approved" => ownerFirst + " approved it",
             "reopen" or "reopened" => ownerFirst + " reopened it",
             "cancel" or "cancelled" => ownerFirst + " cancelled it",
             "nudged" or "nudge" => ownerFirst + " sent a reminder",
             "updated" or "update" or "edited" or "edit" => ownerFirst + " changed it",
-            _ => action.Length > 0 ? loud + ": " + action.Replace('_', ' ') : me ? "You updated it" : ownerFirst + " updated it"
+            _ => action.Length > 0 ? actor + ": " + action.Replace('_', ' ') : me ? "You updated it" : ownerFirst + " updated it"
         };
     }
 

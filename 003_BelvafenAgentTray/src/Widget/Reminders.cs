@@ -74,17 +74,17 @@ public static class Reminders
             foreach (MemberTask task in tasks)
             {
                 // Tasks with no due time, finished tasks and tasks in review never nudge.
-                if (task.DueAt is not { } due2 || TaskBoard.Finished(task) || task.Status == MemberTaskStatus.Review)
+                if (task.DueAt is not { } dueAt || TaskBoard.Finished(task) || task.Status == MemberTaskStatus.Review)
                 {
                     continue;
                 }
 
                 // Only tasks due within the next 30 minutes; an overdue task is not nudged.
-                if (due2 > now && due2 - now <= TimeSpan.FromMinutes(30) && !settings.Nudged.Contains(task.Id))
+                if (dueAt > now && dueAt - now <= TimeSpan.FromMinutes(30) && !settings.Nudged.Contains(task.Id))
                 {
                     // Minutes round up, so 29.2 minutes left reads "Due in 30 min", never "Due in
                     // 0 min".
-                    due.Add(new Reminder("due" + task.Id, $"Due in {(int)Math.Ceiling((due2 - now).TotalMinutes)} min",
+                    due.Add(new Reminder("due" + task.Id, $"Due in {(int)Math.Ceiling((dueAt - now).TotalMinutes)} min",
                         task.Title, "Open", "task:" + task.Id));
                 }
             }

@@ -59,7 +59,7 @@ public static class TaskBoard
     {
         // Review, Cant and Cancelled get their own words. Every other status takes the name of its
         // lane.
-        string label = t.Status switch
+        return t.Status switch
         {
             MemberTaskStatus.Review => "Waiting for " + ownerFirst + "’s OK",
             MemberTaskStatus.Cant => "Can’t do this",
@@ -72,7 +72,6 @@ public static class TaskBoard
                 _ => "Done",
             },
         };
-        return label;
     }
 
     /// <summary>
