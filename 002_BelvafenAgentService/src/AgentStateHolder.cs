@@ -8,7 +8,7 @@ using Belvafen.Agent.Core.Work;
 namespace Belvafen.Agent.Service;
 
 /// <summary>
-/// Estado actual del agente, base del pipe de estado (RF-09: lo consulta la Control
+/// Estado actual del agente, base del pipe de estado (lo consulta la Control
 /// App). Lo escriben las etapas del ciclo y el bucle de heartbeat; lo lee el servidor
 /// del pipe. La lectura va por referencia (volatile) y la escritura por lock, así que
 /// nunca se publica a medias.
@@ -84,7 +84,7 @@ internal sealed class AgentStateHolder
             });
     }
 
-    /// <summary>Borde de turno y la reanudación para el menú de bandeja (RF-10).</summary>
+    /// <summary>Borde de turno y la reanudación para el menú de bandeja.</summary>
     public void SetWorkDay(WorkDayMoved? moved, WorkDayCarry? carry)
     {
         using var _ = _lock.EnterScope();
@@ -134,7 +134,7 @@ internal sealed class AgentStateHolder
     }
 
     /// <summary>
-    /// Publica la versión de política vigente (RF-18) junto con el modo USB, los
+    /// Publica la versión de política vigente junto con el modo USB, los
     /// permisos y el resumen de qué mira el agente, con la versión del aviso que le
     /// corresponde.
     /// </summary>

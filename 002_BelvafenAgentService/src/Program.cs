@@ -25,7 +25,7 @@ using Belvafen.Agent.Service.Usb;
 var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
 {
     Args = args,
-    // The int-wsys-1 MSI is a machine-scoped per-admin install: the project
+    // The MSI is a machine-scoped per-admin install: the project
     // publish folder runtime-copies ("CopyToOutputDirectory": "Always"), so
     // Program Files holds exactly the published files — appsettings.json,
     // appsettings.Pilot.json and their logging block. The Host default
@@ -39,12 +39,10 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
     ContentRootPath = AppContext.BaseDirectory
 });
 
-// The Core startup chain (StartupArtifacts.WriteMachineOverrides from the
-// tray) persists machine/config.overrides.json carrying machineId and
-// Agent:* keys; the service's own DPAPI join key lives there too. Layer it
-// as configuration source AFTER the JSON files but BEFORE the env-var
-// layer, so an explicit BELVAFEN_* env override always wins and the JSON
-// files can never clobber the persisted machine identity.
+// MachineSettings.ReadConfigOverrides reads the Agent:* values that the installer
+// wrote to the registry. Layer them as configuration source AFTER the JSON
+// files but BEFORE the env-var layer, so an explicit BELVAFEN_* env override
+// always wins and the JSON files can never clobber the persisted machine identity.
 builder.Configuration.AddInMemoryCollection(MachineSettings.ReadConfigOverrides());
 
 // Added after the overrides file, so a BELVAFEN_-prefixed variable wins over it; a double
@@ -88,14 +86,14 @@ builder.Services.AddSingleton(sp =>
         noticeVersion: () => ConsentNotice.VersionFor(MonitoringScope.From((sync ??= sp.GetRequiredService<PolicySync>()).Current)));
 });
 builder.Services.AddSingleton(sp => new RemovalMarker(DataDirectoryOf(sp)));
-// PRIVACY (Proposta-privacy 2026-05-30): both offline buffers reject writes
+// PRIVACY: both offline buffers reject writes
 // until CONSENT is on record. The service's ConsentGate reads the
 // per-user widget folder (the identity is HKLM-machine-scoped, so only the
 // service process can resolve it honestly). Size caps unchanged.
-builder.Services.AddSingleton(sp => new EventQueue(DataDirectoryOf(sp), capacity: 10_000,
+builder.Services.AddSingleton(sp => new EventQueue(DataDirectoryOf(sp), capacity: EventQueue.DefaultCapacity,
     recordingAllowed: sp.GetRequiredService<ConsentGate>().IsGranted));
 // Same consent gate as the event queue; the cap is larger here, 50,000 against 10,000 entries.
-builder.Services.AddSingleton(sp => new MetricsStore(DataDirectoryOf(sp), capacity: 50_000,
+builder.Services.AddSingleton(sp => new MetricsStore(DataDirectoryOf(sp), capacity: MetricsStore.DefaultCapacity,
     recordingAllowed: sp.GetRequiredService<ConsentGate>().IsGranted));
 builder.Services.AddSingleton<AgentStateHolder>();
 // Standard-user enforcement source: SYNCED member rows (service poll) + the
@@ -150,8 +148,8 @@ builder.Services.AddSingleton(sp => new PictureSync(
     DataDirectoryOf(sp)));
 // File transfer moves real bytes to the storage provider (PUT SAS) and back
 // (GET SAS); it never carries them through the API/SQL. The client BaseAddress
-// is set only so a *relative* httpUrl/path out of the backend (ApiClientOptions
-// Path.Combine's these azure://sas URLs against BaseAddress) cannot escape the
+// is set only so a *relative* httpUrl/path out of the backend (HttpClient
+// resolves it against BaseAddress) cannot escape the
 // host — the ABSOLUTE provider URLs from the response are what get hit.
 builder.Services.AddHttpClient<ChatFileTransfer>((sp, http) =>
 {
@@ -190,7 +188,7 @@ builder.Services.AddSingleton(sp => new Belvafen.Agent.Core.Zingles.ZingleSync(
 builder.Services.AddSingleton<MetricsUploadPump>();
 // Read-only companion to the work_status snapshot: the service polls the
 // Core-owned per-user status.json so a backend-shutdown ack has both halves
-// available when it writes the companion resume marker (Proposta-encerrar-trabalho).
+// available when it writes the companion resume marker.
 builder.Services.AddSingleton(sp => new WorkStatusReader(sp.GetRequiredService<IWidgetFolder>()));
 // Durable crash record of the service-driven work-shutdown / end-day arcs
 // (no-op for the interactive widget-locksettings arcs). See WorkTransitionLog.
@@ -205,13 +203,13 @@ FeatureModuleRegistration.AddFeatureModules(builder);
 // pipe server and uploaders.
 builder.Services.AddHostedService<AgentWorker>();
 
-// P5: sole updater. Verify = Authenticode + AgentUpdate:TrustedSigners pin;
+// The sole updater. Verify = Authenticode + AgentUpdate:TrustedSigners pin;
 // apply = quiesce → self-heal → unattended attended-branded `msiexec /i`
 // over the live install with the PFX-derived string GUID as the
-// StandardUserSwitch property (never -u directly — pnc-wsys-2 FD-24; the
+// StandardUserSwitch property (never -u directly; the
 // chained CA + Firewall→user relaunch runs exactly like an operator MSI
 // install); state + update/install.log beside the tray's under the
-// ProgramData root (never the admin profile — VS-008 fix);
+// ProgramData root (never the admin profile);
 // the relauncher starts the interactive tray after an approved update.
 builder.Services.AddSingleton<IInstallerSignatureCheck>(_ => new AuthenticodeSignatureCheck());
 builder.Services.AddSingleton<UpdateDownloader>();

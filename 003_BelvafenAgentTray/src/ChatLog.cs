@@ -11,7 +11,7 @@ using Belvafen.Agent.Tray.Widget;
 namespace Belvafen.Agent.Tray;
 
 /// <summary>One team-room line for the chat log. Immutable so a refresh tick that re-pulls
-/// identical history doesn't rebuild every visual — see <see cref="ChatPane.Populate"/>.</summary>
+/// identical history doesn't rebuild every visual — see <see cref="Views.TeamThreadView.Render"/>.</summary>
 public sealed record TeamLine(
     TeamMessage Message,
     bool Mine,
@@ -71,8 +71,8 @@ public sealed record ChatPrefs(
         // *listed* with the flag set (the `_sync_muted`-shaped liar), or no longer listed at
         // all but not yet known (a brand-new team whose load may still be in flight — the
         // empty-rollup and ArchiveLeft paths both lag the first listing), is kept, so
-        // restored prefs still beat the server's neutral window during the resync burst
-        // that #5029 first closed. Per-row flag wins, mirroring core `AgentShell`.
+        // restored prefs still beat the server's neutral window during the resync burst.
+        // Per-row flag wins, mirroring core `AgentShell`.
         bool IsOrphan(string key) =>
             key.StartsWith("conv:", StringComparison.Ordinal) && !byKey.ContainsKey(key)
             && !local.Known.Contains(key);

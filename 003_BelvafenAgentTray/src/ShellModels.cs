@@ -8,7 +8,7 @@ namespace Belvafen.Agent.Tray;
 
 /// <summary>
 /// A task as the board draws it: the server's shape, the tenant's read of
-/// it, and — when it is this member's — the local layer (TASKS §4.2).
+/// it, and — when it is this member's — the local layer.
 /// </summary>
 public sealed record TaskItem(
     int Key,
@@ -25,18 +25,18 @@ public sealed record TaskItem(
     public string ChatKey => ChatKeys.Task(Task.Id);
 
     /// <summary>The state in the member's terms — just started, just submitted,
-    /// or not yet answered — without changing what the server stores (TASKS §4.4).</summary>
+    /// or not yet answered — without changing what the server stores.</summary>
     public Happening Happen => TeamTaskEngine.Happen(Task, Ctx);
 }
 
 /// <summary>A line in a task's chat, however it arrived: typed here, arrived
-/// from the push transport, or fetched from history (§5 / §3.4).</summary>
+/// from the push transport, or fetched from history.</summary>
 public sealed record TaskChatLine(
     string Who, string Initials, bool Mine, bool Owner, string Text,
     DateTimeOffset At, bool Sending);
 
 /// <summary>
-/// One row of the chats list, as drawn (§3.2).
+/// One row of the chats list, as drawn.
 /// </summary>
 public sealed record ChatRowView(
     string Key,

@@ -6,7 +6,7 @@ using System.Windows.Media;
 using Belvafen.Agent.Tray.Widget;
 
 /// <summary>
-/// Home: the one screen people land on (D90). An update banner on top, then notes, leave, what needs
+/// Home: the one screen people land on. An update banner on top, then notes, leave, what needs
 /// you, the day if logging is on, and a friendly reminder when nothing is recorded.
 /// </summary>
 public partial class HomeView : UserControl

@@ -30,7 +30,7 @@ public sealed class IssuePanel : UserControl
         _text = new TextBox
         {
             Style = (Style)Application.Current.FindResource("Z.Input"), Tag = "What went wrong?",
-            MaxLength = 2000, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 80,
+            MaxLength = Core.Backend.MemberIssueRequest.MaxDescriptionLength, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 80,
         };
         AutomationProperties.SetName(_text, "What went wrong");
         AutomationProperties.SetName(_shot, "Screenshot");

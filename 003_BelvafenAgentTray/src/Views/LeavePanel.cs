@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using Belvafen.Agent.Core.Work;
 
 /// <summary>
-/// Ask for leave (§3.8): a day and how much. The owner gets asked.
+/// Ask for leave: a day and how much. The owner gets asked.
 ///
 /// Built once and reset when it opens, so a half-typed note isn't lost to a re-render.
 /// </summary>
@@ -66,7 +66,7 @@ public sealed class LeavePanel : UserControl
     {
         // Days up to 30 back can be picked; LeaveDays.Check still has the final say on what is
         // allowed.
-        _date.DisplayDateStart = DateTime.Today.AddDays(-30);
+        _date.DisplayDateStart = DateTime.Today.AddDays(-LeaveDays.DaysBack);
         // Defaults to tomorrow. Setting the date raises SelectedDateChanged, so Check runs and may
         // show an error right after the line above hid it.
         _date.SelectedDate = DateTime.Today.AddDays(1);

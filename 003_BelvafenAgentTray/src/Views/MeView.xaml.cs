@@ -7,7 +7,7 @@ using System.Windows.Input;
 using Widget;
 
 /// <summary>
-/// Me (D90): who you are, how this PC is set up, and the things you didn't say here today. Settings
+/// Me: who you are, how this PC is set up, and the things you didn't say here today. Settings
 /// and Policies moved in from the gear. CompanyName is only set once the agent has talked to the
 /// server, so "Belvafen" is the honest fallback until then.
 /// </summary>
@@ -53,7 +53,7 @@ public partial class MeView : UserControl
         bool editing = m.PictureOn;
 
         // The ring reads as a button only when there's something to press, and says so to a
-        // screen reader either way, so "not allowed here" isn't announced as a button (A4/A5).
+        // screen reader either way, so "not allowed here" isn't announced as a button.
         AvatarButton.IsEnabled = editing;
         // A null cursor falls back to the default arrow.
         AvatarButton.Cursor = editing ? Cursors.Hand : null;
@@ -84,7 +84,7 @@ public partial class MeView : UserControl
         if (m.WorkHoursOn) rows.Add(("M12 7v5l3 2M12 3a9 9 0 1 0 0 18 9 9 0 0 0 0-18z", "My time", "Worked today: " + DayLog.HoursMinutes(m.Worked), () => m.Open(Push.Time)));
         rows.Add(("M6 8a6 6 0 0 1 12 0c0 7 3 9 3 9H3s3-2 3-9M10.3 21a1.9 1.9 0 0 0 3.4 0", "Notifications", updatesDetail, () => m.Open(Push.Notifications)));
 
-        // The gear page retires here (D90): Settings is a listed row now, and Appearance is a
+        // The gear page retires here: Settings is a listed row now, and Appearance is a
         // section inside Settings rather than a row of its own.
         rows.Add(("M12 15a3 3 0 1 0 0-6 3 3 0 0 0 0 6zM19.4 15a1.7 1.7 0 0 0 .3 1.8l.1.1a2 2 0 1 1-2.8 2.8l-.1-.1a1.7 1.7 0 0 0-2.9 1.2V21a2 2 0 1 1-4 0v-.1a1.7 1.7 0 0 0-2.9-1.2l-.1.1a2 2 0 1 1-2.8-2.8l.1-.1a1.7 1.7 0 0 0-1.2-2.9H3a2 2 0 1 1 0-4h.1a1.7 1.7 0 0 0 1.2-2.9l-.1-.1a2 2 0 1 1 2.8-2.8l.1.1a1.7 1.7 0 0 0 2.9-1.2V3a2 2 0 1 1 4 0v.1a1.7 1.7 0 0 0 2.9 1.2l.1-.1a2 2 0 1 1 2.8 2.8l-.1.1a1.7 1.7 0 0 0 1.2 2.9H21a2 2 0 1 1 0 4h-.1a1.7 1.7 0 0 0-1.5 1z", "Settings", "Notifications, dark mode, text size", () => m.Open(Push.Settings)));
         rows.Add(("M12 3 4 6v6c0 5 3.5 8 8 9 4.5-1 8-4 8-9V6z", "Policies & terms",

@@ -7,7 +7,7 @@ namespace Belvafen.Agent.Tray.Widget;
 public sealed record LibraryAvatar(string Key, string Label, string Bg, IReadOnlyList<(string D, string Fill)> Paths);
 
 /// <summary>
-/// The built-in picture library, shipped inside the tray as a JSON resource (<c>avatars.json</c>, ZA-048).
+/// The built-in picture library, shipped inside the tray as a JSON resource (<c>avatars.json</c>).
 /// The tray renders those paths in the set's own <c>viewBox</c>.
 /// </summary>
 public static class AvatarLibrary

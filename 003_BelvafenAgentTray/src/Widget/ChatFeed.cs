@@ -8,7 +8,7 @@ namespace Belvafen.Agent.Tray.Widget;
 
 /// <summary>
 /// One line in the chat history: an admin or own message, or a message still on its way.
-/// Pending lines are synthesised from the offline outbox (ZA-025) — the message box stays usable with no
+/// Pending lines are synthesised from the offline outbox — the message box stays usable with no
 /// backend, so a reply can be waiting for connectivity while the history is already on screen.
 /// </summary>
 public sealed class ChatRow
@@ -18,12 +18,12 @@ public sealed class ChatRow
     public string Text { get; init; } = "";
     /// <summary>True for the user's own message (the right-hand bubble).</summary>
     public bool IsMine { get; init; }
-    /// <summary>Queued offline, not yet sent (ZA-025) — shown dimmed with a "Sending…" stamp instead of a time.</summary>
+    /// <summary>Queued offline, not yet sent — shown dimmed with a "Sending…" stamp instead of a time.</summary>
     public bool IsPending { get; init; }
     public DateTimeOffset At { get; init; }
     /// <summary>The subtle severity ribbon: warning and critical only — other severities stay unmarked.</summary>
     public string Severity { get; init; } = "info";
-    /// <summary>A day divider ("Today", "Yesterday", a date) rather than a message — ZA-029 grouping.</summary>
+    /// <summary>A day divider ("Today", "Yesterday", a date) rather than a message .</summary>
     public bool IsSeparator { get; init; }
     public string ReplyLabel { get; init; } = "";
     public bool OffersReply { get; init; }
@@ -173,10 +173,10 @@ public static partial class ChatFeed
             {
                 var what = break_.Groups["what"].Value;
                 var when = break_.Groups["when"].Value;
-                var didnt = ConsentText.Owner(owner, sentenceStart: true);
+                var decliner = ConsentText.Owner(owner, sentenceStart: true);
                 // Without a body the note still names who declined it, using the no-note string.
                 return (Resources.Strings.Format(Resources.Strings.ChatBreakTitle, what, when),
-                    text.Length > 0 ? Resources.Strings.Format(Resources.Strings.ChatBreakNote, didnt, text) : Resources.Strings.Format(Resources.Strings.ChatBreakNoNote, didnt));
+                    text.Length > 0 ? Resources.Strings.Format(Resources.Strings.ChatBreakNote, decliner, text) : Resources.Strings.Format(Resources.Strings.ChatBreakNoNote, decliner));
             }
         }
         // A title with no body is shown as the body, so the bubble has no empty text line.

@@ -15,7 +15,7 @@ public static class IssueReport
     public const string PickFilter = "Screenshots (PNG or JPG)|*.png;*.jpg;*.jpeg";
 
     /// <summary>The largest picture a report carries.</summary>
-    private const int MaxShotBytes = 5 * 1024 * 1024;
+    private const int MaxShotBytes = MemberIssueRequest.MaxScreenshotBytes;
 
     /// <summary>The scales a screenshot is tried at, largest first, until it fits.</summary>
     public static IReadOnlyList<double> ShotScales { get; } = [1d, 0.75, 0.5, 0.35, 0.25];
@@ -86,9 +86,9 @@ public static class IssueReport
     {
         string text = description.Trim();
         // The text is trimmed first, so the 2000-character limit counts only real content.
-        if (text.Length > 2000)
+        if (text.Length > MemberIssueRequest.MaxDescriptionLength)
         {
-            text = text[..2000];
+            text = text[..MemberIssueRequest.MaxDescriptionLength];
         }
 
         // A picture over 5 MB is left out, not cut, so the report still goes through without it.

@@ -3,8 +3,8 @@ using Belvafen.Agent.Core.Ipc;
 namespace Belvafen.Agent.Tray.Widget;
 
 /// <summary>
-/// What the circular launcher is showing: a picture (an avatar by key ZA-048, or — from ZA-050 —
-/// the photo) or nothing, which the launcher reads as initials. <see cref="None"/> is "show initials".
+/// What the circular launcher is showing: a picture (an avatar by key, or the photo)
+/// or nothing, which the launcher reads as initials. <see cref="None"/> is "show initials".
 /// </summary>
 public sealed record PictureView(string? Kind = null, string? Key = null, string? File = null, byte[]? Jpeg = null)
 {
