@@ -40,7 +40,7 @@ internal sealed partial class AgentRun : IAsyncDisposable
         else
             run.Backend = backend;
 
-        run.Start(Path.Combine(Repo, "002_BelvafenAgentService"), "Belvafen.Agent.Service.dll", new()
+        run.Start(Path.Combine(Repo, "Belvafen.Agent.Service"), "Belvafen.Agent.Service.dll", new()
         {
             ["HOME"] = run.Root,
             ["XDG_DATA_HOME"] = Path.Combine(run.Root, "share"),
