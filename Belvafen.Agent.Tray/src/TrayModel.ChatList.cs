@@ -10,7 +10,6 @@ public sealed partial class TrayModel : IDisposable
     /// <summary>Whether any of the chat's small menus is open.</summary>
     public bool MenuOpen => ChatMenuOpen || QuickOpen || EmojiOpen || RowMenu is not null;
 
-
     /// <summary>A reply typed into a card's box goes to the task's chat.</summary>
     public void ReplyOnCard(TaskItem item, string text) => SendTaskChat(item, text);
 

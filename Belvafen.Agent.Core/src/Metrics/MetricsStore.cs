@@ -106,7 +106,7 @@ public sealed class MetricsStore
 
         // Buckets are stored as round-trip "O" text and compared as strings. That ordering matches
         // time order only when every bucket carries the same offset, so every time is kept in UTC,
-        // whatever offset the caller's carries.
+        // whatever offset the caller's time carries.
         var bucket = HourBucket((at ?? DateTimeOffset.UtcNow).ToUniversalTime())
             .ToString("O", CultureInfo.InvariantCulture);
 
