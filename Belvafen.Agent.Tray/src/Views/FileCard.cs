@@ -152,7 +152,7 @@ internal static class FileCard
             image.Freeze();
             return image;
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or ArgumentException
+        catch (Exception ex) when (ex is IOException or FileFormatException or NotSupportedException or UriFormatException or ArgumentException
             or InvalidOperationException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
         {
             return null;

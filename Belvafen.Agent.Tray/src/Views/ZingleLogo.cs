@@ -31,7 +31,7 @@ internal static class ZingleLogo
             image.Freeze();
             return image;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or UriFormatException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or FileFormatException or UnauthorizedAccessException or NotSupportedException or UriFormatException or ArgumentException)
         {
             return null;
         }

@@ -75,7 +75,7 @@ internal sealed class PhotoViewer : Window
             img.Freeze();
             return img;
         }
-        catch (Exception ex) when (ex is System.IO.IOException or NotSupportedException or UriFormatException or ArgumentException or InvalidOperationException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
+        catch (Exception ex) when (ex is System.IO.IOException or System.IO.FileFormatException or NotSupportedException or UriFormatException or ArgumentException or InvalidOperationException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
         {
             return null;
         }

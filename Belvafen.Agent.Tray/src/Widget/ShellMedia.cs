@@ -28,7 +28,7 @@ public sealed class ShellMedia : IShellMedia
             jpeg.Save(stream);
             return new MediaInfo(stream.ToArray(), frame.PixelWidth, frame.PixelHeight);
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or ArgumentException
+        catch (Exception ex) when (ex is IOException or FileFormatException or NotSupportedException or UriFormatException or ArgumentException
             or InvalidOperationException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
         {
             return new MediaInfo();
